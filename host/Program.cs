@@ -1,0 +1,33 @@
+// The program's start: builds the main scene, then runs frames in real time. Each line on
+// standard input is handed to the program at the start of a frame; the program ends at the end
+// of standard input or on a line "quit".
+using System;
+using System.Threading;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            MainScene.Build();
+            bool inputEnded = false;
+            var reader = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null)
+                {
+                    string received = line;
+                    EngineLoop.Post(() => InputLines.Handle(received));
+                }
+                EngineLoop.Post(() => inputEnded = true);
+            });
+            reader.IsBackground = true;
+            reader.Start();
+            EngineLoop.Run(() => !inputEnded);
+            EngineLoop.Reset();
+            return 0;
+        }
+    }
+}
