@@ -42,9 +42,9 @@ namespace OpenCVForUnity.CoreModule
         public MatOfInt() { }
         public MatOfInt(params int[] a) { fromArray(a); }
 
-        public void fromArray(params int[] a) => Swap(Cv2Mat.FromArray(a));
+        internal void fromArray(params int[] a) => Swap(Cv2Mat.FromArray(a));
         public void fromList(List<int> l) => fromArray(l.ToArray());
-        public int[] toArray() => m.Empty() ? new int[0] : (m.GetArray(out int[] a) ? a : a);
+        internal int[] toArray() => m.Empty() ? new int[0] : (m.GetArray(out int[] a) ? a : a);
         public List<int> toList() => toArray().ToList();
     }
 
@@ -63,6 +63,6 @@ namespace OpenCVForUnity.CoreModule
     {
         public MatOfFloat(params float[] a) : base(Cv2Mat.FromArray(a)) { }
 
-        public float[] toArray() => m.Empty() ? new float[0] : (m.GetArray(out float[] a) ? a : a);
+        internal float[] toArray() => m.Empty() ? new float[0] : (m.GetArray(out float[] a) ? a : a);
     }
 }

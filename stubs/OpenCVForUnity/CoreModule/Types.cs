@@ -52,7 +52,7 @@ namespace OpenCVForUnity.CoreModule
 
     public class Scalar
     {
-        public double[] val = new double[4];
+        public double[] val;
 
         public Scalar(double v0, double v1 = 0, double v2 = 0, double v3 = 0) { val = new[] { v0, v1, v2, v3 }; }
 
