@@ -30,6 +30,8 @@ namespace OpenCVForUnity.ArucoModule
     {
         private CvAr.DetectorParameters p = new CvAr.DetectorParameters();
 
+        private DetectorParameters() { }
+
         public int cornerRefinementMethod { get => (int)p.CornerRefinementMethod; set => p.CornerRefinementMethod = (CvAr.CornerRefineMethod)value; }
         public double cornerRefinementMinAccuracy { get => p.CornerRefinementMinAccuracy; set => p.CornerRefinementMinAccuracy = value; }
         public int cornerRefinementMaxIterations { get => p.CornerRefinementMaxIterations; set => p.CornerRefinementMaxIterations = value; }
@@ -45,12 +47,16 @@ namespace OpenCVForUnity.ArucoModule
         internal int[] ids;
         /// <summary>Per marker: its four corners (top-left, top-right, bottom-right, bottom-left), in board units.</summary>
         internal Point3f[][] objPoints;
+
+        internal Board() { }
     }
 
     public class GridBoard : Board
     {
         private int markersX, markersY;
         private float markerLength, markerSeparation;
+
+        private GridBoard() { }
 
         /// <summary>Markers row by row from the top left, ids 0..n-1; marker (x, y) starts at (x, y) * (length + separation).</summary>
         public static GridBoard create(int markersX, int markersY, float markerLength, float markerSeparation, Dictionary dictionary)
@@ -67,7 +73,9 @@ namespace OpenCVForUnity.ArucoModule
         }
 
         /// <summary>Draws the board on white, fitted into outSize less the margin, keeping its aspect ratio.</summary>
-        public void draw(Size outSize, Mat img, int marginSize, int borderBits = 1)
+        public void draw(Size outSize, Mat img, int marginSize) => Cv.Run(() => Draw(outSize, img, marginSize, 1));
+
+        private void Draw(Size outSize, Mat img, int marginSize, int borderBits)
         {
             var size = outSize.ToCv();
             img.Swap(new Cv2Mat(size, MatType.CV_8UC1, OpenCvSharp.Scalar.All(255)));
@@ -91,7 +99,7 @@ namespace OpenCVForUnity.ArucoModule
     {
         public const int DICT_4X4_50 = 0, DICT_5X5_100 = 5, CORNER_REFINE_SUBPIX = 1;
 
-        public static Dictionary getPredefinedDictionary(int dict) => new Dictionary(CvAr.CvAruco.GetPredefinedDictionary((CvAr.PredefinedDictionaryType)dict));
+        public static Dictionary getPredefinedDictionary(int dict) => new Dictionary(Cv.Run(() => CvAr.CvAruco.GetPredefinedDictionary((CvAr.PredefinedDictionaryType)dict)));
 
         /// <summary>Draws marker id of the dictionary, sidePixels square, into img.</summary>
         public static void drawMarker(Dictionary dictionary, int id, int sidePixels, Mat img, int borderBits) =>
@@ -153,7 +161,7 @@ namespace OpenCVForUnity.ArucoModule
                         using var bits = ReadBits(image.m, cand, dict.MarkerSize);
                         if (dict.GetDistanceToId(bits, board.ids[b], false) > dict.MaxCorrectionBits) continue;
                         used[r] = true;
-                        detectedCorners.Add(new Mat(Cv2Mat.FromArray(cand).Reshape(2, 1)));
+                        detectedCorners.Add(new Mat(Corners(cand)));
                         ids.Add(board.ids[b]);
                         break;
                     }
@@ -231,14 +239,31 @@ namespace OpenCVForUnity.ArucoModule
             return bits;
         }
 
+        // A 1 x 4 CV_32FC2 Mat of a marker's corners.
+        private static Cv2Mat Corners(Point2f[] q)
+        {
+            using var column = Cv2Mat.FromArray(q);
+            using var row = column.Reshape(2, 1);
+            return row.Clone();
+        }
+
         private static void Fill(List<Mat> list, Point2f[][] quads)
         {
             list.Clear();
-            foreach (var q in quads) list.Add(new Mat(Cv2Mat.FromArray(q).Reshape(2, 1)));
+            foreach (var q in quads) list.Add(new Mat(Corners(q)));
         }
 
-        private static Point2f[] ToPoints(Mat m) => m.m.Reshape(2, (int)m.m.Total()).GetArray(out Point2f[] a) ? a : a;
+        private static Point2f[] ToPoints(Mat m)
+        {
+            using var flat = m.m.Reshape(2, (int)m.m.Total());
+            return flat.GetArray(out Point2f[] a) ? a : a;
+        }
         private static Point2f[][] ToPoints(List<Mat> list) => list.Select(ToPoints).ToArray();
-        private static int[] IdsOf(Mat ids) => ids.empty() ? new int[0] : (ids.m.Reshape(1, (int)ids.m.Total()).GetArray(out int[] a) ? a : a);
+        private static int[] IdsOf(Mat ids)
+        {
+            if (ids.empty()) return new int[0];
+            using var flat = ids.m.Reshape(1, (int)ids.m.Total());
+            return flat.GetArray(out int[] a) ? a : a;
+        }
     }
 }

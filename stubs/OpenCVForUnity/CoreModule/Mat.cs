@@ -31,7 +31,7 @@ namespace OpenCVForUnity.CoreModule
 
     public static class CvType
     {
-        public const int CV_8U = 0, CV_16S = 3, CV_64F = 6;
+        public const int CV_16S = 3, CV_64F = 6;
         public static readonly int CV_8UC1 = 0, CV_8UC3 = 16, CV_32FC1 = 5, CV_64FC1 = 6;
     }
 
@@ -57,8 +57,8 @@ namespace OpenCVForUnity.CoreModule
 
         public void release() => Swap(new Cv2Mat());
 
-        public static Mat zeros(Size size, int type) => new Mat(Cv2Mat.Zeros(size.ToCv(), type).ToMat());
-        public static Mat zeros(int rows, int cols, int type) => new Mat(Cv2Mat.Zeros(rows, cols, (OpenCvSharp.MatType)type).ToMat());
+        public static Mat zeros(Size size, int type) => new Mat(new Cv2Mat(size.ToCv(), type, OpenCvSharp.Scalar.All(0)));
+        public static Mat zeros(int rows, int cols, int type) => new Mat(new Cv2Mat(rows, cols, type, OpenCvSharp.Scalar.All(0)));
 
         public bool empty() => m.Empty();
         public Size size() => new Size(m.Cols, m.Rows);
@@ -80,13 +80,11 @@ namespace OpenCVForUnity.CoreModule
         public void create(Size size, int type) => Cv.Run(() => m.Create(size.ToCv(), type));
         public void convertTo(Mat dst, int rtype) => Cv.Run(() => m.ConvertTo(dst.m, rtype));
         public void convertTo(Mat dst, int rtype, double alpha, double beta) => Cv.Run(() => m.ConvertTo(dst.m, rtype, alpha, beta));
-        public Mat inv() => new Mat(Cv.Run(() => m.Inv().ToMat()));
+        public Mat inv() => new Mat(Cv.Run(() => { using var e = m.Inv(); return e.ToMat(); }));
         public Mat reshape(int cn, int rows) => new Mat(Cv.Run(() => m.Reshape(cn, rows)));
         public string dump() => m.Dump();
 
-        public static Mat operator /(Mat a, double s) => new Mat(Cv.Run(() => (a.m / s).ToMat()));
-
-        public override string ToString() => $"Mat [ {m.Rows}*{m.Cols}*{m.Type()} ]";
+        public static Mat operator /(Mat a, double s) => new Mat(Cv.Run(() => { using var e = a.m / s; return e.ToMat(); }));
 
         // ---- element access (Java-style get/put) ----
 
@@ -102,11 +100,11 @@ namespace OpenCVForUnity.CoreModule
             return res;
         }
 
-        public int get(int row, int col, byte[] data) => Bulk(row, col, data, data.Length, 1, false, (p, o, n) => Marshal.Copy(p, data, o, n));
-        public int get(int row, int col, int[] data) => Bulk(row, col, data, data.Length, 4, false, (p, o, n) => Marshal.Copy(p, data, o, n));
-        public int get(int row, int col, float[] data) => Bulk(row, col, data, data.Length, 4, false, (p, o, n) => Marshal.Copy(p, data, o, n));
-        public int get(int row, int col, double[] data) => Bulk(row, col, data, data.Length, 8, false, (p, o, n) => Marshal.Copy(p, data, o, n));
-        public int put(int row, int col, byte[] data) => Bulk(row, col, data, data.Length, 1, true, (p, o, n) => Marshal.Copy(data, o, p, n));
+        public int get(int row, int col, byte[] data) => Bulk(row, col, data, data.Length, 1, (p, o, n) => Marshal.Copy(p, data, o, n));
+        public int get(int row, int col, int[] data) => Bulk(row, col, data, data.Length, 4, (p, o, n) => Marshal.Copy(p, data, o, n));
+        public int get(int row, int col, float[] data) => Bulk(row, col, data, data.Length, 4, (p, o, n) => Marshal.Copy(p, data, o, n));
+        public int get(int row, int col, double[] data) => Bulk(row, col, data, data.Length, 8, (p, o, n) => Marshal.Copy(p, data, o, n));
+        public int put(int row, int col, byte[] data) => Bulk(row, col, data, data.Length, 1, (p, o, n) => Marshal.Copy(data, o, p, n));
 
         /// <summary>Writes the values from (row, col) on, converted to the Mat's depth.</summary>
         public int put(int row, int col, params double[] data)
@@ -118,7 +116,7 @@ namespace OpenCVForUnity.CoreModule
             });
         }
 
-        private int Bulk(int row, int col, Array data, int count, int elemSize, bool write, Action<IntPtr, int, int> copy)
+        private int Bulk(int row, int col, Array data, int count, int elemSize, Action<IntPtr, int, int> copy)
         {
             if ((int)m.ElemSize1() != elemSize || (elemSize == 4 && (m.Depth() == 5) != (data is float[])))
                 throw new CvException($"Mat data type is not compatible: {m.Type()}");
@@ -128,10 +126,10 @@ namespace OpenCVForUnity.CoreModule
         // Walks the values from (row, col) in row-major order a row at a time, so submats work.
         private int Rows(int row, int col, int count, Action<IntPtr, int, int> chunk)
         {
-            int cn = m.Channels(), done = 0;
-            while (done < count && row < m.Rows)
+            int cn = m.Channels(), rows = m.Rows, cols = m.Cols, done = 0;
+            while (done < count && row < rows)
             {
-                int n = Math.Min(count - done, (m.Cols - col) * cn);
+                int n = Math.Min(count - done, (cols - col) * cn);
                 chunk(m.Ptr(row, col), done, n);
                 done += n;
                 row++;

@@ -29,7 +29,6 @@ namespace OpenCVForUnity.CoreModule
         public Size() { }
         public Size(double width, double height) { this.width = width; this.height = height; }
 
-        public override string ToString() => width + "x" + height;
 
         internal Cv2.Size ToCv() => new Cv2.Size((int)width, (int)height);
     }
@@ -55,8 +54,6 @@ namespace OpenCVForUnity.CoreModule
         public double[] val;
 
         public Scalar(double v0, double v1 = 0, double v2 = 0, double v3 = 0) { val = new[] { v0, v1, v2, v3 }; }
-
-        public override string ToString() => "[" + string.Join(", ", val) + "]";
 
         internal Cv2.Scalar ToCv() => new Cv2.Scalar(val[0], val[1], val[2], val[3]);
         internal static Scalar From(Cv2.Scalar s) => new Scalar(s.Val0, s.Val1, s.Val2, s.Val3);
@@ -89,8 +86,8 @@ namespace OpenCVForUnity.CoreModule
     public class TermCriteria
     {
         public const int COUNT = 1, EPS = 2;
-        public int type, maxCount;
-        public double epsilon;
+        private readonly int type, maxCount;
+        private readonly double epsilon;
 
         public TermCriteria(int type, int maxCount, double epsilon) { this.type = type; this.maxCount = maxCount; this.epsilon = epsilon; }
 

@@ -34,7 +34,7 @@ namespace OpenCVForUnity.ImgprocModule
         public const int ADAPTIVE_THRESH_GAUSSIAN_C = 1, DIST_HUBER = 7;
 
         public static void cvtColor(Mat src, Mat dst, int code) => Cv.Run(() => Cv2.CvtColor(src.m, dst.m, (ColorConversionCodes)code));
-        public static Mat getStructuringElement(int shape, Size ksize) => new Mat(Cv2.GetStructuringElement((MorphShapes)shape, ksize.ToCv()));
+        public static Mat getStructuringElement(int shape, Size ksize) => new Mat(Cv.Run(() => Cv2.GetStructuringElement((MorphShapes)shape, ksize.ToCv())));
         public static double threshold(Mat src, Mat dst, double thresh, double maxval, int type) =>
             Cv.Run(() => Cv2.Threshold(src.m, dst.m, thresh, maxval, (ThresholdTypes)type));
         public static void adaptiveThreshold(Mat src, Mat dst, double maxValue, int method, int type, int blockSize, double c) =>
