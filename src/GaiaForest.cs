@@ -765,7 +765,7 @@ public class GaiaForest : GameController {
                             goAudioSource.Play();
                         }
 
-                        AddScore(10, text: "X");
+                        AddScore(10, arrowScoreText: "X");
 
                         // The killed target sinks 1.1 m over 35 s and is destroyed at 40 s, after
                         // the sink has finished.
@@ -789,7 +789,7 @@ public class GaiaForest : GameController {
                             goAudioSource.clip = at.acHit;
                             goAudioSource.Play();
                         }
-                        AddScore(5, text: "5");
+                        AddScore(5, arrowScoreText: "5");
                     }
 
                     ////   Target - isStepper
@@ -818,7 +818,7 @@ public class GaiaForest : GameController {
                 GaltedorLog.Essential($"Gaia Forest hit: target=\"{hittableObject.gameObject.name}\"");
                 if (hittableObject.gameObject.name == "MedicalBag") {
                     if (bonusShot == 1) {
-                        AddScore(5, text: "5");
+                        AddScore(5, arrowScoreText: "5");
                         // Hitting the bag starts a countdown during which arrows and pauses are
                         // ignored: 6 s after a bonus-shot hit, 18 s otherwise. The weather
                         // sequence advances 15 s later.
@@ -850,7 +850,7 @@ public class GaiaForest : GameController {
                             go.StepTargetBackward(3f);
                         }
                     }
-                    AddScore(10, text: "X");
+                    AddScore(10, arrowScoreText: "X");
                 }
                 // A bonus shot is earned only at an exact score: 65 with 6 arrows, or 100 with 9.
                 // It adds a scoreboard slot and shows the bag again.

@@ -89,7 +89,7 @@ public class WolfAndPigs : GameController
     /// GameObject.Find returns null for missing or inactive objects, so every name looked up here
     /// must exist and be active at load, or the next line throws.
     /// </summary>
-    public override void OnGameLoaded(GameController.StartGameMessageArgs gameArgs)
+    public override void OnGameLoaded(StartGameMessageArgs gameArgs)
     {
         Debug.Log("cs___ OnGameLoaded");
         base.OnGameLoaded(gameArgs);

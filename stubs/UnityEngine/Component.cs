@@ -107,5 +107,8 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutine(this, routine);
 
         public void StopAllCoroutines() => EngineLoop.StopAllCoroutines(this);
+
+        /// <summary>Calls the method of that name after time seconds, then every repeatRate seconds (scaled time).</summary>
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.InvokeRepeating(this, methodName, time, repeatRate);
     }
 }

@@ -14,6 +14,11 @@ namespace UnityEngine
 
         public static void LogError(object message) => Application.Write(LogType.Error, message?.ToString() ?? "Null");
 
+        // Nothing renders, so the debug lines are not drawn.
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
+
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
+
         public static void LogException(Exception exception) => Application.Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
     }
 

@@ -22,6 +22,9 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<Coroutine, int> lastAdvancedFrame = new Dictionary<Coroutine, int>();
         private static readonly List<(Object target, float due)> destroyQueue = new List<(Object, float)>();
+        private static readonly HashSet<GameObject> prefabs = new HashSet<GameObject>();
+        private static readonly List<(MonoBehaviour owner, string method, float due, float rate)> invokes = new List<(MonoBehaviour, string, float, float)>();
+        private static bool startupMethodsRun;
         private static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
         private static readonly Dictionary<(Type, string, int), MethodInfo> messageCache = new Dictionary<(Type, string, int), MethodInfo>();
         private static int mainThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -47,6 +50,49 @@ namespace UnityEngine
             Screen.height = height;
         }
 
+        /// <summary>
+        /// Takes a GameObject hierarchy out of the scene as a prefab: Find and the Find*ObjectsOfType
+        /// calls do not see it, it gets no messages, and Instantiate copies it into the scene. Register
+        /// the root before adding scripts to it or its children, so that none of them wakes up.
+        /// </summary>
+        public static GameObject RegisterPrefab(GameObject prefab)
+        {
+            prefabs.Add(prefab);
+            return prefab;
+        }
+
+        /// <summary>Makes an asset loadable with Resources.Load(path); a GameObject becomes a prefab.</summary>
+        public static void RegisterResource(string path, Object asset)
+        {
+            if (asset is GameObject go) RegisterPrefab(go);
+            Resources.registered[path] = asset;
+        }
+
+        /// <summary>Adds a camera to WebCamTexture.devices (a device stand-in calls this).</summary>
+        public static void AddWebCamDevice(string name)
+        {
+            lock (WebCamTexture.registered) WebCamTexture.registered.Add(new WebCamDevice { name = name });
+        }
+
+        /// <summary>A key goes down: Input sees it from the start of the next frame.</summary>
+        public static void KeyDown(KeyCode key) => Input.Queue(0, key, default, 0);
+
+        /// <summary>A key comes up at the start of the next frame.</summary>
+        public static void KeyUp(KeyCode key) => Input.Queue(1, key, default, 0);
+
+        /// <summary>A mouse button is pressed at a screen point (pixels, origin bottom-left) at the start of the next frame.</summary>
+        public static void MouseDown(Vector2 screenPosition, int button = 0) => Input.Queue(2, KeyCode.None, screenPosition, button);
+
+        /// <summary>The host calls this at shutdown: OnApplicationQuit to every script, then PlayerPrefs are saved.</summary>
+        public static void Shutdown()
+        {
+            foreach (var mb in behaviours.ToArray())
+            {
+                if (!mb.destroyed && awoken.Contains(mb)) SendMessage(mb, "OnApplicationQuit");
+            }
+            PlayerPrefs.Save();
+        }
+
         /// <summary>Runs frames in real time until quit is requested or keepRunning says stop.</summary>
         public static void Run(Func<bool> keepRunning, int framesPerSecond = 60)
         {
@@ -66,15 +112,18 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
+            if (!startupMethodsRun) RunStartupMethods();
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
+            Time.smoothDeltaTime = Time.frameCount == 1 ? Time.deltaTime : Time.smoothDeltaTime * 0.8f + Time.deltaTime * 0.2f;
             Time.time += Time.deltaTime;
 
             Application.FlushThreadedLog();
             while (posted.TryDequeue(out var action)) Guard(action);
             FrameStarting?.Invoke();
+            Input.NextFrame();
 
             CallStarts();
             fixedTimeAccumulator += Time.deltaTime;
@@ -82,10 +131,13 @@ namespace UnityEngine
             {
                 fixedTimeAccumulator -= Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
+                Physics.Simulate(Time.fixedDeltaTime);
             }
             Broadcast("Update");
+            RunInvokes();
             ResumeCoroutines(endOfFrame: false);
             Broadcast("LateUpdate");
+            CheckVisibility();
             ResumeCoroutines(endOfFrame: true);
             ProcessDestroyQueue();
         }
@@ -104,6 +156,12 @@ namespace UnityEngine
             {
                 if (go.transform.parent == null && !go.destroyed) Guard(go.DestroyNow);
             }
+            foreach (var prefab in prefabs.ToArray()) Guard(prefab.DestroyNow);
+            prefabs.Clear();
+            Resources.registered.Clear();
+            invokes.Clear();
+            Input.Reset();
+            Physics.Reset();
             gameObjects.Clear();
             behaviours.Clear();
             awoken.Clear();
@@ -113,18 +171,76 @@ namespace UnityEngine
             lastAdvancedFrame.Clear();
             destroyQueue.Clear();
             while (posted.TryDequeue(out _)) { }
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
+            Time.time = Time.deltaTime = Time.smoothDeltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.timeScale = 1f;
             Time.frameCount = 0;
             fixedTimeAccumulator = 0f;
             quitRequested = false;
+            RunStartupMethods();
+        }
+
+        /// <summary>Runs the static methods marked [RuntimeInitializeOnLoadMethod], once per session.</summary>
+        private static void RunStartupMethods()
+        {
+            startupMethodsRun = true;
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(EngineLoop).Assembly.GetName().Name)))
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (var method in types.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)))
+                {
+                    if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)) && method.GetParameters().Length == 0) Guard(() => method.Invoke(null, null));
+                }
+            }
+        }
+
+        internal static void InvokeRepeating(MonoBehaviour owner, string methodName, float time, float repeatRate)
+        {
+            invokes.Add((owner, methodName, Time.time + time, repeatRate));
+        }
+
+        /// <summary>Calls the methods named to InvokeRepeating that are due, on scaled time.</summary>
+        private static void RunInvokes()
+        {
+            for (int i = 0; i < invokes.Count; i++)
+            {
+                var (owner, method, due, rate) = invokes[i];
+                if (owner.destroyed) { invokes.RemoveAt(i--); continue; }
+                if (due > Time.time || !owner.gameObject.activeInHierarchy) continue;
+                invokes[i] = (owner, method, rate > 0f ? due + rate : float.MaxValue, rate);
+                if (FindMessage(owner.GetType(), method, 0) == null) Debug.LogError($"Trying to Invoke method: {owner.GetType().Name}.{method} couldn't be called.");
+                else SendMessage(owner, method);
+            }
+        }
+
+        /// <summary>Sends OnBecameInvisible when a renderer's bounds leave the main camera's view.</summary>
+        private static void CheckVisibility()
+        {
+            var camera = Camera.main;
+            foreach (Renderer renderer in FindComponents(typeof(Renderer), true).ToArray())
+            {
+                bool visible = renderer.enabled && renderer.gameObject.activeInHierarchy && camera != null && camera.Sees(renderer.bounds);
+                if (renderer.wasVisible && !visible)
+                {
+                    foreach (var mb in renderer.GetComponents<MonoBehaviour>()) SendMessage(mb, "OnBecameInvisible");
+                }
+                renderer.wasVisible = visible;
+            }
         }
 
         internal static void Register(GameObject go) => gameObjects.Add(go);
 
         internal static void Unregister(GameObject go) => gameObjects.Remove(go);
 
-        internal static IEnumerable<GameObject> AllGameObjects() => gameObjects.Where(g => !g.destroyed).ToArray();
+        internal static IEnumerable<GameObject> AllGameObjects() => gameObjects.Where(g => !g.destroyed && !IsPrefabPart(g)).ToArray();
+
+        internal static bool IsPrefabPart(GameObject go)
+        {
+            var root = go.transform;
+            while (root.parent != null) root = root.parent;
+            return prefabs.Contains(root.gameObject);
+        }
 
         internal static IEnumerable<Component> FindComponents(Type type, bool includeInactive)
         {
@@ -143,11 +259,12 @@ namespace UnityEngine
         internal static void ComponentAdded(Component c)
         {
             if (c is MonoBehaviour mb) behaviours.Add(mb);
-            if (c.gameObject.activeInHierarchy) Activate(c);
+            if (c.gameObject.activeInHierarchy && !IsPrefabPart(c.gameObject)) Activate(c);
         }
 
         internal static void HierarchyActivationChanged(GameObject go, bool isActive)
         {
+            if (IsPrefabPart(go)) return;
             foreach (var c in go.components.ToArray())
             {
                 if (c.destroyed) continue;

@@ -9,7 +9,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        private readonly Transform transformComponent;
+        private Transform transformComponent;
         private bool activeSelfState = true;
 
         public GameObject() : this("New Game Object") { }
@@ -61,11 +61,35 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
+            var component = AddComponentQuietly(type);
+            EngineLoop.ComponentAdded(component);
+            return component;
+        }
+
+        /// <summary>Adds a component without sending it any message (for Instantiate).</summary>
+        internal Component AddComponentQuietly(Type type)
+        {
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
             var component = (Component)Activator.CreateInstance(type, true);
             component.Attach(this);
             components.Add(component);
-            EngineLoop.ComponentAdded(component);
             return component;
+        }
+
+        internal void SetActiveQuietly(bool value) => activeSelfState = value;
+
+        /// <summary>Swaps the plain Transform for a subclass (a RectTransform), keeping its place.</summary>
+        private Component ReplaceTransform(Type type)
+        {
+            if (transformComponent.GetType() == type) return transformComponent;
+            var old = transformComponent;
+            var replacement = (Transform)Activator.CreateInstance(type, true);
+            replacement.Attach(this);
+            replacement.TakePlaceOf(old);
+            components[components.IndexOf(old)] = replacement;
+            transformComponent = replacement;
+            return replacement;
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();

@@ -58,6 +58,14 @@ namespace UnityEngine
             destroyed = true;
         }
 
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloning.Clone(original, null, null);
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloning.Clone(original, null, parent);
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloning.Clone(original, (position, rotation), null);
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloning.Clone(original, (position, rotation), parent);
+
         public static void DontDestroyOnLoad(Object target)
         {
             // One scene lives for the whole run, so every object already survives.

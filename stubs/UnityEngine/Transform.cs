@@ -24,6 +24,29 @@ namespace UnityEngine
 
         public int childCount => Children.Count;
 
+        internal void TakePlaceOf(Transform old)
+        {
+            localPosition = old.localPosition;
+            localRotation = old.localRotation;
+            localScale = old.localScale;
+            parentTransform = old.parentTransform;
+            if (parentTransform != null) parentTransform.Children[parentTransform.Children.IndexOf(old)] = this;
+            Children.AddRange(old.Children);
+            foreach (var child in Children) child.parentTransform = this;
+            old.Children.Clear();
+        }
+
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.Children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform == null) return;
+            parentTransform.Children.Remove(this);
+            parentTransform.Children.Insert(Mathf.Clamp(index, 0, parentTransform.Children.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
         public Transform GetChild(int index) => Children[index];
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
@@ -107,6 +130,14 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
 
+        public void LookAt(Vector3 worldPosition)
+        {
+            Vector3 direction = worldPosition - position;
+            if (direction.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(direction);
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
+
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
         public void Rotate(Vector3 eulers, Space relativeTo)
@@ -115,5 +146,15 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = localRotation * delta;
             else rotation = delta * rotation;
         }
+    }
+
+    /// <summary>The layout rectangle of a UI object: anchors, pivot, offset and size, as set.</summary>
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
     }
 }
