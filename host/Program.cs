@@ -26,6 +26,7 @@ namespace Host
             reader.IsBackground = true;
             reader.Start();
             EngineLoop.Run(() => !inputEnded);
+            EngineLoop.Shutdown();
             EngineLoop.Reset();
             return 0;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the engine's keyboard and mouse input. The host feeds key and mouse events through
 // EngineLoop (KeyDown, KeyUp, MouseDown); they take effect at the start of the next frame, and the
-// "this frame" answers (GetKeyDown, GetKeyUp, GetMouseButtonDown, inputString) last one frame.
+// "this frame" answers (GetKeyDown, GetMouseButtonDown, inputString) last one frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,7 +19,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
         private static readonly HashSet<int> clicked = new HashSet<int>();
         private static readonly List<(int kind, KeyCode key, Vector3 position, int button)> pending = new List<(int, KeyCode, Vector3, int)>();
 
@@ -32,8 +31,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => released.Contains(key);
-
         public static bool GetMouseButtonDown(int button) => clicked.Contains(button);
 
         internal static void Queue(int kind, KeyCode key, Vector3 position, int button)
@@ -45,7 +42,6 @@ namespace UnityEngine
         internal static void NextFrame()
         {
             pressed.Clear();
-            released.Clear();
             clicked.Clear();
             inputString = "";
             lock (pending)
@@ -57,10 +53,7 @@ namespace UnityEngine
                         if (held.Add(key)) pressed.Add(key);
                         inputString += Typed(key);
                     }
-                    else if (kind == 1)
-                    {
-                        if (held.Remove(key)) released.Add(key);
-                    }
+                    else if (kind == 1) held.Remove(key);
                     else
                     {
                         mousePosition = position;

@@ -1,0 +1,135 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Engine rules the games rest on: hits from screen points, prefab copies, triggers, visibility.</summary>
+    public class EngineRulesTests : SceneTest
+    {
+        private class Holder : MonoBehaviour
+        {
+            public static int awakes;
+            public Transform head;
+            public GameObject outside;
+            public List<Transform> parts;
+            [SerializeField] private int points;
+            public int Points => points;
+            public void Set(int value) => points = value;
+            private void Awake() => awakes++;
+        }
+
+        private class Watcher : MonoBehaviour
+        {
+            public int invisible;
+            private void OnBecameInvisible() => invisible++;
+        }
+
+        private static Camera MainCamera()
+        {
+            var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+            camera.transform.position = new Vector3(0, 1, -10);
+            return camera.GetComponent<Camera>();
+        }
+
+        private static Vector2 ScreenPoint(Vector3 world)
+        {
+            Vector3 v = Camera.main.WorldToViewportPoint(world);
+            return new Vector2(v.x * Screen.width, v.y * Screen.height);
+        }
+
+        [Fact]
+        public void RaycastFromAScreenPointHitsTheNearestColliderUnderIt()
+        {
+            MainCamera();
+            var box = new GameObject("Box", typeof(BoxCollider));
+            box.transform.position = new Vector3(2, 1.5f, 0);
+            box.transform.localScale = new Vector3(1, 2, 1);
+            var behind = new GameObject("Behind", typeof(SphereCollider));
+            behind.transform.position = new Vector3(4, 2, 10);
+            var capsule = new GameObject("Capsule", typeof(CapsuleCollider));
+            capsule.transform.position = new Vector3(-3, 0, 2);
+
+            Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(2, 1.5f, 0))), out var hit));
+            Assert.Equal("Box", hit.collider.name);
+            Assert.Equal(-0.5f, hit.point.z, 3);
+            Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(-3, 0.8f, 2))), out hit));
+            Assert.Equal("Capsule", hit.collider.name);
+
+            box.GetComponent<Collider>().enabled = false;
+            Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(2, 1.5f, 0))), out hit));
+            Assert.Equal("Behind", hit.collider.name);
+            Assert.False(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(0, 4, 0))), out hit));
+        }
+
+        [Fact]
+        public void InstantiateCopiesAPrefabAndPointsInnerReferencesAtTheCopies()
+        {
+            Holder.awakes = 0;
+            var outside = new GameObject("Outside");
+            var prefab = new GameObject("Enemy");
+            EngineLoop.RegisterResource("Enemies/Enemy", prefab);
+            var head = new GameObject("Head");
+            head.transform.SetParent(prefab.transform);
+            var holder = prefab.AddComponent<Holder>();
+            holder.head = head.transform;
+            holder.outside = outside;
+            holder.parts = new List<Transform> { head.transform };
+            holder.Set(7);
+            Assert.Null(GameObject.Find("Enemy"));
+            Assert.Equal(0, Holder.awakes);
+
+            var copy = (GameObject)Object.Instantiate(Resources.Load("Enemies/Enemy", typeof(GameObject)), new Vector3(1, 2, 3), Quaternion.identity);
+            var copied = copy.GetComponent<Holder>();
+            Assert.Equal("Enemy(Clone)", copy.name);
+            Assert.Same(copy.transform.Find("Head"), copied.head);
+            Assert.Same(copied.head, copied.parts[0]);
+            Assert.Same(outside, copied.outside);
+            Assert.Equal(7, copied.Points);
+            Assert.Equal(new Vector3(1, 2, 3), copied.head.position);
+            Assert.Equal(1, Holder.awakes);
+            Assert.Same(copied.head.gameObject, GameObject.Find("Enemy(Clone)/Head"));
+        }
+
+        [Fact]
+        public void DestroyedObjectsTurnNullAtTheEndOfTheFrame()
+        {
+            var go = new GameObject("Target");
+            Object.Destroy(go);
+            Assert.True(go != null);
+            Frames(1);
+            Assert.True(go == null);
+            Assert.Null(GameObject.Find("Target"));
+        }
+
+        [Fact]
+        public void ABodyMovingIntoATriggerEntersItOnce()
+        {
+            var goal = new GameObject("GoalLeft", typeof(BoxCollider), typeof(PongTarget));
+            goal.GetComponent<BoxCollider>().isTrigger = true;
+            goal.transform.position = new Vector3(0, 0, 2);
+            var entered = new List<string>();
+            goal.GetComponent<PongTarget>().OnPongTrigger = (target, other) => entered.Add(other.name);
+            var ball = new GameObject("Ball", typeof(SphereCollider), typeof(Rigidbody));
+            var body = ball.GetComponent<Rigidbody>();
+            body.useGravity = false;
+            body.AddForce(new Vector3(0, 0, 2), ForceMode.Impulse);
+
+            Frames(20);
+            Assert.Empty(entered);
+            Frames(60);
+            Assert.Equal(new[] { "Ball" }, entered);
+        }
+
+        [Fact]
+        public void ARendererLeavingTheViewBecomesInvisible()
+        {
+            MainCamera();
+            var coin = new GameObject("Coin", typeof(MeshRenderer), typeof(Watcher));
+            Frames(2);
+            coin.transform.position = new Vector3(0, 50, 0);
+            Frames(2);
+            Assert.Equal(1, coin.GetComponent<Watcher>().invisible);
+        }
+    }
+}
