@@ -156,7 +156,6 @@ namespace UnityEngine
             {
                 if (go.transform.parent == null && !go.destroyed) Guard(go.DestroyNow);
             }
-            foreach (var prefab in prefabs.ToArray()) Guard(prefab.DestroyNow);
             prefabs.Clear();
             Resources.registered.Clear();
             invokes.Clear();

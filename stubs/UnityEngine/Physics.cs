@@ -11,24 +11,17 @@ namespace UnityEngine
 
     public struct Ray
     {
-        private Vector3 rayDirection;
+        internal Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; rayDirection = direction.normalized; }
+        public Vector3 origin { get; }
 
-        public Vector3 origin { get; set; }
-
-        public Vector3 direction
-        {
-            get { return rayDirection; }
-            set { rayDirection = value.normalized; }
-        }
+        public Vector3 direction { get; }
     }
 
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float distance { get; internal set; }
         public Collider collider { get; internal set; }
     }
 
@@ -38,8 +31,7 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
+        internal Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
         internal static Bounds FromPoints(IEnumerable<Vector3> points)
@@ -102,11 +94,11 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        public int value { get; set; }
+        private int mask;
 
-        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator int(LayerMask mask) => mask.mask;
 
-        public static implicit operator LayerMask(int mask) => new LayerMask { value = mask };
+        public static implicit operator LayerMask(int mask) => new LayerMask { mask = mask };
     }
 
     public abstract class Collider : Component
@@ -144,10 +136,14 @@ namespace UnityEngine
 
         internal override bool Intersect(Vector3 o, Vector3 d, out float distance, out Vector3 normal)
         {
-            // The box test runs in local space; the ray parameter is the same in both spaces.
+            // The box test runs in local space; the ray parameter is the same in both spaces. A box
+            // scaled to nothing on an axis is not hit.
+            Vector3 s = transform.lossyScale;
+            distance = 0f;
+            normal = Vector3.zero;
+            if (s.x * size.x == 0f || s.y * size.y == 0f || s.z * size.z == 0f) return false;
             Vector3 lo = transform.InverseTransformPoint(o), ld = transform.InverseTransformPoint(o + d) - lo;
             bool hit = Local.IntersectRay(lo, ld, out distance, out normal);
-            Vector3 s = transform.lossyScale;
             normal = (transform.rotation * new Vector3(normal.x / NonZero(s.x), normal.y / NonZero(s.y), normal.z / NonZero(s.z))).normalized;
             return hit;
         }
@@ -335,7 +331,7 @@ namespace UnityEngine
                 if ((c.ClosestPoint(origin) - origin).sqrMagnitude < 1e-10f) continue;
                 if (!c.Intersect(origin, d, out float t, out var n) || t < 0f || t > best) continue;
                 best = t;
-                hitInfo = new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c };
+                hitInfo = new RaycastHit { point = origin + d * t, normal = n, collider = c };
             }
             return hitInfo.collider != null;
         }
