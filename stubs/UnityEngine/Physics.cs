@@ -1,6 +1,7 @@
 // Stand-in for the engine's 3D physics: box, sphere and capsule colliders (mesh colliders by
 // their bounds), raycasts and sphere overlaps against them, trigger messages by overlap, and
-// Rigidbody as a body that moves by its velocity, gravity and damping. Bodies do not collide.
+// Rigidbody as a body that moves by its velocity, gravity and damping. Contacts are kept simple:
+// a body sinking into a solid collider is pushed back out of the other's box, without bounce.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -375,12 +376,59 @@ namespace UnityEngine
         }
 
         /// <summary>
+        /// Pushes each moving body out of the solid colliders its boxes overlap, along the axis of
+        /// least overlap. Two moving bodies share the push and move on together along that axis
+        /// (by mass); the other axes slow down by sliding friction.
+        /// </summary>
+        private static void ResolveContacts(float dt)
+        {
+            const float friction = 0.6f;
+            var solids = LiveColliders().Where(c => !c.isTrigger).Select(c => (collider: c, body: c.Body)).ToArray();
+            foreach (var (a, body) in solids)
+            {
+                if (body == null || body.isKinematic) continue;
+                foreach (var (b, other) in solids)
+                {
+                    if (other == body) continue;
+                    Bounds ba = a.WorldBounds(), bb = b.WorldBounds();
+                    int axis = -1;
+                    float least = float.MaxValue, sign = 0f;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        float below = Bounds.Get(ba.max, i) - Bounds.Get(bb.min, i), above = Bounds.Get(bb.max, i) - Bounds.Get(ba.min, i);
+                        if (below <= 0f || above <= 0f) { axis = -1; break; }
+                        if (Math.Min(below, above) < least) { least = Math.Min(below, above); axis = i; sign = below < above ? -1f : 1f; }
+                    }
+                    if (axis < 0) continue;
+                    bool shared = other != null && !other.isKinematic;
+                    Vector3 normal = Bounds.Axis(axis) * sign;
+                    body.transform.position += normal * (shared ? least / 2f : least);
+                    float va = Vector3.Dot(body.linearVelocity, normal), vb = shared ? Vector3.Dot(other.linearVelocity, normal) : 0f;
+                    if (va - vb >= 0f) continue;
+                    float common = shared ? (body.mass * va + other.mass * vb) / (body.mass + other.mass) : 0f;
+                    body.linearVelocity = Slide(body.linearVelocity + normal * (common - va), normal, friction * gravity.magnitude * dt);
+                    if (!shared) continue;
+                    other.transform.position -= normal * (least / 2f);
+                    other.linearVelocity = Slide(other.linearVelocity + normal * (common - vb), normal, friction * gravity.magnitude * dt);
+                }
+            }
+        }
+
+        private static Vector3 Slide(Vector3 velocity, Vector3 normal, float loss)
+        {
+            Vector3 along = normal * Vector3.Dot(velocity, normal), tangent = velocity - along;
+            float speed = tangent.magnitude;
+            return along + (speed > loss ? tangent * ((speed - loss) / speed) : Vector3.zero);
+        }
+
+        /// <summary>
         /// One physics step: moves the bodies, then sends OnTriggerEnter/Stay/Exit for pairs where
         /// one collider is a trigger and one side has a Rigidbody.
         /// </summary>
         internal static void Simulate(float dt)
         {
             foreach (Rigidbody body in EngineLoop.FindComponents(typeof(Rigidbody), false).ToArray()) body.Integrate(dt);
+            ResolveContacts(dt);
             var colliders = LiveColliders().Select(c => (collider: c, body: c.Body)).ToArray();
             var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Length; i++)
