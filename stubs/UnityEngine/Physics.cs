@@ -452,11 +452,20 @@ namespace UnityEngine
             gravity = new Vector3(0f, -9.81f, 0f);
         }
 
-        // Trigger messages go to every script of both objects, disabled ones too, as in the engine.
+        // Trigger messages go to every script of both objects and of their bodies' objects, disabled
+        // scripts too, as in the engine.
         private static void Send((Collider a, Collider b) pair, string message)
         {
-            foreach (var mb in pair.a.gameObject.GetComponents<MonoBehaviour>()) EngineLoop.SendMessage(mb, message, pair.b);
-            foreach (var mb in pair.b.gameObject.GetComponents<MonoBehaviour>()) EngineLoop.SendMessage(mb, message, pair.a);
+            Send(pair.a, pair.b, message);
+            Send(pair.b, pair.a, message);
+        }
+
+        private static void Send(Collider to, Collider other, string message)
+        {
+            var body = to.Body;
+            var targets = to.GetComponents<MonoBehaviour>().AsEnumerable();
+            if (body != null && body.gameObject != to.gameObject) targets = targets.Concat(body.GetComponents<MonoBehaviour>());
+            foreach (var mb in targets.ToArray()) EngineLoop.SendMessage(mb, message, other);
         }
     }
 }
