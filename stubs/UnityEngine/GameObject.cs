@@ -19,11 +19,13 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            transformComponent = new Transform();
+            // A Transform subclass among the types (RectTransform) becomes the transform itself.
+            Type transformType = components.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
+            transformComponent = (Transform)Activator.CreateInstance(transformType, true);
             transformComponent.Attach(this);
             this.components.Add(transformComponent);
             EngineLoop.Register(this);
-            foreach (var type in components) AddComponent(type);
+            foreach (var type in components) if (type != transformType) AddComponent(type);
         }
 
         public Transform transform => transformComponent;
