@@ -19,13 +19,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            // A Transform subclass among the types (RectTransform) becomes the transform itself.
-            Type transformType = components.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
-            transformComponent = (Transform)Activator.CreateInstance(transformType, true);
+            transformComponent = new Transform();
             transformComponent.Attach(this);
             this.components.Add(transformComponent);
             EngineLoop.Register(this);
-            foreach (var type in components) if (type != transformType) AddComponent(type);
+            foreach (var type in components) AddComponent(type);
         }
 
         public Transform transform => transformComponent;
