@@ -68,6 +68,9 @@ namespace UnityEngine
             Resources.registered[path] = asset;
         }
 
+        /// <summary>Makes a scene loadable with SceneManager.LoadScene(name): build creates its objects.</summary>
+        public static void RegisterScene(string name, Action build) => SceneManagement.SceneManager.registered[name] = build;
+
         /// <summary>Adds a camera to WebCamTexture.devices (a device stand-in calls this).</summary>
         public static void AddWebCamDevice(string name)
         {
