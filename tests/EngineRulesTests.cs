@@ -19,12 +19,6 @@ namespace Tests
             private void Awake() => awakes++;
         }
 
-        private class Watcher : MonoBehaviour
-        {
-            public int invisible;
-            private void OnBecameInvisible() => invisible++;
-        }
-
         private static Camera MainCamera()
         {
             var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
@@ -39,24 +33,26 @@ namespace Tests
         }
 
         [Fact]
-        public void RaycastFromAScreenPointHitsTheNearestColliderUnderIt()
+        public void AShotAtAScreenPointHitsTheNearestColliderUnderItAndTheTargetScoresByRing()
         {
             MainCamera();
-            var box = new GameObject("Box", typeof(BoxCollider));
-            box.transform.position = new Vector3(2, 1.5f, 0);
-            box.transform.localScale = new Vector3(1, 2, 1);
+            var target = new GameObject("Target", typeof(ArcheryTarget));
+            target.transform.position = new Vector3(2, 1.5f, 0);
+            target.transform.rotation = Quaternion.LookRotation(new Vector3(2, 0.5f, 10));
+            var paper = new GameObject("TargetPaper", typeof(BoxCollider));
+            paper.GetComponent<BoxCollider>().size = new Vector3(1, 1, 0.01f);
+            paper.transform.SetParent(target.transform, false);
             var behind = new GameObject("Behind", typeof(SphereCollider));
             behind.transform.position = new Vector3(4, 2, 10);
             var capsule = new GameObject("Capsule", typeof(CapsuleCollider));
             capsule.transform.position = new Vector3(-3, 0, 2);
 
-            Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(2, 1.5f, 0))), out var hit));
-            Assert.Equal("Box", hit.collider.name);
-            Assert.Equal(-0.5f, hit.point.z, 3);
+            Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(target.transform.TransformPoint(new Vector3(0.12f, 0, 0)))), out var hit));
+            Assert.Equal(8, hit.collider.GetComponentInParent<HittableObject>().CalculateScore(hit));
             Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(-3, 0.8f, 2))), out hit));
             Assert.Equal("Capsule", hit.collider.name);
 
-            box.GetComponent<Collider>().enabled = false;
+            paper.GetComponent<Collider>().enabled = false;
             Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(2, 1.5f, 0))), out hit));
             Assert.Equal("Behind", hit.collider.name);
             Assert.False(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(0, 4, 0))), out hit));
@@ -122,14 +118,17 @@ namespace Tests
         }
 
         [Fact]
-        public void ARendererLeavingTheViewBecomesInvisible()
+        public void ATargetFlyingOutOfViewBecomesInvisibleOnce()
         {
             MainCamera();
-            var coin = new GameObject("Coin", typeof(MeshRenderer), typeof(Watcher));
-            Frames(2);
-            coin.transform.position = new Vector3(0, 50, 0);
-            Frames(2);
-            Assert.Equal(1, coin.GetComponent<Watcher>().invisible);
+            var coin = new GameObject("Coin", typeof(MeshRenderer), typeof(Rigidbody), typeof(HittableObject));
+            var gone = new List<GameObject>();
+            coin.GetComponent<HittableObject>().OnBecameInvisibleNotifier = gone.Add;
+            coin.GetComponent<Rigidbody>().AddForce(new Vector3(0, 20, 0), ForceMode.Impulse);
+            Frames(10);
+            Assert.Empty(gone);
+            Frames(50);
+            Assert.Equal(new[] { coin }, gone);
         }
     }
 }
