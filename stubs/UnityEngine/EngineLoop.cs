@@ -1,6 +1,7 @@
-// The engine stand-in's player loop (not an engine name): it holds the scene, sends the
-// MonoBehaviour messages, runs coroutines and advances Time. The host runs it in real time;
-// tests step it frame by frame.
+// The engine stand-in's player loop (not an engine name): it holds the scene and the prefabs,
+// sends the MonoBehaviour messages, runs coroutines, invokes and physics steps, and advances Time.
+// The host feeds it input, assets and webcams, runs it in real time and shuts it down; tests step
+// it frame by frame.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
