@@ -41,6 +41,12 @@ namespace DG.Tweening
             return Start(target, duration, () => start = target.localScale, t => target.localScale = Vector3.Lerp(start, endValue, t));
         }
 
+        public static Tweener DOColor(this Light target, Color endValue, float duration)
+        {
+            Color start = default;
+            return Start(target, duration, () => start = target.color, t => target.color = Mix(start, endValue, t));
+        }
+
         public static Tweener DOColor(this Image target, Color endValue, float duration)
         {
             Color start = default;

@@ -18,6 +18,12 @@ namespace Pegasus
         public const PegasusConstants.FlythroughState Finished = PegasusConstants.FlythroughState.Finished;
     }
 
+    /// <summary>Names the Animator of a flythrough's target.</summary>
+    public class PegasusAnimator : MonoBehaviour
+    {
+        public Animator m_animator;
+    }
+
     public class PegasusManager : MonoBehaviour
     {
         private const float Speed = 5f;
