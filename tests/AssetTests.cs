@@ -67,6 +67,26 @@ namespace Tests
         }
 
         [Fact]
+        public void FlythroughPausedByItsTargetHoldsThenFinishesAtTheLastPoint()
+        {
+            var manager = new GameObject("Pegasus Manager").AddComponent<Pegasus.PegasusManager>();
+            new GameObject("P0").transform.SetParent(manager.transform);
+            new GameObject("P1") { transform = { position = new Vector3(0, 0, 10) } }.transform.SetParent(manager.transform);
+            var target = new GameObject("Boar", typeof(PegasusTarget)).GetComponent<PegasusTarget>();
+            target.transform.SetParent(manager.transform);
+            manager.m_target = target.gameObject;
+            Frames(60);
+            target.SetPaused(true);
+            float z = manager.m_target.transform.position.z;
+            Frames(60);
+            Assert.Equal(z, manager.m_target.transform.position.z);
+            target.SetPaused(false);
+            Frames(90);
+            Assert.Equal(Pegasus.PegasusFlythroughState.Finished, manager.m_currentState);
+            Assert.Equal(10f, manager.m_target.transform.position.z, 3);
+        }
+
+        [Fact]
         public void ConnectionOverlayHidesOnceThePageHasLoaded()
         {
             new GameObject("WebView", typeof(CanvasWebViewPrefab));

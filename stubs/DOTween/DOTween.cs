@@ -20,7 +20,7 @@ namespace DG.Tweening
         {
             foreach (var tween in running.ToArray())
             {
-                if (tween.killed || !Equals(tween.target, target)) continue;
+                if (tween.killed || !ReferenceEquals(tween.target, target)) continue;
                 if (complete && tween is Tweener tweener)
                 {
                     tweener.Finish();

@@ -1,7 +1,7 @@
 // Stand-in for the Pegasus asset (flythroughs): a PegasusManager moves its m_target along the
 // path through its child transforms (the points of interest, in order) at a fixed 5 units per
 // second of scaled time. It starts its flythrough when it starts; a flythrough that reaches the
-// last point is Finished. The target's facing is left as it is.
+// last point is Finished. The target faces along the path.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -97,6 +97,7 @@ namespace Pegasus
                 if (left <= leg)
                 {
                     m_target.transform.position = Vector3.Lerp(points[i - 1], points[i], leg > 0f ? left / leg : 1f);
+                    if (leg > 0f) m_target.transform.rotation = Quaternion.LookRotation(points[i] - points[i - 1]);
                     return;
                 }
                 left -= leg;
