@@ -1,8 +1,8 @@
 // Stand-in for Vuplex 3D WebView (Vuplex.WebView). Here the host is the browser and its page:
 // BrowserPage.Receive hands the program one message the page posts (one JSON line of the host's
 // standard input), and every message the program posts to the page is written as one line to
-// BrowserPage.Output (standard output unless a test captures it). The page counts as loaded one
-// frame after the web view is initialized or reloaded.
+// BrowserPage.Output (standard output unless a test captures it). The page counts as loaded at
+// the prefab's first Update after the web view is initialized or reloaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
