@@ -561,8 +561,8 @@ public class CameraCalibration : MonoBehaviour
             currentParameters.Add(storedOpticalParameters[0]);
             currentParameters.Add(storedOpticalParameters[1]);
         }
-        IEnumerator calib = Singleton<SmartCamera>.Instance.Autocalibrate(Screen.width, Screen.height, !quickMode, ShowCalibrationProjectionPattern,
-            ShowCalibrationImpactPositions, currentParameters, automaticExposureNeighborMask, intrinsicMatrixCoroutine);
+        IEnumerator calib = Singleton<SmartCamera>.Instance.setupPerspectiveCorrection(ShowCalibrationProjectionPattern, Screen.width, Screen.height, !quickMode,
+            intrinsicMatrixCoroutine, currentParameters, automaticExposureNeighborMask, ShowCalibrationImpactPositions);
         Exception calibrationFailure = null;
         try
         {

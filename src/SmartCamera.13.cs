@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DilmerGames.Core.Singletons;
 using OpenCVForUnity.CoreModule;
 using OpenCVForUnity.ImgprocModule;
 using UnityEngine;

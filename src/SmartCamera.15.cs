@@ -5,9 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using PhotoChallenge.Events;
-using PhotoChallenge.GameLogic;
-using PhotoChallenge.Utils;
 
 /// <summary>
 /// Camera Handle.

@@ -115,7 +115,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
             ImageQualityMetrics baselineQuality = GetImageQualityMetrics(validationBaseFrameC);
             double score = ScoreProjectedMarkerCandidate(0, candidateResult.Parameters, baselineQuality, metrics);
-            bool accepted = patternUsable && IsProjectedMarkerValidationAcceptable(0, baselineQuality, metrics);
+            bool accepted = patternUsable && IsProjectedMarkerValidationAcceptable(0, baselineQuality, metrics, false, false);
 
             // Every capture counts toward the capture cap. Only usable captures count as
             // decisions, and only accepted decisions count as successes.

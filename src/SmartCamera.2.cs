@@ -497,8 +497,8 @@ public partial class SmartCamera: Singleton<SmartCamera>
     }
     private static DebugTextAnnotation DebugText(
         string text,
-        double x,
-        double y,
+        double x = 12d,
+        double y = 28d,
         double fontScale = 0.8d,
         bool keepPositionAfterRotation = true,
         Scalar color = null,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using OpenCVForUnity.CoreModule;
+using Rect = OpenCVForUnity.CoreModule.Rect;
 using OpenCVForUnity.UtilsModule;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.VideoioModule;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using OpenCVForUnity.CoreModule;
 using OpenCVForUnity.ImgprocModule;
-using LLibrary;
 
 /// <summary>
 /// SmartCamera using OpenCV for image processing

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using OpenCVForUnity.CoreModule;
+using Rect = OpenCVForUnity.CoreModule.Rect;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.ImgcodecsModule;
 using OpenCVForUnity.UnityUtils;
@@ -514,7 +515,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
     /// Masks in place. When no corners or transform are set, the image is left unchanged. The image
     /// must be 8-bit single-channel and the same size as the mask.
     /// </summary>
-    void ApplyProjectionAreaMask(Mat image, int borderWidthScreenSpace)
+    void ApplyProjectionAreaMask(Mat image, int borderWidthScreenSpace = 0)
     {
         Mat recognitionMask = GetRecognitionAreaMask(image.size(), borderWidthScreenSpace);
         if (recognitionMask == null)

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using OpenCVForUnity.ArucoModule;
 using OpenCVForUnity.Calib3dModule;
 using OpenCVForUnity.CoreModule;
+using Rect = OpenCVForUnity.CoreModule.Rect;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.UnityUtils.Helper;
 using UnityEngine;

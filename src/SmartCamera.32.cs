@@ -1,6 +1,4 @@
 using DG.Tweening;
-using EnoxSoftware.ArUtil;
-using EnoxSoftware.UtagedeSample;
 using Newtonsoft.Json.Linq;
 using OpenCVForUnity.Aruco;
 using OpenCVForUnity.Calib3dModule;

@@ -14,7 +14,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
     /// Coroutine that calibrates once: it returns at once if already calibrated, and otherwise
     /// averages the transform over 5 consecutive frames with a complete marker set.
     /// </summary>
-    private IEnumerator AcquireArUcoField(Mat frameGray, Action<ImageGenerator.CalibrationProjectionPattern> showPattern)
+    private IEnumerator AcquireCalibrationField(Mat frameGray, Action<ImageGenerator.CalibrationProjectionPattern> showPattern)
     {
         if (IsCalibrated)
             yield break;

@@ -324,7 +324,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
             if (WriteDebugImages)
             {
-                SaveImage ("calibration_07_end", withMarkers:false, inputImage:out_img);
+                SaveImage ("calibration_07_end", appendImpactCounter:false, image:out_img);
 
                 // Magenta markers are drawn on out_img only after the preview has been warped from
                 // it, so they never appear in the preview.
@@ -334,7 +334,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                     {
                         Imgproc.drawMarker(out_img, corner, new Scalar(255, 0, 255));
                     }
-                    SaveImage("calibration_08_result", withMarkers:false, inputImage:out_img);
+                    SaveImage("calibration_08_result", appendImpactCounter:false, image:out_img);
 
                     SaveFinalCalibrationDebugImages(out_img);
                     savePerspectiveMatrix();

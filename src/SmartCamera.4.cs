@@ -104,8 +104,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 whiteReferenceBGR,
                 new List<DebugTextAnnotation>
                 {
-                    DebugText($"Kalibrierungs-Weissbild  Mean={whiteMetrics.Mean:0.00}  Clip={whiteMetrics.ClippedPercent:0.00}%", x: CalibrationReferenceUsableCoverage, y: 72d, scale: 0.72d, shadow: true, maxWidth: 2),
-                    DebugText($"{GetCurrentCalibrationCameraParameters()}", x: CalibrationReferenceUsableCoverage, y: 108d, scale: 0.62d, shadow: true, maxWidth: 2)
+                    DebugText($"Kalibrierungs-Weissbild  Mean={whiteMetrics.Mean:0.00}  Clip={whiteMetrics.ClippedPercent:0.00}%", x: CalibrationReferenceUsableCoverage, y: 72d, fontScale: 0.72d, keepPositionAfterRotation: true, thickness: 2),
+                    DebugText($"{GetCurrentCalibrationCameraParameters()}", x: CalibrationReferenceUsableCoverage, y: 108d, fontScale: 0.62d, keepPositionAfterRotation: true, thickness: 2)
                 });
             whiteReferenceBGR.release();
         }

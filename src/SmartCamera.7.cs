@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using DG.Tweening;
-using PW.ShellCommon.Core;
 using OpenCVForUnity.UnityUtils;
 using Newtonsoft.Json;
 using OpenCVForUnity.ImgprocModule;

@@ -10,19 +10,10 @@ using MatOfPoint = OpenCVForUnity.CoreModule.MatOfPoint;
 
 public partial class SmartCamera : Singleton<SmartCamera>
 {
-    public bool WriteDebugImages;
-    int screenWidth; int screenHeight;
 
-    public bool CannyUseL2Gradient = false;
     // Operating projectile captures remain deliberately white and use a tight absolute
     // background brightness budget so stronger Gaia themes cannot cheat the score.
-    const double OperatingWhiteAbsoluteTolerance = 24.0;
-    const double CalibrationHardClippedPercent = 35.0;
-    const double CalibrationHardFrameMeanMinimum = 60.0;
 
-    public int CannyThresholdA = 20;
-    public int CannyThresholdB = 9;
-    public int CannyApertureSize = 3;
 
     ProjectileVisibilityMetrics GetLegacyExactMaskCalibrationChangeVisibilityMetrics(
         Mat baseFrameA,

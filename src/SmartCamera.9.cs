@@ -8,7 +8,6 @@ using UnityEngine.UI;
 using TMPro;
 using OpenCVForUnity.UnityUtils.Helper;
 using System.Text; // For StringBuilder
-using EnoxSoftware.OpenCVForUnityExample;
 using Rect = OpenCVForUnity.CoreModule.Rect;
 
 public partial class SmartCamera : Singleton<SmartCamera>

@@ -6,6 +6,7 @@ using UnityEngine.Rendering;
 using OpenCVForUnity.UtilsModule;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.CoreModule;
+using Rect = OpenCVForUnity.CoreModule.Rect;
 using OpenCVForUnity.ArucoModule;
 using OpenCVForUnity.ImgcodecsModule;
 using OpenCVForUnity.UnityUtils;
