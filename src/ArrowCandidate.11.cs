@@ -7,8 +7,6 @@ public partial class ArrowCandidate
   {
         public enum CandidateState { STATE_CANDIDATE, STATE_MERGED, STATE_ALREADY_DETECTED, STATE_DISCARDED}
 
-        public readonly List<MatOfPoint> ObservedContours;
-
         private static bool TryGetPhysicalVExitIntervals(ArrowCandidate part, PhysicalVArm shaft, Point origin, double dx, double dy, out double low, out double high)
         {
             low = double.MaxValue;

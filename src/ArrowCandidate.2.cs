@@ -8,9 +8,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Video;
-using static MarkerMaskGenerator;
-using static PositionsController;
-using static ShootingManager;
 using Debug = UnityEngine.Debug;
 
 /// <summary>
@@ -123,8 +120,8 @@ public partial class ArrowCandidate
             double length = Distance(near, far);
             // Unit direction runs from the far end toward the end nearest the given point.
             double dx = (near.x - far.x) / length, dy = (near.y - far.y) / length;
-            if (IntervalOn(first, out double firstNear, out double firstFar)
-                && IntervalOn(second, out double secondNear, out double secondFar)
+            if (TryGetPhysicalVExitIntervals(first, shaft, near, dx, dy, out double firstNear, out double firstFar)
+                && TryGetPhysicalVExitIntervals(second, shaft, near, dx, dy, out double secondNear, out double secondFar)
                 && Math.Min(firstFar, secondFar) - Math.Max(firstNear, secondNear) <= shaft.Width
                 && Math.Abs(firstNear + firstFar - (secondNear + secondFar)) > shaft.Width * 2)
                 return true;

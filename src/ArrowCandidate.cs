@@ -74,13 +74,6 @@ public partial class ArrowCandidate
         return "Austritt unten";
     }
 
-    public enum CandidateState
-    {
-        STATE_UNBEGUTACHTET,
-        STATE_CANDIDATE,
-        STATE_MERGED
-    }
-
     public readonly List<OpenCVForUnity.CoreModule.MatOfPoint> SourceContours = new List<OpenCVForUnity.CoreModule.MatOfPoint>();
     public readonly List<OpenCVForUnity.CoreModule.MatOfPoint> ObservedContours = new List<OpenCVForUnity.CoreModule.MatOfPoint>();
     public bool HasCompleteContour { get; private set; }
