@@ -454,7 +454,7 @@ public partial class ArrowCandidate
         // either side are ignored. With 20 offsets this is offsets[18] minus offsets[2].
         return offsets[offsets.Count * 9 / 10] - offsets[offsets.Count / 10];
     }
-    private static double ReadGrayPixel(Mat image, double x, double y, double missing)
+    private static double ReadGrayPixel(Mat image, double x, double y, double missing = 0)
     {
         if (image == null || image.empty() || image.channels() != 1)
             return missing;
