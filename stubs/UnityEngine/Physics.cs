@@ -1,6 +1,7 @@
 // Stand-in for the engine's 3D physics: box, sphere and capsule colliders (mesh colliders by
 // their bounds), raycasts and sphere overlaps against them, trigger messages by overlap, and
-// Rigidbody as a body that moves by its velocity, gravity and damping. Bodies do not collide.
+// Rigidbody as a body that moves by its velocity, gravity and damping. Contacts are kept simple:
+// a body sinking into a solid collider is pushed back out of the other's box, without bounce.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,24 +12,17 @@ namespace UnityEngine
 
     public struct Ray
     {
-        private Vector3 rayDirection;
+        internal Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; rayDirection = direction.normalized; }
+        public Vector3 origin { get; }
 
-        public Vector3 origin { get; set; }
-
-        public Vector3 direction
-        {
-            get { return rayDirection; }
-            set { rayDirection = value.normalized; }
-        }
+        public Vector3 direction { get; }
     }
 
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float distance { get; internal set; }
         public Collider collider { get; internal set; }
     }
 
@@ -38,8 +32,7 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
+        internal Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
         internal static Bounds FromPoints(IEnumerable<Vector3> points)
@@ -102,11 +95,11 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        public int value { get; set; }
+        private int mask;
 
-        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator int(LayerMask mask) => mask.mask;
 
-        public static implicit operator LayerMask(int mask) => new LayerMask { value = mask };
+        public static implicit operator LayerMask(int mask) => new LayerMask { mask = mask };
     }
 
     public abstract class Collider : Component
@@ -144,10 +137,14 @@ namespace UnityEngine
 
         internal override bool Intersect(Vector3 o, Vector3 d, out float distance, out Vector3 normal)
         {
-            // The box test runs in local space; the ray parameter is the same in both spaces.
+            // The box test runs in local space; the ray parameter is the same in both spaces. A box
+            // scaled to nothing on an axis is not hit.
+            Vector3 s = transform.lossyScale;
+            distance = 0f;
+            normal = Vector3.zero;
+            if (s.x * size.x == 0f || s.y * size.y == 0f || s.z * size.z == 0f) return false;
             Vector3 lo = transform.InverseTransformPoint(o), ld = transform.InverseTransformPoint(o + d) - lo;
             bool hit = Local.IntersectRay(lo, ld, out distance, out normal);
-            Vector3 s = transform.lossyScale;
             normal = (transform.rotation * new Vector3(normal.x / NonZero(s.x), normal.y / NonZero(s.y), normal.z / NonZero(s.z))).normalized;
             return hit;
         }
@@ -335,7 +332,7 @@ namespace UnityEngine
                 if ((c.ClosestPoint(origin) - origin).sqrMagnitude < 1e-10f) continue;
                 if (!c.Intersect(origin, d, out float t, out var n) || t < 0f || t > best) continue;
                 best = t;
-                hitInfo = new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c };
+                hitInfo = new RaycastHit { point = origin + d * t, normal = n, collider = c };
             }
             return hitInfo.collider != null;
         }
@@ -379,12 +376,59 @@ namespace UnityEngine
         }
 
         /// <summary>
+        /// Pushes each moving body out of the solid colliders its boxes overlap, along the axis of
+        /// least overlap. Two moving bodies share the push and move on together along that axis
+        /// (by mass); the other axes slow down by sliding friction.
+        /// </summary>
+        private static void ResolveContacts(float dt)
+        {
+            const float friction = 0.6f;
+            var solids = LiveColliders().Where(c => !c.isTrigger).Select(c => (collider: c, body: c.Body)).ToArray();
+            foreach (var (a, body) in solids)
+            {
+                if (body == null || body.isKinematic) continue;
+                foreach (var (b, other) in solids)
+                {
+                    if (other == body) continue;
+                    Bounds ba = a.WorldBounds(), bb = b.WorldBounds();
+                    int axis = -1;
+                    float least = float.MaxValue, sign = 0f;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        float below = Bounds.Get(ba.max, i) - Bounds.Get(bb.min, i), above = Bounds.Get(bb.max, i) - Bounds.Get(ba.min, i);
+                        if (below <= 0f || above <= 0f) { axis = -1; break; }
+                        if (Math.Min(below, above) < least) { least = Math.Min(below, above); axis = i; sign = below < above ? -1f : 1f; }
+                    }
+                    if (axis < 0) continue;
+                    bool shared = other != null && !other.isKinematic;
+                    Vector3 normal = Bounds.Axis(axis) * sign;
+                    body.transform.position += normal * (shared ? least / 2f : least);
+                    float va = Vector3.Dot(body.linearVelocity, normal), vb = shared ? Vector3.Dot(other.linearVelocity, normal) : 0f;
+                    if (va - vb >= 0f) continue;
+                    float common = shared ? (body.mass * va + other.mass * vb) / (body.mass + other.mass) : 0f;
+                    body.linearVelocity = Slide(body.linearVelocity + normal * (common - va), normal, friction * gravity.magnitude * dt);
+                    if (!shared) continue;
+                    other.transform.position -= normal * (least / 2f);
+                    other.linearVelocity = Slide(other.linearVelocity + normal * (common - vb), normal, friction * gravity.magnitude * dt);
+                }
+            }
+        }
+
+        private static Vector3 Slide(Vector3 velocity, Vector3 normal, float loss)
+        {
+            Vector3 along = normal * Vector3.Dot(velocity, normal), tangent = velocity - along;
+            float speed = tangent.magnitude;
+            return along + (speed > loss ? tangent * ((speed - loss) / speed) : Vector3.zero);
+        }
+
+        /// <summary>
         /// One physics step: moves the bodies, then sends OnTriggerEnter/Stay/Exit for pairs where
         /// one collider is a trigger and one side has a Rigidbody.
         /// </summary>
         internal static void Simulate(float dt)
         {
             foreach (Rigidbody body in EngineLoop.FindComponents(typeof(Rigidbody), false).ToArray()) body.Integrate(dt);
+            ResolveContacts(dt);
             var colliders = LiveColliders().Select(c => (collider: c, body: c.Body)).ToArray();
             var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Length; i++)
@@ -408,11 +452,20 @@ namespace UnityEngine
             gravity = new Vector3(0f, -9.81f, 0f);
         }
 
-        // Trigger messages go to every script of both objects, disabled ones too, as in the engine.
+        // Trigger messages go to every script of both objects and of their bodies' objects, disabled
+        // scripts too, as in the engine.
         private static void Send((Collider a, Collider b) pair, string message)
         {
-            foreach (var mb in pair.a.gameObject.GetComponents<MonoBehaviour>()) EngineLoop.SendMessage(mb, message, pair.b);
-            foreach (var mb in pair.b.gameObject.GetComponents<MonoBehaviour>()) EngineLoop.SendMessage(mb, message, pair.a);
+            Send(pair.a, pair.b, message);
+            Send(pair.b, pair.a, message);
+        }
+
+        private static void Send(Collider to, Collider other, string message)
+        {
+            var body = to.Body;
+            var targets = to.GetComponents<MonoBehaviour>().AsEnumerable();
+            if (body != null && body.gameObject != to.gameObject) targets = targets.Concat(body.GetComponents<MonoBehaviour>());
+            foreach (var mb in targets.ToArray()) EngineLoop.SendMessage(mb, message, other);
         }
     }
 }
