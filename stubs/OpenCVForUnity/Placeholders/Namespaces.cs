@@ -3,7 +3,6 @@
 namespace OpenCVForUnity { internal static class NamespacePlaceholder { } }
 namespace OpenCVForUnity.ObjdetectModule { internal static class NamespacePlaceholder { } }
 namespace OpenCVForUnity.UnityUtils.Helper { internal static class NamespacePlaceholder { } }
-namespace OpenCVForUnity.VideoioModule { internal static class NamespacePlaceholder { } }
 namespace OpenCVForUnity.PhotoModule { internal static class NamespacePlaceholder { } }
 namespace OpenCVForUnity.Features2dModule { internal static class NamespacePlaceholder { } }
 namespace OpenCVForUnity.XimgprocModule { internal static class NamespacePlaceholder { } }
