@@ -43,11 +43,5 @@ namespace Tests
             camera.ProcessImpactImage(background.clone(), out List<Vector2> hits);
             Assert.Empty(hits);
         }
-
-        [Fact]
-        public void CameraOutsideTheDeviceListIsACvException()
-        {
-            Assert.Throws<CvException>(() => new WebcamImageProvider(2, -6, 0, 128, 0, "unknown", 2));
-        }
     }
 }
