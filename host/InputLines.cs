@@ -1,5 +1,10 @@
-// What one line of standard input means to the host.
+// What one line of standard input means to the host. A line that starts with "{" is a message the
+// browser page posts; the others are the host's own: key NAME, click X Y, file [PATH], quit.
+using System;
+using System.Globalization;
+using SimpleFileBrowser;
 using UnityEngine;
+using Vuplex.WebView;
 
 namespace Host
 {
@@ -9,12 +14,43 @@ namespace Host
         {
             string trimmed = line.Trim();
             if (trimmed.Length == 0) return;
-            if (trimmed == "quit")
+            if (trimmed.StartsWith("{"))
             {
-                Application.Quit();
+                BrowserPage.Receive(trimmed);
                 return;
             }
-            Debug.LogWarning("Host: unknown input line: " + trimmed);
+            string[] words = trimmed.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string argument = words.Length > 1 ? words[1].Trim() : null;
+            switch (words[0])
+            {
+                case "quit":
+                    Application.Quit();
+                    return;
+                case "key" when Enum.TryParse(argument, true, out KeyCode key):
+                    // Pressed for one frame.
+                    EngineLoop.KeyDown(key);
+                    EngineLoop.Post(() => EngineLoop.KeyUp(key));
+                    return;
+                case "click" when TryParsePoint(argument, out Vector2 point):
+                    EngineLoop.MouseDown(point);
+                    return;
+                case "file":
+                    FileBrowser.AnswerLoadDialog(argument);
+                    return;
+            }
+            Debug.LogWarning("Host: input line not understood: " + trimmed);
+        }
+
+        /// <summary>"X Y" in screen pixels, origin bottom-left.</summary>
+        public static bool TryParsePoint(string text, out Vector2 point)
+        {
+            point = default;
+            string[] parts = (text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 2
+                || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return false;
+            point = new Vector2(x, y);
+            return true;
         }
     }
 }

@@ -28,3 +28,46 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts each test on the host's main scene, with the messages the program posts to the page
+    /// captured.
+    /// </summary>
+    public abstract class MainSceneTest : SceneTest
+    {
+        private readonly System.IO.StringWriter posted = new System.IO.StringWriter();
+
+        protected MainSceneTest(bool mouseImpacts = false, int udpPort = 45454)
+        {
+            Vuplex.WebView.BrowserPage.Output = posted;
+            Host.MainScene.Build(mouseImpacts);
+            // Before its Start, so that the sensor listens there.
+            UnityEngine.Object.FindObjectOfType<ImpactSensor>().UdpTriggerPort = udpPort;
+            Frames(2);
+        }
+
+        /// <summary>A line of standard input, as the host hands it on.</summary>
+        protected static void Input(string line) => Host.InputLines.Handle(line);
+
+        /// <summary>The messages posted to the page so far with the given type, oldest first.</summary>
+        protected System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> Posted(string type)
+        {
+            var result = new System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject>();
+            foreach (string line in posted.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var message = Newtonsoft.Json.Linq.JObject.Parse(line);
+                if ((string)message["type"] == type) result.Add(message);
+            }
+            return result;
+        }
+
+        public override void Dispose()
+        {
+            EngineLoop.Shutdown();
+            base.Dispose();
+            Vuplex.WebView.BrowserPage.Output = Console.Out;
+        }
+    }
+}

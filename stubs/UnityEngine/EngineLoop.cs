@@ -156,9 +156,14 @@ namespace UnityEngine
         public static void Reset()
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
-            foreach (var go in gameObjects.ToArray())
+            // Scripts may create objects while they are torn down (a singleton looked up in
+            // OnDisable): those go too.
+            while (gameObjects.Any(go => !go.destroyed))
             {
-                if (go.transform.parent == null && !go.destroyed) Guard(go.DestroyNow);
+                foreach (var go in gameObjects.ToArray())
+                {
+                    if (go.transform.parent == null && !go.destroyed) Guard(go.DestroyNow);
+                }
             }
             prefabs.Clear();
             Resources.registered.Clear();

@@ -77,6 +77,7 @@ namespace Vuplex.WebView
             if (!loading) return;
             loading = false;
             LoadProgressChanged?.Invoke(this, new ProgressChangedEventArgs(ProgressChangeType.Finished));
+            BrowserPage.Loaded();
         }
 
         internal void Emit(string message) => MessageEmitted?.Invoke(this, new EventArgs<string>(message));
@@ -86,6 +87,7 @@ namespace Vuplex.WebView
     public static class BrowserPage
     {
         private static readonly List<PageWebView> open = new List<PageWebView>();
+        private static readonly Queue<string> pending = new Queue<string>();
 
         /// <summary>Where the messages the program posts go, one line each.</summary>
         public static TextWriter Output { get; set; } = Console.Out;
@@ -93,13 +95,23 @@ namespace Vuplex.WebView
         /// <summary>One message from the page (a JSON line), raised on the main thread's web views.</summary>
         public static void Receive(string message)
         {
-            if (open.Count == 0) Debug.LogWarning("Browser: no web view is open; page message dropped: " + message);
+            // The page posts only once it is loaded, so a message sent earlier waits until then.
+            if (open.Count == 0) pending.Enqueue(message);
             foreach (var page in open.ToArray()) page.Emit(message);
+        }
+
+        internal static void Loaded()
+        {
+            while (open.Count > 0 && pending.Count > 0) Receive(pending.Dequeue());
         }
 
         internal static void Open(PageWebView page) => open.Add(page);
 
-        internal static void Close(PageWebView page) => open.Remove(page);
+        internal static void Close(PageWebView page)
+        {
+            open.Remove(page);
+            if (open.Count == 0) pending.Clear();
+        }
 
         // JSON keeps no raw line break inside a value, so breaks between tokens become spaces.
         internal static void Write(string message)
