@@ -13,10 +13,10 @@ namespace CameraWall
     public static class Wall
     {
         public const string DeviceName = "Wall camera (stand-in)";
-        internal const int FrameWidth = 1280, FrameHeight = 720;
+        internal const int FrameWidth = 1920, FrameHeight = 1080;
 
         // Wall space in metres: x right, y up, z out of the wall; the screen is centred on the origin.
-        private const double ScreenWidthMetres = 2.4, Focal = 1900;
+        private const double ScreenWidthMetres = 2.4, Focal = 2850;
         private static readonly double[] CameraPosition = { 0.15, -1.0, 4.0 };
         private static readonly double[] ArrowDirection = Normalize(new[] { 0.0, 0.12, 1.0 });
 
