@@ -71,12 +71,20 @@ namespace CameraWall
         private static CvMat ToBgr(Texture2D texture)
         {
             Color32[] pixels = texture.GetPixels32();
-            using var rgba = new CvMat(texture.height, texture.width, OpenCvSharp.MatType.CV_8UC4);
-            Marshal.Copy(MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray(), 0, rgba.Data, pixels.Length * 4);
-            OpenCvSharp.Cv2.Flip(rgba, rgba, OpenCvSharp.FlipMode.X);
-            var bgr = new CvMat();
-            OpenCvSharp.Cv2.CvtColor(rgba, bgr, OpenCvSharp.ColorConversionCodes.RGBA2BGR);
-            return bgr;
+            GCHandle pinned = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+            try
+            {
+                using var rgba = CvMat.FromPixelData(texture.height, texture.width, OpenCvSharp.MatType.CV_8UC4, pinned.AddrOfPinnedObject());
+                using var flipped = new CvMat();
+                OpenCvSharp.Cv2.Flip(rgba, flipped, OpenCvSharp.FlipMode.X);
+                var bgr = new CvMat();
+                OpenCvSharp.Cv2.CvtColor(flipped, bgr, OpenCvSharp.ColorConversionCodes.RGBA2BGR);
+                return bgr;
+            }
+            finally
+            {
+                pinned.Free();
+            }
         }
     }
 }

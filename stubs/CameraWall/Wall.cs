@@ -20,6 +20,14 @@ namespace CameraWall
         private static readonly double[] CameraPosition = { 0.15, -1.0, 4.0 };
         private static readonly double[] ArrowDirection = Normalize(new[] { 0.0, 0.12, 1.0 });
 
+        private static readonly System.Random random = new System.Random();
+        private static readonly Lazy<OpenCvSharp.Mat> noiseField = new Lazy<OpenCvSharp.Mat>(() =>
+        {
+            var field = new OpenCvSharp.Mat(FrameHeight + 64, FrameWidth + 64, MatType.CV_32FC3);
+            Cv2.Randn(field, Scalar.All(0), Scalar.All(2));
+            return field;
+        });
+        private static OpenCvSharp.Mat Noise => noiseField.Value;
         private static readonly List<UnityEngine.Vector2> arrows = new List<UnityEngine.Vector2>();
 
         /// <summary>The index of the device in WebCamTexture.devices; -1 before Install.</summary>
@@ -89,8 +97,8 @@ namespace CameraWall
             // The wall's ambient light, the camera's light factor, brightness offset and sensor noise.
             using var exposed = new OpenCvSharp.Mat();
             light.ConvertTo(exposed, MatType.CV_32FC3, 0.92 * gainFactor, 20 * gainFactor + brightnessOffset);
-            using var noise = new OpenCvSharp.Mat(exposed.Size(), MatType.CV_32FC3);
-            Cv2.Randn(noise, Scalar.All(0), Scalar.All(2));
+            // Each frame takes its noise from another place of one larger noise field.
+            using var noise = new OpenCvSharp.Mat(Noise, new OpenCvSharp.Rect(random.Next(64), random.Next(64), FrameWidth, FrameHeight));
             Cv2.Add(exposed, noise, exposed);
             exposed.ConvertTo(frame, MatType.CV_8UC3);
         }
