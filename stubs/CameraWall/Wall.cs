@@ -33,7 +33,7 @@ namespace CameraWall
         /// <summary>The index of the device in WebCamTexture.devices; -1 before Install.</summary>
         public static int DeviceIndex { get; private set; } = -1;
 
-        /// <summary>The picture the screen shows now (BGR, top row first); by default the topmost
+        /// <summary>The picture the screen shows now (a new BGR Mat, top row first, disposed by the wall); by default the topmost
         /// active full-screen Image or RawImage, black when none.</summary>
         public static Func<OpenCvSharp.Mat> ScreenSource = ScreenPicture.Capture;
 
