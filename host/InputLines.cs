@@ -1,7 +1,9 @@
 // What one line of standard input means to the host. A line that starts with "{" is a message the
-// browser page posts; the others are the host's own: key NAME, click X Y, file [PATH], quit.
+// browser page posts; the others are the host's own: key NAME, click X Y, shoot X Y, pull, cover,
+// uncover, file [PATH], quit.
 using System;
 using System.Globalization;
+using CameraWall;
 using SimpleFileBrowser;
 using UnityEngine;
 using Vuplex.WebView;
@@ -33,6 +35,16 @@ namespace Host
                     return;
                 case "click" when TryParsePoint(argument, out Vector2 point):
                     EngineLoop.MouseDown(point);
+                    return;
+                case "shoot" when TryParsePoint(argument, out Vector2 hit):
+                    Wall.Shoot(hit.x, hit.y);
+                    return;
+                case "pull":
+                    Wall.Pull();
+                    return;
+                case "cover":
+                case "uncover":
+                    Wall.Covered = words[0] == "cover";
                     return;
                 case "file":
                     FileBrowser.AnswerLoadDialog(argument);
