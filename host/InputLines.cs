@@ -1,11 +1,12 @@
 // What one line of standard input means to the host. A line that starts with "{" is a message the
-// browser page posts; the others are the host's own: key NAME, click X Y, shoot X Y, pull, cover,
-// uncover, file [PATH], quit.
+// browser page posts; the others are the host's own: key NAME, click X Y, press NAME, shoot X Y,
+// pull, cover, uncover, file [PATH], quit.
 using System;
 using System.Globalization;
 using CameraWall;
 using SimpleFileBrowser;
 using UnityEngine;
+using UnityEngine.UI;
 using Vuplex.WebView;
 
 namespace Host
@@ -35,6 +36,9 @@ namespace Host
                     return;
                 case "click" when TryParsePoint(argument, out Vector2 point):
                     EngineLoop.MouseDown(point);
+                    return;
+                case "press" when Array.Find(UnityEngine.Object.FindObjectsOfType<Button>(), b => b.name == argument && b.interactable) is Button button:
+                    button.onClick.Invoke();
                     return;
                 case "shoot" when TryParsePoint(argument, out Vector2 hit):
                     Wall.Shoot(hit.x, hit.y);

@@ -23,6 +23,8 @@ namespace Host
             sensor.InputMode = ImpactSensor.ImpactInputMode.Udp;
 
             var canvas = new GameObject("MainCanvas", typeof(RectTransform), typeof(CanvasScaler)).transform;
+            // An overlay canvas sits at the screen centre, so world positions of its UI are screen pixels.
+            canvas.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 
             var webView = Ui("WebView", canvas);
             Ui("CanvasWebViewPrefab", webView, typeof(CanvasWebViewPrefab));
@@ -52,14 +54,29 @@ namespace Host
             var parameters = Ui("StepParameters", calibration);
             foreach (var slider in new[] { "BrightnessSlider", "ExposureSlider", "GainSlider" }) Ui(slider, parameters, typeof(Slider));
             foreach (var text in new[] { "Text (TMP)", "TextExposure", "TextGain", "TextBrightness" }) Ui(text, parameters, typeof(TextMeshProUGUI));
-            Ui("Text (TMP)", Ui("StepPosition", calibration), typeof(TextMeshProUGUI));
+            var position = Ui("StepPosition", calibration);
+            Ui("Text (TMP)", position, typeof(TextMeshProUGUI));
             Ui("Chessboard", Ui("StepIntrinsicMatrix", calibration), typeof(RawImage));
             Ui("CalibrationImage", Ui("StepAruco", calibration), typeof(RawImage));
             var confirmation = Ui("StepConfirmation", calibration);
             Ui("CalibrationPreview", confirmation, typeof(RawImage));
             Ui("Text (TMP)", confirmation, typeof(TextMeshProUGUI));
             Ui("CameraTexture", calibration, typeof(RawImage), typeof(CameraTexture));
-            calibration.gameObject.AddComponent<CameraCalibration>();
+            var steps = calibration.gameObject.AddComponent<CameraCalibration>();
+            // The steps' buttons, each named after the method it calls (the host line "press NAME").
+            Button(position, "StartParametersConfiguration", steps.StartParametersConfiguration);
+            Button(position, "CancelCalibration", steps.CancelCalibration);
+            Button(parameters, "StartIntrinsicMatrixCalibration", steps.StartIntrinsicMatrixCalibration);
+            Button(parameters, "CancelCalibration", steps.CancelCalibration);
+            Button(confirmation, "OnConfirmationOk", steps.OnConfirmationOk);
+            Button(confirmation, "OnConfirmationRestart", steps.OnConfirmationRestart);
+        }
+
+        private static void Button(Transform parent, string name, UnityEngine.Events.UnityAction onClick)
+        {
+            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            rect.gameObject.AddComponent<Button>().onClick.AddListener(onClick);
         }
 
         private static GameObject ArrowMarkerPrefab()

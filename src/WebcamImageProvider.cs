@@ -133,11 +133,12 @@ public class WebcamImageProvider : IImageProvider {
     }
 
     /// <summary>
-    /// Copies of the set Mats, or empty Mats when none is set.
+    /// Copies of the set Mats, or null when none is set (handed back to SetCameraMatrix, null
+    /// keeps the frames raw).
     /// </summary>
     public void GetCameraMatrix(out Mat camMatrix, out Mat distCoeff) {
-        camMatrix = this.camMatrix?.clone() ?? new Mat();
-        distCoeff = camMatrixDistCoeffs?.clone() ?? new Mat();
+        camMatrix = this.camMatrix?.clone();
+        distCoeff = camMatrixDistCoeffs?.clone();
     }
 
     /// <summary>

@@ -29,6 +29,19 @@ namespace CameraWall
         });
         private static OpenCvSharp.Mat Noise => noiseField.Value;
         private static readonly List<UnityEngine.Vector2> arrows = new List<UnityEngine.Vector2>();
+        // The lens: a slight barrel distortion (OpenCV's k1 at the focal length), as webcams have.
+        // The map gives each frame pixel the point of the undistorted picture that it shows.
+        private const double LensK1 = -0.15;
+        private static readonly Lazy<OpenCvSharp.Mat> lensMap = new Lazy<OpenCvSharp.Mat>(() =>
+        {
+            var pixels = new Point2f[FrameWidth * FrameHeight];
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Point2f(i % FrameWidth, i / FrameWidth);
+            using var camera = OpenCvSharp.Mat.FromArray(new double[,] { { Focal, 0, FrameWidth / 2 }, { 0, Focal, FrameHeight / 2 }, { 0, 0, 1 } });
+            using var lens = OpenCvSharp.Mat.FromArray(new double[] { LensK1, 0, 0, 0 });
+            using OpenCvSharp.Mat distorted = OpenCvSharp.Mat.FromArray(pixels), ideal = new OpenCvSharp.Mat();
+            Cv2.UndistortPoints(distorted, ideal, camera, lens, null, camera);
+            return ideal.Reshape(2, FrameHeight).Clone();
+        });
 
         /// <summary>The index of the device in WebCamTexture.devices; -1 before Install.</summary>
         public static int DeviceIndex { get; private set; } = -1;
@@ -94,9 +107,12 @@ namespace CameraWall
                     DrawArrowPart(light, x, y, 0.45, 0.57, 0.022, new Scalar(40, 40, 170));
                 }
             }
-            // The wall's ambient light, the camera's light factor, brightness offset and sensor noise.
+            // Through the lens; then the wall's ambient light, the camera's light factor, brightness
+            // offset and sensor noise.
+            using OpenCvSharp.Mat seen = new OpenCvSharp.Mat(), none = new OpenCvSharp.Mat();
+            Cv2.Remap(light, seen, lensMap.Value, none, InterpolationFlags.Linear);
             using var exposed = new OpenCvSharp.Mat();
-            light.ConvertTo(exposed, MatType.CV_32FC3, 0.92 * gainFactor, 20 * gainFactor + brightnessOffset);
+            seen.ConvertTo(exposed, MatType.CV_32FC3, 0.92 * gainFactor, 20 * gainFactor + brightnessOffset);
             // Each frame takes its noise from another place of one larger noise field.
             using var noise = new OpenCvSharp.Mat(Noise, new OpenCvSharp.Rect(random.Next(64), random.Next(64), FrameWidth, FrameHeight));
             Cv2.Add(exposed, noise, exposed);

@@ -1,5 +1,5 @@
-// Stand-in for the engine's UI controls (UnityEngine.UI): Selectable, Button and Slider. The
-// value is stored as set; no listener is wired here, so setting it notifies no one.
+// Stand-in for the engine's UI controls (UnityEngine.UI): Selectable, Button (onClick, which the
+// host invokes for a press) and Slider. The slider value is stored as set and notifies no one.
 namespace UnityEngine.UI
 {
     public class Selectable : MonoBehaviour
@@ -7,7 +7,12 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
     }
 
-    public class Button : Selectable { }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+    }
 
     public class Slider : Selectable
     {

@@ -239,10 +239,10 @@ namespace OpenCVForUnity.ArucoModule
             return bits;
         }
 
-        // A 1 x 4 CV_32FC2 Mat of a marker's corners.
+        // A 1 x 4 CV_32FC2 Mat of a marker's corners (column typed Mat: Mat<T>.Reshape would take dimensions).
         private static Cv2Mat Corners(Point2f[] q)
         {
-            using var column = Cv2Mat.FromArray(q);
+            using Cv2Mat column = Cv2Mat.FromArray(q);
             using var row = column.Reshape(2, 1);
             return row.Clone();
         }
