@@ -41,7 +41,8 @@ namespace Host
                     button.onClick.Invoke();
                     return;
                 case "shoot" when TryParsePoint(argument, out Vector2 hit):
-                    Wall.Shoot(hit.x, hit.y);
+                    // The sensor's datagram goes to the port the program listens on.
+                    Wall.Shoot(hit.x, hit.y, UnityEngine.Object.FindObjectOfType<ImpactSensor>()?.UdpTriggerPort ?? 45454);
                     return;
                 case "pull":
                     Wall.Pull();

@@ -64,13 +64,13 @@ namespace CameraWall
         internal static bool IsDevice(int index) => DeviceIndex >= 0 && index == DeviceIndex;
 
         /// <summary>An arrow hits the wall at screen pixel (x, y), origin bottom-left, and the impact
-        /// sensor reports it: the datagram "impact" to 127.0.0.1:45454.</summary>
-        public static void Shoot(float x, float y)
+        /// sensor reports it: the datagram "impact" to 127.0.0.1:port.</summary>
+        public static void Shoot(float x, float y, int port = 45454)
         {
             lock (arrows) arrows.Add(new UnityEngine.Vector2(x, y));
             using var udp = new UdpClient();
             byte[] datagram = Encoding.ASCII.GetBytes("impact");
-            udp.Send(datagram, datagram.Length, "127.0.0.1", 45454);
+            udp.Send(datagram, datagram.Length, "127.0.0.1", port);
         }
 
         /// <summary>All arrows are pulled out of the wall.</summary>
