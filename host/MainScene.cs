@@ -17,6 +17,7 @@ namespace Host
         public static void Build(bool mouseImpacts = false)
         {
             new GameObject("LogToFile", typeof(LogToFile));
+            GameScene.Register();
             CameraWall.Wall.Install();
 
             var sensor = new GameObject("ImpactSensor").AddComponent<ImpactSensor>();
