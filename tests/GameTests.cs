@@ -115,7 +115,7 @@ namespace Tests
         [Fact]
         public void CubesCostTenAnArrowAndFinish()
         {
-            Start("Cubes");
+            Start("Cubes", ", \"intParameters\": {\"width\": 3, \"height\": 2}");
             Frames(300);
             for (int shot = 0; shot < 10 && Posted("gameFinished").Count == 0; shot++)
             {
