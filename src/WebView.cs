@@ -44,6 +44,9 @@ public class WebView : MonoBehaviour
             if (gameSceneLoaded)
             {
                 SceneManager.UnloadSceneAsync(GameSceneName);
+                // The wrapper instantiates its controller at the top level, outside the scene,
+                // so it is closed along with the scene.
+                foreach (var controller in FindObjectsOfType<GameController>()) Destroy(controller.gameObject);
                 gameSceneLoaded = false;
             }
         }

@@ -91,7 +91,7 @@ namespace Tests
         [Fact]
         public void CoinTossScoresFrontAndRingByTheirFactors()
         {
-            Start("CoinToss", ", \"floatParameters\": {\"frontHitFactor\": 1.5, \"ringHitFactor\": 0.5}");
+            Start("CoinToss", ", \"floatParameters\": {\"frontHitFactor\": 1.5, \"ringHitFactor\": 0.5, \"forceFactor\": 0.2, \"gravityFactor\": 0.04}");
             foreach (Vector3? shot in new Vector3?[] { Centre, new Vector3(0.46f, 0, 0), null, Centre, null, Centre }) Shoot<FlippableCoin>(shot);
             Assert.Equal(50, (int)Finished()["score"]);
         }
@@ -165,6 +165,8 @@ namespace Tests
             Frames(300);
             Assert.Single(Posted("gameCancelled"));
             Assert.Empty(Posted("gameFinished"));
+            // The controller goes with the game scene.
+            Assert.Empty(Object.FindObjectsOfType<GameController>());
         }
     }
 }
