@@ -13,6 +13,7 @@ public class ScoreboardController : MonoBehaviour
     private readonly int[] totals = new int[2];
     private bool isVersusGame;
     private bool leftActive = true;
+    private string miscText = "";
 
     public void Configure(bool isVersusGame, int numArrows, int initialScore)
     {
@@ -63,8 +64,13 @@ public class ScoreboardController : MonoBehaviour
         leftActive = false;
     }
 
+    /// <summary>
+    /// Games set the text every frame; only a change is logged.
+    /// </summary>
     public void SetMiscText(string text)
     {
+        if (text == miscText) return;
+        miscText = text;
         Debug.Log("Scoreboard text: " + text);
     }
 

@@ -43,10 +43,7 @@ public class WebView : MonoBehaviour
             webViewPrefab.gameObject.SetActive(true);
             if (gameSceneLoaded)
             {
-                SceneManager.UnloadSceneAsync(GameSceneName);
-                // The wrapper instantiates its controller at the top level, outside the scene,
-                // so it is closed along with the scene.
-                foreach (var controller in FindObjectsOfType<GameController>()) Destroy(controller.gameObject);
+                closeGameScene();
                 gameSceneLoaded = false;
             }
         }
@@ -103,12 +100,22 @@ public class WebView : MonoBehaviour
     {
         if (gameSceneLoaded)
         {
-            SceneManager.UnloadSceneAsync(GameSceneName);
+            closeGameScene();
         }
         SceneManager.LoadScene(GameSceneName, LoadSceneMode.Additive);
         gameSceneLoaded = true;
         FindObjectsOfType<GameWrapper>().Last().ApplyGameInfo(gameArgs);
         webViewPrefab.gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// The wrapper instantiates its controller at the top level, outside the scene, so it is
+    /// closed along with the scene.
+    /// </summary>
+    private static void closeGameScene()
+    {
+        SceneManager.UnloadSceneAsync(GameSceneName);
+        foreach (var controller in FindObjectsOfType<GameController>()) Destroy(controller.gameObject);
     }
 
     /// <summary>

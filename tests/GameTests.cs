@@ -28,11 +28,14 @@ namespace Tests
             return new Vector2(v.x * Screen.width, v.y * Screen.height);
         }
 
-        private static bool InView(Vector2 p) => p.x > 0.1f * Screen.width && p.x < 0.9f * Screen.width && p.y > 0.1f * Screen.height && p.y < 0.9f * Screen.height;
+        private static bool InView(Vector2 p) => p.x > 0.03f * Screen.width && p.x < 0.97f * Screen.width && p.y > 0.03f * Screen.height && p.y < 0.97f * Screen.height;
+
+        /// <summary>The screen corner farthest from a point.</summary>
+        private static Vector2 Away(Vector2 p) => new Vector2(p.x < Screen.width / 2 ? Screen.width - 5 : 5, p.y < Screen.height / 2 ? Screen.height - 5 : 5);
 
         /// <summary>
         /// Waits for a live, full-size target of type T in view, then clicks at its local point,
-        /// or off it in the corner when local is null, and waits out the pause after the hit.
+        /// or off it in the far corner when local is null, and waits out the pause after the hit.
         /// </summary>
         private static void Shoot<T>(Vector3? local) where T : HittableObject
         {
@@ -44,7 +47,8 @@ namespace Tests
                     // Where a flying body will be when the click is read, a frame on.
                     var body = target.GetComponent<Rigidbody>();
                     Vector3 ahead = body != null && !body.isKinematic ? body.linearVelocity / 60f : Vector3.zero;
-                    Click(local.HasValue ? Pixel(target.transform.TransformPoint(local.Value) + ahead) : new Vector2(5, 5));
+                    Vector2 at = Pixel(target.transform.TransformPoint(local ?? Vector3.zero) + ahead);
+                    Click(local.HasValue ? at : Away(at));
                     return;
                 }
                 Frames(1);
