@@ -17,6 +17,7 @@ namespace Host
         public static void Build(bool mouseImpacts = false)
         {
             new GameObject("LogToFile", typeof(LogToFile));
+            WorldGamePrefabs.Register();
             CameraWall.Wall.Install();
 
             var sensor = new GameObject("ImpactSensor").AddComponent<ImpactSensor>();
@@ -28,7 +29,7 @@ namespace Host
             Ui("CanvasWebViewPrefab", webView, typeof(CanvasWebViewPrefab));
             webView.gameObject.AddComponent<WebView>();
 
-            var detection = Ui("ArrowDetectionController", canvas);
+            var detection = Ui("ArrowDetection", canvas);
             Ui("WhiteBackground", detection, typeof(Image));
             Ui("TextPull", Ui("PauseMenu", detection), typeof(TextMeshProUGUI));
             Ui("ArrowMarkers", detection);
