@@ -1,33 +1,32 @@
-using System.Collections;
 using UnityEngine;
 
 /// <summary>
 /// Scene state of the wolf-and-pigs scene: the level that runs and whether the intro plays.
-/// Once a game turns the intro on (isNoIntro = false), isIntroAudio stays true while the intro
-/// audio plays, so the game holds its music back until it has finished.
+/// Turning the intro on (isNoIntro = false) plays the intro audio; isIntroAudio stays true while it
+/// plays, so the game holds its music back until it has finished.
 /// </summary>
 public class CSSceneManager : MonoBehaviour
 {
-    public bool isNoIntro = true;
     public int level;
-    public bool isIntroAudio;
 
+    [SerializeField] private AudioSource introAudio;
     [SerializeField] private float introAudioDuration = 8f;
-    private bool introStarted;
+    private bool noIntro = true;
+    private float introEndTime;
 
-    private void Update()
+    public bool isNoIntro
     {
-        if (!isNoIntro && !introStarted)
+        get { return noIntro; }
+        set
         {
-            introStarted = true;
-            StartCoroutine(PlayIntroAudio());
+            noIntro = value;
+            if (!noIntro)
+            {
+                introEndTime = Time.time + introAudioDuration;
+                if (introAudio != null) introAudio.Play();
+            }
         }
     }
 
-    private IEnumerator PlayIntroAudio()
-    {
-        isIntroAudio = true;
-        yield return new WaitForSeconds(introAudioDuration);
-        isIntroAudio = false;
-    }
+    public bool isIntroAudio => !noIntro && Time.time < introEndTime;
 }
