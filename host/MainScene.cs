@@ -18,6 +18,7 @@ namespace Host
         {
             new GameObject("LogToFile", typeof(LogToFile));
             GameScene.Register();
+            WorldGamePrefabs.Register();
             CameraWall.Wall.Install();
 
             var sensor = new GameObject("ImpactSensor").AddComponent<ImpactSensor>();
@@ -29,7 +30,7 @@ namespace Host
             Ui("CanvasWebViewPrefab", webView, typeof(CanvasWebViewPrefab));
             webView.gameObject.AddComponent<WebView>();
 
-            var detection = Ui("ArrowDetectionController", canvas);
+            var detection = Ui("ArrowDetection", canvas);
             Ui("WhiteBackground", detection, typeof(Image));
             Ui("TextPull", Ui("PauseMenu", detection), typeof(TextMeshProUGUI));
             Ui("ArrowMarkers", detection);
