@@ -107,27 +107,25 @@ namespace Tests
             var entered = new List<string>();
             goal.GetComponent<PongTarget>().OnPongTrigger = (target, other) => entered.Add(other.name);
             var ball = new GameObject("Ball", typeof(SphereCollider), typeof(Rigidbody));
-            var body = ball.GetComponent<Rigidbody>();
-            body.useGravity = false;
-            body.AddForce(new Vector3(0, 0, 2), ForceMode.Impulse);
 
-            Frames(20);
+            Frames(5);
             Assert.Empty(entered);
-            Frames(60);
+            ball.transform.position = new Vector3(0, 0, 1.8f);
+            Frames(5);
             Assert.Equal(new[] { "Ball" }, entered);
         }
 
         [Fact]
-        public void ATargetFlyingOutOfViewBecomesInvisibleOnce()
+        public void ATargetMovedOutOfViewBecomesInvisibleOnce()
         {
             MainCamera();
             var coin = new GameObject("Coin", typeof(MeshRenderer), typeof(Rigidbody), typeof(HittableObject));
             var gone = new List<GameObject>();
             coin.GetComponent<HittableObject>().OnBecameInvisibleNotifier = gone.Add;
-            coin.GetComponent<Rigidbody>().AddForce(new Vector3(0, 20, 0), ForceMode.Impulse);
-            Frames(10);
+            Frames(5);
             Assert.Empty(gone);
-            Frames(50);
+            coin.transform.position = new Vector3(0, 200, 0);
+            Frames(5);
             Assert.Equal(new[] { coin }, gone);
         }
     }
