@@ -1,5 +1,6 @@
 // Stand-in for the camera, projector and wall of an installation, played together: a camera on the
-// floor in front of the wall sees the projected screen, slightly off-axis, and the arrows in it.
+// floor in front of the wall sees the projected screen, slightly off-axis and through a lens with a
+// little barrel distortion, and the arrows in it.
 // WebCamTexture.devices lists it after Install(); the VideoCapture stand-in opens it by that index.
 using System;
 using System.Collections.Generic;
