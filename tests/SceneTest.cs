@@ -67,6 +67,9 @@ namespace Tests
         {
             EngineLoop.Shutdown();
             base.Dispose();
+            // The wall outlives the scene: the next test finds it bare and uncovered.
+            CameraWall.Wall.Pull();
+            CameraWall.Wall.Covered = false;
             Vuplex.WebView.BrowserPage.Output = Console.Out;
         }
     }

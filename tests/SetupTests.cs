@@ -9,9 +9,26 @@ namespace Tests
 {
     public class SetupTests : MainSceneTest
     {
-        private const int Port = 45461;
+        private const int Port = 45463;
+
+        // Hooked before any scene is built, so the sensor's start line is not missed.
+        private static readonly System.Threading.ManualResetEventSlim listening = new System.Threading.ManualResetEventSlim();
+
+        static SetupTests()
+        {
+            Application.logMessageReceivedThreaded += (message, stackTrace, type) =>
+            {
+                if (message.Contains("UDP impact input listening on 0.0.0.0:" + Port)) listening.Set();
+            };
+        }
 
         public SetupTests() : base(udpPort: Port) { }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            listening.Reset();
+        }
 
         private static void SendImpactDatagram()
         {
@@ -46,6 +63,7 @@ namespace Tests
             Assert.False((bool)status["receiverConnected"]);
 
             // The first datagram only tells that the receiver is there.
+            Assert.True(listening.Wait(5000));
             SendImpactDatagram();
             status = StatusAfter(s => (bool)s["receiverConnected"]);
             Assert.True((bool)status["receiverConnected"]);
