@@ -72,8 +72,8 @@ namespace Host
             coin.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(1, 1, 0.1f));
             // The coin's +z faces the camera: the front is the side seen first.
             Box(coin, "Ring", Vector3.zero, new Vector3(1, 1, 0.04f));
-            Box(coin, "Front", new Vector3(0, 0, 0.03f), new Vector3(0.8f, 0.8f, 0.02f));
-            Box(coin, "Back", new Vector3(0, 0, -0.03f), new Vector3(0.8f, 0.8f, 0.02f));
+            Box(coin, "Front", new Vector3(0, 0, 0.03f), new Vector3(0.6f, 0.6f, 0.02f));
+            Box(coin, "Back", new Vector3(0, 0, -0.03f), new Vector3(0.6f, 0.6f, 0.02f));
             return coin;
         }
 

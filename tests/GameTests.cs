@@ -96,7 +96,7 @@ namespace Tests
         public void CoinTossScoresFrontAndRingByTheirFactors()
         {
             Start("CoinToss", ", \"floatParameters\": {\"frontHitFactor\": 1.5, \"ringHitFactor\": 0.5, \"forceFactor\": 0.2, \"gravityFactor\": 0.04}");
-            foreach (Vector3? shot in new Vector3?[] { Centre, new Vector3(0.46f, 0, 0), null, Centre, null, Centre }) Shoot<FlippableCoin>(shot);
+            foreach (Vector3? shot in new Vector3?[] { Centre, new Vector3(0.4f, 0, 0), null, Centre, null, Centre }) Shoot<FlippableCoin>(shot);
             Assert.Equal(50, (int)Finished()["score"]);
         }
 

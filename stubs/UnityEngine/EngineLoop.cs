@@ -35,21 +35,12 @@ namespace UnityEngine
         /// <summary>Runs at the start of every frame, before Start and Update (the host feeds input here).</summary>
         public static event Action FrameStarting;
 
-        public static bool QuitRequested => quitRequested;
-
         internal static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == mainThreadId;
 
         internal static void RequestQuit() => quitRequested = true;
 
         /// <summary>Queues an action to run on the main thread at the start of the next frame.</summary>
         public static void Post(Action action) => posted.Enqueue(action);
-
-        /// <summary>Sets the screen size the program sees (1920x1080 unless told otherwise).</summary>
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
 
         /// <summary>
         /// Takes a GameObject hierarchy out of the scene as a prefab: Find and the Find*ObjectsOfType
@@ -144,12 +135,6 @@ namespace UnityEngine
             CheckVisibility();
             ResumeCoroutines(endOfFrame: true);
             ProcessDestroyQueue();
-        }
-
-        /// <summary>Runs frames of deltaTime until the given seconds of unscaled time have passed.</summary>
-        public static void StepFor(float seconds, float deltaTime = 1f / 60f)
-        {
-            for (float t = 0; t < seconds; t += deltaTime) Step(deltaTime);
         }
 
         /// <summary>Destroys every object at once and resets time: a fresh, empty scene.</summary>

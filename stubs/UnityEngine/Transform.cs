@@ -22,8 +22,6 @@ namespace UnityEngine
             set { SetParent(value); }
         }
 
-        public int childCount => Children.Count;
-
         internal void TakePlaceOf(Transform old)
         {
             localPosition = old.localPosition;
@@ -46,8 +44,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public Transform GetChild(int index) => Children[index];
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
@@ -109,12 +105,6 @@ namespace UnityEngine
         {
             get { return rotation.eulerAngles; }
             set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
         }
 
         public Vector3 forward => rotation * Vector3.forward;

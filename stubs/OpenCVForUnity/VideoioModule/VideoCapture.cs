@@ -33,8 +33,6 @@ namespace OpenCVForUnity.VideoioModule
             return camera.IsOpened();
         }
 
-        public bool isOpened() => wall != null || camera != null && camera.IsOpened();
-
         public bool set(int propId, double value) =>
             wall != null ? wall.Set(propId, value) : camera != null && Cv.Run(() => camera.Set((Cv2.VideoCaptureProperties)propId, value));
 
