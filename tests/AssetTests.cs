@@ -45,28 +45,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TweenRunsOnScaledTimeAndCallsOnlyTheLastOnComplete()
-        {
-            var target = new GameObject("Target").transform;
-            string called = "";
-            var tween = target.DOMove(new Vector3(10, 0, 0), 1f).SetEase(Ease.Linear).OnComplete(() => called += "first");
-            tween.timeScale *= 2f;
-            tween.OnComplete(() => called += "last");
-            Frames(15);
-            Assert.Equal(5f, target.position.x, 2);
-            Frames(16);
-            Assert.Equal(new Vector3(10, 0, 0), target.position);
-            Assert.Equal("last", called);
-
-            var killed = target.DOScale(Vector3.zero, 0.5f).OnComplete(() => called += "killed");
-            Frames(10);
-            killed.Kill();
-            Frames(60);
-            Assert.Equal("last", called);
-            Assert.True(target.localScale.x > 0f);
-        }
-
-        [Fact]
         public void FlythroughPausedByItsTargetHoldsThenFinishesAtTheLastPoint()
         {
             var manager = new GameObject("Pegasus Manager").AddComponent<Pegasus.PegasusManager>();

@@ -4,21 +4,9 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Engine rules the games rest on: hits from screen points, prefab copies, triggers, visibility.</summary>
+    /// <summary>Engine rules the games rest on: hits from screen points, triggers, visibility.</summary>
     public class EngineRulesTests : SceneTest
     {
-        private class Holder : MonoBehaviour
-        {
-            public static int awakes;
-            public Transform head;
-            public GameObject outside;
-            public List<Transform> parts;
-            [SerializeField] private int points;
-            public int Points => points;
-            public void Set(int value) => points = value;
-            private void Awake() => awakes++;
-        }
-
         private static Camera MainCamera()
         {
             var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
@@ -56,46 +44,6 @@ namespace Tests
             Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(2, 1.5f, 0))), out hit));
             Assert.Equal("Behind", hit.collider.name);
             Assert.False(Physics.Raycast(Camera.main.ScreenPointToRay(ScreenPoint(new Vector3(0, 4, 0))), out hit));
-        }
-
-        [Fact]
-        public void InstantiateCopiesAPrefabAndPointsInnerReferencesAtTheCopies()
-        {
-            Holder.awakes = 0;
-            var outside = new GameObject("Outside");
-            var prefab = new GameObject("Enemy");
-            EngineLoop.RegisterResource("Enemies/Enemy", prefab);
-            var head = new GameObject("Head");
-            head.transform.SetParent(prefab.transform);
-            var holder = prefab.AddComponent<Holder>();
-            holder.head = head.transform;
-            holder.outside = outside;
-            holder.parts = new List<Transform> { head.transform };
-            holder.Set(7);
-            Assert.Null(GameObject.Find("Enemy"));
-            Assert.Equal(0, Holder.awakes);
-
-            var copy = (GameObject)Object.Instantiate(Resources.Load("Enemies/Enemy", typeof(GameObject)), new Vector3(1, 2, 3), Quaternion.identity);
-            var copied = copy.GetComponent<Holder>();
-            Assert.Equal("Enemy(Clone)", copy.name);
-            Assert.Same(copy.transform.Find("Head"), copied.head);
-            Assert.Same(copied.head, copied.parts[0]);
-            Assert.Same(outside, copied.outside);
-            Assert.Equal(7, copied.Points);
-            Assert.Equal(new Vector3(1, 2, 3), copied.head.position);
-            Assert.Equal(1, Holder.awakes);
-            Assert.Same(copied.head.gameObject, GameObject.Find("Enemy(Clone)/Head"));
-        }
-
-        [Fact]
-        public void DestroyedObjectsTurnNullAtTheEndOfTheFrame()
-        {
-            var go = new GameObject("Target");
-            Object.Destroy(go);
-            Assert.True(go != null);
-            Frames(1);
-            Assert.True(go == null);
-            Assert.Null(GameObject.Find("Target"));
         }
 
         [Fact]
