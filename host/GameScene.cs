@@ -45,6 +45,10 @@ namespace Host
             beholder.WallImpactSounds = beholder.HitSounds = beholder.MissSounds = Clips();
 
             Pong();
+
+            // The web-page game: its page is a web view of its own.
+            Controller<Browser>(out var browserRoot);
+            Part(browserRoot, "CanvasWebViewPrefab", Vector3.zero, typeof(Vuplex.WebView.CanvasWebViewPrefab));
         }
 
         /// <summary>

@@ -161,6 +161,20 @@ namespace Tests
         }
 
         [Fact]
+        public void BrowserGamePostsEachImpactToItsPageAndScoresWhatThePageAnswers()
+        {
+            Start("Browser");
+            for (int shot = 0; shot < 6; shot++)
+            {
+                Click(new Vector2(100 + shot, 200));
+                Input("{\"type\": \"browserGameScore\", \"score\": " + shot + "}");
+            }
+            Assert.Equal(15, (int)Finished()["score"]);
+            Assert.Equal(6, Posted("impact").Count);
+            Assert.Equal(105, (int)Posted("impact").Last()["x"]);
+        }
+
+        [Fact]
         public void EscapeDuringTheCountdownCancelsTheGame()
         {
             Input("{\"type\": \"startGame\", \"gameControllerResource\": \"StaticTargets\", \"playerName\": \"Ann\", \"showCountdown\": true}");
