@@ -59,7 +59,7 @@ namespace Host
         private static void Build()
         {
             var wrapper = new GameObject("GameWrapper");
-            Part(wrapper, "GameOverlayCanvas", Vector3.zero);
+            Part(Part(wrapper, "GameOverlayCanvas", Vector3.zero), "FpsDisplay", Vector3.zero, typeof(TextMeshProUGUI), typeof(FpsDisplay));
             var countdown = Part(wrapper, "Countdown", Vector3.zero);
             foreach (var text in new[] { "TextUsername", "TextPlayerOne", "TextPlayerTwo", "Number" }) Part(countdown, text, Vector3.zero, typeof(TextMeshProUGUI));
             Part(wrapper, "SpecialModeOverlayCanvas", Vector3.zero);
