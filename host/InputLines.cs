@@ -1,6 +1,6 @@
 // What one line of standard input means to the host. A line that starts with "{" is a message the
-// browser page posts; the others are the host's own: key NAME, click X Y, press NAME, shoot X Y,
-// pull, cover, uncover, file [PATH], quit.
+// browser page posts; the others are the host's own: key NAME, down NAME, up NAME, click X Y,
+// press NAME, shoot X Y, pull, cover, uncover, file [PATH], quit.
 using System;
 using System.Globalization;
 using CameraWall;
@@ -29,10 +29,10 @@ namespace Host
                 case "quit":
                     Application.Quit();
                     return;
-                case "key" when Enum.TryParse(argument, true, out KeyCode key):
-                    // Pressed for one frame.
-                    EngineLoop.KeyDown(key);
-                    EngineLoop.Post(() => EngineLoop.KeyUp(key));
+                case "key" or "down" or "up" when Enum.TryParse(argument, true, out KeyCode key) && Enum.IsDefined(key):
+                    // "key" presses for one frame; "down" holds the key until its "up".
+                    if (words[0] != "up") EngineLoop.KeyDown(key);
+                    if (words[0] != "down") EngineLoop.KeyUp(key);
                     return;
                 case "click" when TryParsePoint(argument, out Vector2 point):
                     EngineLoop.MouseDown(point);

@@ -144,6 +144,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AHeldWFromTheHostSteersTheBeholderUpTheScreen()
+        {
+            Start("BeholderVersus", ", \"isVersusGame\": true");
+            Transform beholder = Object.FindObjectOfType<Beholder>().transform;
+            float before = Pixel(beholder.position).y;
+            Input("down W");
+            Frames(30);
+            Input("up W");
+            Frames(1);
+            Assert.True(Pixel(beholder.position).y > before + 20, $"from {before} to {Pixel(beholder.position).y}");
+        }
+
+        [Fact]
         public void PongGoalScoresForTheServerAndEachPlayerHasTenArrows()
         {
             Start("PongGameController", ", \"isVersusGame\": true");

@@ -53,6 +53,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AHeldVWithPlusRaisesTheForestsStoredMusicVolumeByOneStep()
+        {
+            PlayerPrefs.SetInt("GaiaForestsVolumeBackgroundMusic", 25);
+            StartGame("GaiaForest");
+            // All three in one frame, as lines typed at once arrive: V is held through it.
+            Input("down V");
+            Input("key Plus");
+            Input("up V");
+            Frames(2);
+            Assert.Equal(30, PlayerPrefs.GetInt("GaiaForestsVolumeBackgroundMusic"));
+        }
+
+        [Fact]
         public void LowPolySafariScoresTenForEachSceneAnimalAndEndsAfterTheSixthScene()
         {
             StartGame("LowPolySafari");

@@ -1,6 +1,7 @@
 // Stand-in for the engine's keyboard and mouse input. The host feeds key and mouse events through
 // EngineLoop (KeyDown, KeyUp, MouseDown); they take effect at the start of the next frame, and the
-// "this frame" answers (GetKeyDown, GetMouseButtonDown, inputString) last one frame.
+// "this frame" answers (GetKeyDown, GetMouseButtonDown, inputString) last one frame. A key pressed
+// in a frame is held through it: a release fed with its press comes at the start of the frame after.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -44,6 +45,7 @@ namespace UnityEngine
             pressed.Clear();
             clicked.Clear();
             inputString = "";
+            var released = new List<(int, KeyCode, Vector3, int)>();
             lock (pending)
             {
                 foreach (var (kind, key, position, button) in pending)
@@ -53,6 +55,7 @@ namespace UnityEngine
                         if (held.Add(key)) pressed.Add(key);
                         inputString += Typed(key);
                     }
+                    else if (kind == 1 && pressed.Contains(key)) released.Add((kind, key, position, button));
                     else if (kind == 1) held.Remove(key);
                     else
                     {
@@ -61,6 +64,7 @@ namespace UnityEngine
                     }
                 }
                 pending.Clear();
+                pending.AddRange(released);
             }
         }
 
