@@ -1,6 +1,6 @@
 // What one line of standard input means to the host. A line that starts with "{" is a message the
 // browser page posts; the others are the host's own: key NAME, down NAME, up NAME, click X Y,
-// press NAME, shoot X Y, pull, cover, uncover, file [PATH], quit.
+// press NAME, shoot X Y, pull, cover, uncover, file [PATH], reachable, quit.
 using System;
 using System.Globalization;
 using CameraWall;
@@ -50,6 +50,9 @@ namespace Host
                 case "cover":
                 case "uncover":
                     Wall.Covered = words[0] == "cover";
+                    return;
+                case "reachable":
+                    BrowserPage.Reachable = true;
                     return;
                 case "file":
                     FileBrowser.AnswerLoadDialog(argument);

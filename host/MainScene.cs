@@ -34,19 +34,25 @@ namespace Host
 
             var detection = Ui("ArrowDetection", canvas);
             Ui("WhiteBackground", detection, typeof(Image));
-            Ui("TextPull", Ui("PauseMenu", detection), typeof(TextMeshProUGUI));
+            var pauseMenu = Ui("PauseMenu", detection);
+            Ui("TextPull", pauseMenu, typeof(TextMeshProUGUI));
             Ui("ArrowMarkers", detection);
             BuildCameraCalibration(Ui("CameraCalibration", detection));
             Ui("NoArrowsDetectedMessage", detection);
             var controller = detection.gameObject.AddComponent<ArrowDetectionController>();
             controller.EnableMouseClickImpacts = mouseImpacts;
             controller.ArrowMarker = ArrowMarkerPrefab();
+            Button(pauseMenu, "OnPauseMenuContinue", controller.OnPauseMenuContinue);
+            Button(pauseMenu, "OnPauseMenuCancel", controller.OnPauseMenuCancel);
 
             var connection = Ui("InitialConnection", canvas);
             var overlay = Ui("WhiteBackground", connection, typeof(Image));
             Ui("TextConnecting", overlay, typeof(TextMeshProUGUI));
-            Ui("ErrorRetryDialog", overlay).gameObject.SetActive(false);
-            connection.gameObject.AddComponent<InitialConnectionWatcher>();
+            var dialog = Ui("ErrorRetryDialog", overlay);
+            dialog.gameObject.SetActive(false);
+            var watcher = connection.gameObject.AddComponent<InitialConnectionWatcher>();
+            Button(dialog, "OnRetryLoad", watcher.OnRetryLoad);
+            Button(dialog, "OnExit", watcher.OnExit);
         }
 
         private static void BuildCameraCalibration(Transform calibration)

@@ -1,6 +1,7 @@
 // The program's start: builds the main scene, then runs frames in real time. Each line on
 // standard input is handed to the program at the start of a frame; the program ends at the end
-// of standard input or on a line "quit". With --mouse-impacts, mouse clicks stand in for impacts.
+// of standard input or on a line "quit". With --mouse-impacts, mouse clicks stand in for impacts;
+// with --page-unreachable, the page fails to load until a line "reachable".
 using System;
 using System.Threading;
 using UnityEngine;
@@ -11,6 +12,7 @@ namespace Host
     {
         public static int Main(string[] args)
         {
+            Vuplex.WebView.BrowserPage.Reachable = Array.IndexOf(args, "--page-unreachable") < 0;
             MainScene.Build(Array.IndexOf(args, "--mouse-impacts") >= 0);
             bool inputEnded = false;
             var reader = new Thread(() =>

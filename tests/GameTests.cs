@@ -188,6 +188,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CancelInThePauseMenuEndsTheRunningGame()
+        {
+            Start("StaticTargets");
+            Frames(60);
+            Input("key Escape");
+            Frames(2);
+            Input("press OnPauseMenuCancel");
+            Frames(60);
+            Assert.Single(Posted("gameCancelled"));
+            Assert.Empty(Posted("gameFinished"));
+            Assert.Empty(Object.FindObjectsOfType<GameController>());
+        }
+
+        [Fact]
         public void EscapeDuringTheCountdownCancelsTheGame()
         {
             Input("{\"type\": \"startGame\", \"gameControllerResource\": \"StaticTargets\", \"playerName\": \"Ann\", \"showCountdown\": true}");

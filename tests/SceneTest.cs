@@ -39,9 +39,11 @@ namespace Tests
     {
         private readonly System.IO.StringWriter posted = new System.IO.StringWriter();
 
-        protected MainSceneTest(bool mouseImpacts = false, int udpPort = 45454)
+        protected MainSceneTest(bool mouseImpacts = false, int udpPort = 45454, bool pageReachable = true)
         {
             Vuplex.WebView.BrowserPage.Output = posted;
+            // As the host's start option sets it, before the page first loads.
+            Vuplex.WebView.BrowserPage.Reachable = pageReachable;
             Host.MainScene.Build(mouseImpacts);
             // Before its Start, so that the sensor listens there.
             UnityEngine.Object.FindObjectOfType<ImpactSensor>().UdpTriggerPort = udpPort;
@@ -71,6 +73,7 @@ namespace Tests
             CameraWall.Wall.Pull();
             CameraWall.Wall.Covered = false;
             Vuplex.WebView.BrowserPage.Output = Console.Out;
+            Vuplex.WebView.BrowserPage.Reachable = true;
         }
     }
 }

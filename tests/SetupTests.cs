@@ -111,4 +111,27 @@ namespace Tests
             Assert.NotEmpty(Posted("setupStatus"));
         }
     }
+
+    /// <summary>Started with the page unreachable: the retry dialog, a retry that fails again, then one that loads.</summary>
+    public class PageLoadTests : MainSceneTest
+    {
+        public PageLoadTests() : base(udpPort: 45464, pageReachable: false) { }
+
+        [Fact]
+        public void AFailedLoadShowsTheRetryDialogUntilARetryReachesThePage()
+        {
+            Transform overlay = GameObject.Find("InitialConnection").transform.Find("WhiteBackground");
+            GameObject dialog = overlay.Find("ErrorRetryDialog").gameObject;
+            Assert.True(dialog.activeSelf);
+            Input("press OnRetryLoad");
+            Frames(2);
+            Assert.True(dialog.activeSelf);
+            Assert.True(overlay.gameObject.activeSelf);
+
+            Input("reachable");
+            Input("press OnRetryLoad");
+            Frames(2);
+            Assert.False(overlay.gameObject.activeSelf);
+        }
+    }
 }

@@ -2,7 +2,8 @@
 // BrowserPage.Receive hands the program one message the page posts (one JSON line of the host's
 // standard input), and every message the program posts to the page is written as one line to
 // BrowserPage.Output (standard output unless a test captures it). The page counts as loaded at
-// the prefab's first Update after the web view is initialized or reloaded.
+// the prefab's first Update after the web view is initialized or reloaded; while BrowserPage.Reachable
+// is false, that load fails instead.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,7 +77,8 @@ namespace Vuplex.WebView
         {
             if (!loading) return;
             loading = false;
-            LoadProgressChanged?.Invoke(this, new ProgressChangedEventArgs(ProgressChangeType.Finished));
+            LoadProgressChanged?.Invoke(this, new ProgressChangedEventArgs(BrowserPage.Reachable ? ProgressChangeType.Finished : ProgressChangeType.Failed));
+            if (!BrowserPage.Reachable) return;
             BrowserPage.Loaded();
         }
 
@@ -91,6 +93,9 @@ namespace Vuplex.WebView
 
         /// <summary>Where the messages the program posts go, one line each.</summary>
         public static TextWriter Output { get; set; } = Console.Out;
+
+        /// <summary>False while the page can't be reached: its loads fail.</summary>
+        public static bool Reachable { get; set; } = true;
 
         /// <summary>One message from the page (a JSON line), raised on the main thread's web views.</summary>
         public static void Receive(string message)
