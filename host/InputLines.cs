@@ -1,6 +1,6 @@
 // What one line of standard input means to the host. A line that starts with "{" is a message the
 // browser page posts; the others are the host's own: key NAME, down NAME, up NAME, click X Y,
-// press NAME, shoot X Y, pull, cover, uncover, file [PATH], reachable, quit.
+// press NAME, slide NAME VALUE, shoot X Y, pull, cover, uncover, file [PATH], reachable, quit.
 using System;
 using System.Globalization;
 using CameraWall;
@@ -39,6 +39,11 @@ namespace Host
                     return;
                 case "press" when Array.Find(UnityEngine.Object.FindObjectsOfType<Button>(), b => b.name == argument && b.interactable) is Button button:
                     button.onClick.Invoke();
+                    return;
+                case "slide" when argument?.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [string name, string number]
+                    && float.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)
+                    && Array.Find(UnityEngine.Object.FindObjectsOfType<Slider>(), s => s.name == name && s.interactable) is Slider slider:
+                    slider.value = value;
                     return;
                 case "shoot" when TryParsePoint(argument, out Vector2 hit):
                     // The sensor's datagram goes to the port the program listens on.

@@ -71,6 +71,8 @@ namespace Host
             Ui("Text (TMP)", confirmation, typeof(TextMeshProUGUI));
             Ui("CameraTexture", calibration, typeof(RawImage), typeof(CameraTexture));
             var steps = calibration.gameObject.AddComponent<CameraCalibration>();
+            // As in the engine's scene, moving a slider applies the three to the camera.
+            foreach (var slider in parameters.GetComponentsInChildren<Slider>(true)) slider.onValueChanged.AddListener(_ => steps.UpdateCameraParameters());
             // The steps' buttons, each named after the method it calls (the host line "press NAME").
             Button(position, "StartParametersConfiguration", steps.StartParametersConfiguration);
             Button(position, "CancelCalibration", steps.CancelCalibration);

@@ -43,6 +43,24 @@ namespace Tests
         }
 
         [Fact]
+        public void ASlideLineInTheParametersStepSetsTheCamerasExposureAndBrightensItsFrames()
+        {
+            Input("{\"type\": \"startSetup\"}");
+            Input("{\"type\": \"startCameraCalibration\", \"deviceId\": " + CameraWall.Wall.DeviceIndex + ", \"flipImage\": false}");
+            Frames(2);
+            Input("press StartParametersConfiguration");
+            Frames(2);
+            var preview = Object.FindObjectOfType<CameraTexture>();
+            double Mean() => ((Texture2D)preview.GetComponent<UnityEngine.UI.RawImage>().texture).GetPixels32().Average(p => p.r + p.g + p.b);
+            double before = Mean();
+            Input("slide ExposureSlider -4");
+            Frames(2);
+            preview.imageProvider.GetCurrentParameters(out int exposure, out _, out _);
+            Assert.Equal(-4, exposure);
+            Assert.True(Mean() > before + 10, $"mean {before} then {Mean()}");
+        }
+
+        [Fact]
         public void ShotsAfterCalibrationComeBackNearWhereTheyHit()
         {
             Assert.True((bool)Calibrate()["cameraCalibrated"]);

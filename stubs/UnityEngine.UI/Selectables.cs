@@ -1,5 +1,6 @@
 // Stand-in for the engine's UI controls (UnityEngine.UI): Selectable, Button (onClick, which the
-// host invokes for a press) and Slider. The slider value is stored as set and notifies no one.
+// host invokes for a press) and Slider, whose onValueChanged is raised when value is set to a new
+// value (not by SetValueWithoutNotify).
 namespace UnityEngine.UI
 {
     public class Selectable : MonoBehaviour
@@ -16,8 +17,23 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public float value { get; set; }
+        public class SliderEvent : Events.UnityEvent<float> { }
 
-        public void SetValueWithoutNotify(float input) => value = input;
+        private float current;
+
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
+
+        public float value
+        {
+            get => current;
+            set
+            {
+                if (current == value) return;
+                current = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public void SetValueWithoutNotify(float input) => current = input;
     }
 }
