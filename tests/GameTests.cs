@@ -196,9 +196,7 @@ namespace Tests
             Frames(2);
             Input("press OnPauseMenuCancel");
             Frames(60);
-            Assert.Single(Posted("gameCancelled"));
-            Assert.Empty(Posted("gameFinished"));
-            Assert.Empty(Object.FindObjectsOfType<GameController>());
+            AssertCancelled();
         }
 
         [Fact]
@@ -208,9 +206,14 @@ namespace Tests
             Frames(60);
             Input("key Escape");
             Frames(300);
+            AssertCancelled();
+        }
+
+        /// <summary>The page got gameCancelled and no result; the controller went with the game scene.</summary>
+        private void AssertCancelled()
+        {
             Assert.Single(Posted("gameCancelled"));
             Assert.Empty(Posted("gameFinished"));
-            // The controller goes with the game scene.
             Assert.Empty(Object.FindObjectsOfType<GameController>());
         }
     }
