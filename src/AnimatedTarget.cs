@@ -99,8 +99,9 @@ public class AnimatedTarget : HittableObject
 	{	
 		if (this.heightOffset > 0 && !isDie)
 		{
-			// This local value, not the serialized rayLength field, sets the cast distance. It is
-			// at least 10, e.g. heightOffset 8 gives 13.
+			// This local value, not the serialized rayLength field, sets the cast distance. It
+			// starts at least 10, e.g. heightOffset 8 gives 13, and is then extended by the
+			// height of the ray start above the object.
 			float rayLength = Mathf.Max(10, heightOffset + 5);
 			//ADB-1135
 			float height = (GetComponentInChildren<SkinnedMeshRenderer>() != null)? GetComponentInChildren<SkinnedMeshRenderer>().bounds.extents.y * 2 : 1;
@@ -108,6 +109,7 @@ public class AnimatedTarget : HittableObject
 			// begins above the ground even when the animal has sunk into it. E.g. offset 0.5 and
 			// height 1.2 start it 2.2 higher.
 			Vector3 rayStart = transform.position + Vector3.up * (Mathf.Abs(heightOffset * 2) + height);
+			rayLength += Mathf.Abs(heightOffset * 2) + height;
 			Debug.DrawLine(rayStart, rayStart + Vector3.down * rayLength, Color.green, 0.1f);
 			// Only colliders on groundLayer count. Without a hit the position is left unchanged.
 			if (Physics.Raycast(rayStart, Vector3.down, out RaycastHit hit, rayLength, this.groundLayer))
