@@ -656,9 +656,11 @@ public partial class ArrowCandidate
         // When no crossing is close enough, the tip is extrapolated from the last section centre,
         // but only if that centre is within max(2, half a width) of the end.
         Point last = GetLineMidpoint(sections[sections.Count - 1]);
-        double along = (last.x - axis.A.x) * dx + (last.y - axis.A.y) * dy;
+        double fittedLength = Math.Max(0.001, Distance(fitted.A, fitted.B));
+        double fx = (fitted.B.x - fitted.A.x) / fittedLength, fy = (fitted.B.y - fitted.A.y) / fittedLength;
+        double along = (last.x - fitted.A.x) * fx + (last.y - fitted.A.y) * fy;
         if (high - along > Math.Max(2.0, width * 0.5)) return false;
-        tip = new Point(last.x + dx * (high - along), last.y + dy * (high - along));
+        tip = new Point(last.x + fx * (high - along), last.y + fy * (high - along));
         return true;
     }
 }
