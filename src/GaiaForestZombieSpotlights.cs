@@ -127,6 +127,10 @@ public sealed class GaiaForestZombieSpotlights : MonoBehaviour {
             if (visibleCount == 0) {
                 current = null;
                 selectionsSinceMedicalBag = 0;
+                foreach (TargetState state in targets) {
+                    state.hasDistance = false;
+                }
+                sampleTimer = 0f;
                 foreach (Light light in lights) {
                     light.transform.rotation = camera.transform.rotation;
                 }
