@@ -197,6 +197,9 @@ public abstract class GameController : MonoBehaviour
     {
         gameFinished = false;
 
+        Singleton<PauseManager>.Instance.PauseChangedNotifier -= OnPauseChanged;
+        Singleton<PauseManager>.Instance.PauseChangedNotifier += OnPauseChanged;
+
         // wipe any residue after a cancelled game
         ClearSpawnedObjects();
 
@@ -204,6 +207,10 @@ public abstract class GameController : MonoBehaviour
         if (gameArgs.isVersusGame)
         {
             playerTwoResult = new GameResult(gameArgs.playerNameTwo, initialScore);
+        }
+        else
+        {
+            playerTwoResult = null;
         }
 
         activePlayer = playerOneResult;
