@@ -112,6 +112,7 @@ public class HittableObject : MonoBehaviour
 
 	private void StartPause()
 	{
+		if (IsPaused) return;
 		IsPaused = true;
 		
 		// Each pause takes a fresh snapshot of the current speeds and velocities.
@@ -150,6 +151,7 @@ public class HittableObject : MonoBehaviour
 
 	private void ResumeAfterPause()
 	{
+		if (!IsPaused) return;
 		// Animatoren
 		foreach (var anim in GetComponentsInChildren<Animator>())
 		{
