@@ -75,6 +75,7 @@ public class ImpactSensor : Singleton<ImpactSensor> {
     bool resetSensitivityAfterFirmwareFlash = false;
     bool pendingSensitivityResetAfterFirmwareFlash = false;
     WebView subscribedWebView = null;
+    WebView sceneWebView = null;
     bool subscribedToSettingsChange = false;
     readonly object calibrationLock = new object();
     readonly Queue<string> calibrationMessages = new Queue<string>();
@@ -92,6 +93,8 @@ public class ImpactSensor : Singleton<ImpactSensor> {
 
     public void Start() {
         GaltedorLog.Essential($"Impact sensor inputs starting: mode={InputMode} triggerSerialBaud={TriggerSerialBaudRate} triggerRetry={TriggerSerialRetryDelayMs}ms triggerToArduinoDelay={TriggerToArduinoDelayMs}ms udpPort={UdpTriggerPort} sensitivity={sensorSensitivity}");
+        // Looked up here on the main thread; the serial worker only reads the stored reference.
+        sceneWebView = UnityEngine.Object.FindFirstObjectByType<WebView>();
         StartRequestedInputs();
     }
 
@@ -382,7 +385,7 @@ public class ImpactSensor : Singleton<ImpactSensor> {
             return;
         }
 
-        WebView webView = UnityEngine.Object.FindFirstObjectByType<WebView>();
+        WebView webView = sceneWebView;
         if (webView == null) {
             Debug.LogError("ImpactSensor could not find WebView after Arduino open - settings not available");
             return;
