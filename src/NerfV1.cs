@@ -116,7 +116,7 @@ public class NerfV1 : GameController
 
     void UpdateHpUI(bool force)
     {
-        if (!scoreboard) return;
+        if (!scoreboard || !baseHp) return;
 
         // Rounds up, so a base on 0.3 HP still shows 1% and reads 0% only at zero; 19.2 shows 20%,
         // which is yellow.
