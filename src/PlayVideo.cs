@@ -111,6 +111,7 @@ public class PlayVideo : GameController
 
     private bool isListFinish;
     private bool isRedDotVideo;
+    private bool playedSinceReload;
     private float beginnTimerRP;
 
     /// <summary>
@@ -998,6 +999,13 @@ public class PlayVideo : GameController
         // Past the last entry, the playlist is rebuilt and starts again from index 0.
         if (currentVideoIndex >= playlist.Count)
         {
+            // A full pass with no playable clip ends the list instead of reloading it again.
+            if (!playedSinceReload)
+            {
+                isListFinish = true;
+                return;
+            }
+            playedSinceReload = false;
             //перетасовать
             PlayerPrefs.SetInt("PlayVideoShuffle" + level.ToString(), PlayerPrefs.GetInt("PlayVideoShuffle" + level.ToString()) + 2);
             LoadPlaylist();   // заново формирует playlist (и сбрасывает индекс)
@@ -1076,6 +1084,10 @@ public class PlayVideo : GameController
                 Debug.Log("File not found: " + videoPath);
             }
         }
+        else
+        {
+            playVideoRedPoint.url = videoPath;
+        }
 
         // A missing normal clip skips to the next entry. The recursion stops at a playable clip or
         // at the end-of-list reload.
@@ -1095,6 +1107,7 @@ public class PlayVideo : GameController
         playVideoRedPoint.Play();
         playVideo.Play();
         isVideoPaused = false;
+        playedSinceReload = true;
 
         currentVideoIndex++;
     }

@@ -120,6 +120,18 @@ namespace Tests
             Assert.Equal(0, Score());
         }
 
+        [Fact]
+        public void PlayVideoWhoseClipsAreAllMissingEndsAtOnceWithNoScore()
+        {
+            string folder = System.IO.Directory.CreateTempSubdirectory().FullName;
+            string playlist = System.IO.Path.Combine(folder, "videos\\list.m3u");
+            System.IO.File.WriteAllLines(playlist, new[] { "#EXTM3U", System.IO.Path.Combine(folder, "missing.mp4") });
+            PlayerPrefs.SetString("PlayVideoM3uFilePath2", playlist);
+            StartGame("PlayVideo");
+            System.IO.Directory.Delete(folder, true);
+            Assert.Equal(0, Score());
+        }
+
         private static AnimatedTarget Zombie() => Object.FindObjectsOfType<AnimatedTarget>().First(t => !t.IsDie);
     }
 }
