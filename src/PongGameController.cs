@@ -70,9 +70,9 @@ public class PongGameController : GameController
     {
         base.OnArrowImpact(hitPositionScreen);
 
-        // While the ball rolls, further arrows still reach the base handler but cannot push the
-        // ball.
-        if (ballMoving)
+        // While the ball rolls or a goal is shown, further arrows still reach the base handler but
+        // cannot push the ball.
+        if (ballMoving || goalSequenceActive)
             return;
 
         HittableObject hitObject;

@@ -174,6 +174,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AShotWhileAGoalIsShownLeavesTheServeToTheOtherPlayer()
+        {
+            Start("PongGameController", ", \"isVersusGame\": true");
+            var ball = GameObject.Find("Ball").transform;
+            bool playerOneServes = ball.position.x < 0;
+            Click(Pixel(new Vector3(ball.position.x * 1.07f, 0, ball.position.z)));
+            for (int i = 0; i < 600 && GameObject.Find("GoalText") == null; i++) Frames(1);
+            Assert.NotNull(GameObject.Find("GoalText"));
+            // A miss on the table, far from the ball in the goal.
+            Click(Pixel(new Vector3(0, 0, 6)));
+            Frames(300);
+            Assert.Equal(playerOneServes, ball.position.x > 0);
+        }
+
+        [Fact]
         public void BrowserGamePostsEachImpactToItsPageAndScoresWhatThePageAnswers()
         {
             Start("Browser");
