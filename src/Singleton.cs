@@ -34,7 +34,11 @@ public class Singleton<T> : MonoBehaviour where T : MonoBehaviour
         Debug.Log("Resetting instance");
         // The whole GameObject is destroyed. The next Instance access finds or creates a fresh
         // one.
-        if (instance) Destroy(instance.gameObject);
+        if (instance)
+        {
+            instance.gameObject.SetActive(false);
+            Destroy(instance.gameObject);
+        }
         instance = default(T);
     }
 }
