@@ -388,7 +388,9 @@ public partial class SmartCamera : Singleton<SmartCamera>
         {
             List<int> dectectedMarkerIDs = new List<int>();
             Converters.Mat_to_vector_int(arucoIds, dectectedMarkerIDs);
-            List<Point> markerPositionsWorldSpace = getMarkerPositionsWorldSpace(dectectedMarkerIDs, arucoCorners).toList();
+            MatOfPoint2f markerPositionsMat = getMarkerPositionsWorldSpace(dectectedMarkerIDs, arucoCorners);
+            List<Point> markerPositionsWorldSpace = markerPositionsMat.toList();
+            markerPositionsMat.release();
             // Corner indices are laid out top-left, top-right, bottom-left, bottom-right (see
             // IsPlausibleProjectedQuadrilateral), so 0,1,3,2 walks the perimeter; the list order
             // 0,1,2,3 would fill a self-crossing bow-tie.
@@ -409,6 +411,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             }
             hasMarkerArea = true;
         }
+        projectedArea.release();
         return projectedAreaMask;
     }
 

@@ -430,6 +430,7 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             Core.transpose(corners[i], temp);
             var tempCorners = new List<Point>();
             Converters.Mat_to_vector_Point2f(temp, tempCorners);
+            temp.release();
 
             // ...and have to be retrieved in right order. This is exact order that ChAruco
             // projector uses, except that inner marker corners are used instead of outer, as
