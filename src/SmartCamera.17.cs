@@ -126,8 +126,8 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             CalibrationCameraParameters nextParameters = WithCalibrationAxisValue(fixedParameters, axis, nextMiddle);
             ProjectedMarkerCandidateResult existingNextResult;
             // The loop has no probe cap; probesUsed only numbers the stage labels. It ends only
-            // when no winner is found, the axis turns unsupported, neither gap can be split, or
-            // this midpoint is already among the axis results.
+            // when no winner is found, the axis turns unsupported, neither gap can be split,
+            // this midpoint is already among the axis results, or a probe adds no new result.
             if (TryGetProjectedMarkerResult(axisResults, nextParameters, out existingNextResult)) {
                 UnityEngine.Debug.Log("Projected marker strict " + passLabel + " " + axisLabel + " complete: midpoint " + nextMiddle + " was already tested");
                 break;
@@ -141,10 +141,15 @@ public partial class SmartCamera : Singleton<SmartCamera> {
 
             var nextCandidates = new List<CalibrationCameraParameters>();
             nextCandidates.Add(nextParameters);
+            int resultCountBeforeProbe = results.Count;
             IEnumerator nextStage = EvaluateProjectedMarkerCandidates(nextCandidates, "strict " + passLabel + " " + axisLabel + " " + (probesUsed + 1), fps, frameGray, lockedScoringMask, results, showCalibrationPattern);
             while (nextStage.MoveNext())
                 yield return null;
             probesUsed++;
+            if (results.Count == resultCountBeforeProbe) {
+                UnityEngine.Debug.Log("Projected marker strict " + passLabel + " " + axisLabel + " complete: midpoint " + nextMiddle + " maps to already evaluated controls");
+                break;
+            }
         }
 
         List<ProjectedMarkerCandidateResult> finalResults = GetAxisResults(results, axis, fixedParameters, low, high);
