@@ -83,6 +83,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
             // Pause frame grabbing during optical preparation and calibration;
             // it is resumed whenever calibration ends.
             imageProvider.PauseGrabbing = true;
+            try
+            {
             // C# forbids a yield return inside a try block that has a catch clause, so only
             // MoveNext is guarded and the yield happens outside. An exception in the preparation
             // then stops only the preparation, and calibration goes on.
@@ -344,6 +346,11 @@ public partial class SmartCamera : Singleton<SmartCamera>
             }
 
             imageProvider.PauseGrabbing = false;
+            }
+            finally
+            {
+                imageProvider.PauseGrabbing = false;
+            }
         }
     }
 
