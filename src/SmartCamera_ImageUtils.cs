@@ -195,6 +195,7 @@ public partial class SmartCamera
 				else
 				{
 					bitwise_or(outputMask, componentMask, outputMask);
+					retainedComponents++;
 				}
 			}
 			contour.release();
