@@ -53,9 +53,7 @@ public abstract class SpawningObjectsGameController : GameController
                 // A target still up when the countdown ends is timed out before the next spawn.
                 if (activeTarget){
                     timeoutTarget();
-                }
-
-                if (!HasMoreShots) {
+                } else if (!HasMoreShots) {
                     FinishGame();
                 } else {
                     onSpawnTick();
