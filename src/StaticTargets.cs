@@ -28,7 +28,7 @@ public class StaticTargets : SpawningObjectsGameController
         foreach (Vector2 point in previousSpawnPoints)
         {
             // New points must be more than 0.2 viewport units from every earlier point. The list
-            // is kept for the whole game.
+            // is kept until no free point can be found, and is then cleared.
             if (Math.Abs((point - newPoint).magnitude) <= 0.2) {
                 return true;
             }
@@ -39,8 +39,12 @@ public class StaticTargets : SpawningObjectsGameController
     protected override void onAfterSpawn(GameObject target)
     {
         Vector2 spawnPointViewport;
+        int attempts = 0;
 
         do {
+            if (attempts++ >= 100) {
+                previousSpawnPoints.Clear();
+            }
             // Example: targetSize 1 keeps y in [0.1, 0.9]. x is always within [0.1, 0.9].
             float margin = 0.1f * targetSize;
             float availableSpace = (1 - margin * 2);
