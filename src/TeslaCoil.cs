@@ -80,15 +80,18 @@ public class TeslaCoil : MonoBehaviour
     {
         lifeTime -= Time.deltaTime;
 
-        // On expiry this restores every enemy in the shared table, including ones slowed only by
-        // other coils or connectors.
+        // On expiry this restores the enemies inside this coil's field and drops their entries, so
+        // other fields they are still in slow them again on their next stay.
         if(lifeTime < 0)
         {
-            foreach (Enemy enemy in originalMovementSpeed.Keys)
+            foreach (Collider other in lastAttackTimes.Keys)
             {
+                if (other == null) continue;
+                Enemy enemy = other.GetComponent<Enemy>();
                 if (originalMovementSpeed.TryGetValue(enemy, out float originalSpeed))
                 {
                     enemy.SetMoveSpeed(originalSpeed);
+                    originalMovementSpeed.Remove(enemy);
                 }
             }
             Destroy(gameObject);
