@@ -18,14 +18,17 @@ public class TeslaConnector : MonoBehaviour
     private void Update()
     {
         // Unity's bool check treats destroyed coils as false. Once either coil is gone, every
-        // enemy in the shared table gets its speed back and the connector removes itself.
+        // enemy inside this field gets its speed back and the connector removes itself.
         if (!coilA || !coilB)
         {
-            foreach (Enemy enemy in TeslaCoil.originalMovementSpeed.Keys)
+            foreach (Collider other in lastAttackTimes.Keys)
             {
+                if (!other) continue;
+                Enemy enemy = other.GetComponent<Enemy>();
                 if (TeslaCoil.originalMovementSpeed.TryGetValue(enemy, out float originalSpeed))
                 {
                     enemy.SetMoveSpeed(originalSpeed);
+                    TeslaCoil.originalMovementSpeed.Remove(enemy);
                 }
             }
             Destroy(gameObject);
