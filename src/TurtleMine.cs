@@ -29,6 +29,7 @@ public class TurtleMine : MonoBehaviour
     private GameObject target;
     private LineRenderer lineRenderer;
     private int segments = 100;
+    private bool hasExploded;
 
     private void Start()
     {
@@ -115,10 +116,11 @@ public class TurtleMine : MonoBehaviour
     /// </summary>
     private void OnTriggerEnter(Collider other)
     {
-        if (other.CompareTag("Enemy"))
+        if (!hasExploded && other.CompareTag("Enemy"))
         {
             // Explode runs first. Destroy is deferred to the end of the frame, so damage and the
             // effect use the current position.
+            hasExploded = true;
             Explode();
             Destroy(gameObject);
         }
