@@ -105,8 +105,8 @@ public class WeaponManager : MonoBehaviour
 
         Debug.Log("Weapon Removed");
 
-        // Replacement happens in timer mode too, so timed refills add on top of it.
-        CreateRandomWeapon(); // spawns a new one in queue
+        // Replacement happens only in random mode; timer mode relies on timed refills.
+        if (randomWeapons) CreateRandomWeapon(); // spawns a new one in queue
         queueUi.UpdateWeaponQueue();
     }
     #endregion
