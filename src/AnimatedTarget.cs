@@ -103,7 +103,6 @@ public class AnimatedTarget : HittableObject
 			// starts at least 10, e.g. heightOffset 8 gives 13, and is then extended by the
 			// height of the ray start above the object.
 			float rayLength = Mathf.Max(10, heightOffset + 5);
-			//ADB-1135
 			float height = (GetComponentInChildren<SkinnedMeshRenderer>() != null)? GetComponentInChildren<SkinnedMeshRenderer>().bounds.extents.y * 2 : 1;
 			// The ray starts above the object by twice the offset plus the mesh height, so it
 			// begins above the ground even when the animal has sunk into it. E.g. offset 0.5 and

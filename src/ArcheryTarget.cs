@@ -12,7 +12,6 @@ public class ArcheryTarget : HittableObject
 		// scores 10 - 2 = 8; from 0.5 outward the score is clamped to 0.
 		int score = (10 - (int)(hitMagnitude / ringSize));
 		score = Math.Max(score, 0);
-		// ADB-1417 for debug message
 		Debug.Log("Hit: Ring " + score.ToString());
 		return score;		
 	}
