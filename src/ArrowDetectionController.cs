@@ -153,7 +153,7 @@ public class ArrowDetectionController : MonoBehaviour
 		{
 			{
 				"softwareVersion",
-				"2026.33"
+				GaltedorVersion.VERSION
 			},
 			{
 				"impactReceiverError",

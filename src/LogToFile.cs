@@ -28,7 +28,7 @@ public class LogToFile : MonoBehaviour
         // This callback may run on any thread, which is why writes are locked.
         Application.logMessageReceivedThreaded += writeLogMessage;
         writeLogMessage(GaltedorLog.MarkEssential("Application start"), null, LogType.Log);
-        writeLogMessage(GaltedorLog.MarkEssential("GALTEDOR version: 2026.33"), null, LogType.Log);
+        writeLogMessage(GaltedorLog.MarkEssential("GALTEDOR version: " + GaltedorVersion.VERSION), null, LogType.Log);
         writeLogMessage(GaltedorLog.MarkEssential("Log detail mode: " + (detailedLogging ? "maintenance/full" : "compact")), null, LogType.Log);
         writeLogMessage(GaltedorLog.MarkEssential($"Hardware system: operatingSystem=\"{SystemInfo.operatingSystem}\" deviceModel=\"{SystemInfo.deviceModel}\" processor=\"{SystemInfo.processorType}\" processorCount={SystemInfo.processorCount} systemMemoryMB={SystemInfo.systemMemorySize}"), null, LogType.Log);
         writeLogMessage(GaltedorLog.MarkEssential($"Hardware graphics: device=\"{SystemInfo.graphicsDeviceName}\" type={SystemInfo.graphicsDeviceType} vendor=\"{SystemInfo.graphicsDeviceVendor}\" vendorId={SystemInfo.graphicsDeviceVendorID} version=\"{SystemInfo.graphicsDeviceVersion}\" memoryMB={SystemInfo.graphicsMemorySize} multiThreaded={SystemInfo.graphicsMultiThreaded} shaderLevel={SystemInfo.graphicsShaderLevel} computeShaders={SystemInfo.supportsComputeShaders} instancing={SystemInfo.supportsInstancing} screen={Screen.width}x{Screen.height}"), null, LogType.Log);

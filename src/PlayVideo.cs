@@ -698,7 +698,7 @@ public class PlayVideo : GameController
         // numArrows is fixed at 6, so the remaining shots become extra scoreboard slots. The
         // default of 12 shots gives 6; fewer than 6 shots makes this negative, and no slots are
         // added.
-        moreShots = shots - 6;
+        moreShots = shots - numArrows;
     }
 
     public override void OnGameStart(StartGameMessageArgs gameArgs)

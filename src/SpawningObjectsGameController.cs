@@ -73,10 +73,10 @@ public abstract class SpawningObjectsGameController : GameController
         base.OnGameStart(gameArgs);
 
 
-        targetSpawnInterval = gameArgs.GetFloatOrDefault("targetSpawnInterval", 10);
+        targetSpawnInterval = gameArgs.GetFloatOrDefault("targetSpawnInterval", GameConstants.TARGET_SPAWN_INTERVAL_SECONDS_DEFAULT);
         // Defaults to the spawn interval, capped at 10.
-        targetSpawnIntervalTimeout = gameArgs.GetFloatOrDefault("targetSpawnIntervalTimeout", Math.Min(10, targetSpawnInterval));
-        targetActiveDuration = gameArgs.GetFloatOrDefault("targetActiveDuration", 10);
+        targetSpawnIntervalTimeout = gameArgs.GetFloatOrDefault("targetSpawnIntervalTimeout", Math.Min(GameConstants.TARGET_SPAWN_INTERVAL_AFTER_TIMEOUT_SECONDS_DEFAULT, targetSpawnInterval));
+        targetActiveDuration = gameArgs.GetFloatOrDefault("targetActiveDuration", GameConstants.TARGET_ACTIVE_DURATION_SECONDS_DEFAULT);
         targetSize = gameArgs.GetFloatOrDefault("targetSize", 1);
 
         variedTargetSpeeds = new List<float>();
