@@ -42,9 +42,7 @@ public class CameraTexture : MonoBehaviour {
             return;
         }
 
-        var webCamTextureMat = imageProvider.getImage(0);
-
-        cvImage = webCamTextureMat;
+        cvImage = imageProvider.getImage(0);
 
 
 

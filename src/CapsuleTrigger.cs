@@ -15,7 +15,6 @@ public class CapsuleTrigger : MonoBehaviour
             animal = animal.transform.parent.gameObject;
         }
 
-        Animator animator = animal.GetComponent<Animator>();
         AnimatedTarget animatedTarget = animal.GetComponent<AnimatedTarget>();
 
         if (animatedTarget != null)

@@ -685,10 +685,8 @@ public class GaiaForest : GameController {
 
         if (Physics.Raycast(Camera.main.ScreenPointToRay(hitPositionScreen), out RaycastHit hit)) {
             goArrowRb.transform.position = hit.point;
-            Transform hitTransform = hitInfo.collider.GetComponent<Transform>();
-
             // Parenting keeps the arrow stuck to a moving target.
-            goArrowRb.transform.parent = hitTransform.transform;
+            goArrowRb.transform.parent = hitInfo.collider.transform;
         }
 
 
@@ -738,7 +736,7 @@ public class GaiaForest : GameController {
                         AnimatedTarget animatedTarget = hiddenObject.GetComponentInParent<AnimatedTarget>();
                         if (animatedTarget && !animatedTarget.IsDie && animatedTarget.animalArt != "Statist") {
                             Debug.Log("ho / hittableObject -->" + hiddenObject.gameObject.name);
-                            GameObject goAuraChargeRedInst = Instantiate(goAuraChargeRed, hiddenObject.transform);
+                            Instantiate(goAuraChargeRed, hiddenObject.transform);
                         }
                     }
                     acBonus.Play();
@@ -941,12 +939,12 @@ public class GaiaForest : GameController {
                 // FireStarter 
                 if (spawnFire == 1) {
                     newPosition.y = Terrain.activeTerrain.SampleHeight(newPosition) - 0.01f;
-                    GameObject go3dFireInst = Instantiate(goYellowFire, newPosition, Quaternion.identity);
+                    Instantiate(goYellowFire, newPosition, Quaternion.identity);
                 }
 
                 //   AuraChargeRedInst
                 if (fireShoots > 0) {
-                    GameObject goPfeilFire = Instantiate(goAuraChargeRed, inst.transform);
+                    Instantiate(goAuraChargeRed, inst.transform);
                 }
 
 

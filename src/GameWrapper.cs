@@ -189,8 +189,6 @@ public class GameWrapper : MonoBehaviour
 
         while (true)
         {
-            object nextYield;
-
             try
             {
                 if (!startMethod.MoveNext())
@@ -205,8 +203,7 @@ public class GameWrapper : MonoBehaviour
                 yield break;
             }
 
-            nextYield = startMethod.Current;
-            yield return nextYield;
+            yield return startMethod.Current;
         }
     }
 

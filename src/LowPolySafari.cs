@@ -433,7 +433,7 @@ public class LowPolySafari : GameController {
         hitPos = hit.point;
 
         transform.LookAt(hitPos);
-        var ArrowPrefabClone = (GameObject)Instantiate(goArrowV1, transform.position, transform.rotation);
+        var ArrowPrefabClone = Instantiate(goArrowV1, transform.position, transform.rotation);
         var rb = ArrowPrefabClone.GetComponent<Rigidbody>();
         // Arrow scale follows animalSize, e.g. unit scale and animalSize 1.5 give 1.5 on each
         // axis.
@@ -448,8 +448,7 @@ public class LowPolySafari : GameController {
         // the animal.
         if (Physics.Raycast(Camera.main.ScreenPointToRay(hitPositionScreen), out hitParentLP)) {
             rb.transform.position = hitParentLP.point;
-            var trans = hit.collider.GetComponent<Transform>();
-            rb.transform.parent = trans.transform;
+            rb.transform.parent = hit.collider.transform;
         }
 
         // An animal that is already dying absorbs further arrows without scoring.
@@ -478,7 +477,7 @@ public class LowPolySafari : GameController {
             // Adults give 10 and young animals -5; any other name gives 1. Hitting one elk makes
             // the other run, hitting the fox or boar makes its young run, and hitting the fennec
             // makes the fox run.
-            switch (hittableObject.name.ToString()) {
+            switch (hittableObject.name) {
                 case "Wolf LP":
                     pointsAwarded = 10;
                     break;

@@ -120,7 +120,7 @@ public class NerfV1 : GameController
 
         // Rounds up, so a base on 0.3 HP still shows 1% and reads 0% only at zero; 19.2 shows 20%,
         // which is yellow.
-        int hpInt = Mathf.CeilToInt((float)baseHp.curHp);
+        int hpInt = Mathf.CeilToInt(baseHp.curHp);
         if (!force && hpInt == _lastShownHp) return;         // 没变就不刷新
 
         // 颜色阈值：<20 红色，<50 黄色，其余 绿色

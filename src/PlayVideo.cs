@@ -890,11 +890,9 @@ public class PlayVideo : GameController
     
     private void LoadPlaylist()
     {
-        string playlistPath = m3uFilePath;
-        
-        if (!File.Exists(playlistPath))
+        if (!File.Exists(m3uFilePath))
         {
-            Debug.Log("m3u File not found: " + playlistPath);
+            Debug.Log("m3u File not found: " + m3uFilePath);
             isListFinish = true;
             return;
         }
@@ -916,7 +914,7 @@ public class PlayVideo : GameController
             videoFolderPathRedPoint = m3uFilePath.Substring(0, index) + " Red Point\\";
         }
 
-        string[] lines = File.ReadAllLines(playlistPath);
+        string[] lines = File.ReadAllLines(m3uFilePath);
         string secondLine = lines.Length > 1 ? lines[1] : "";
         // A "#PathRedPoint=" line names the red-point folder directly. Either of the first two
         // lines may carry it, and the second line wins when both do. It needs at least one

@@ -25,7 +25,6 @@ public class SplitableCoin : HittableObject
 
 	public override void OnHit(RaycastHit hit)
 	{
-		Collider inner = this.ring.GetComponent<Collider>();
 	}
 
 	public bool IsRingHit(RaycastHit hit)

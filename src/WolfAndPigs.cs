@@ -509,7 +509,7 @@ public class WolfAndPigs : GameController
         GameObject arrow = Object.Instantiate(this.goArrowV1, this.transform.position, this.transform.rotation);
         Rigidbody rb = arrow.GetComponent<Rigidbody>();
         // Arrows are removed after 5 seconds.
-        Object.Destroy((Object)arrow, 5.0f);
+        Object.Destroy(arrow, 5.0f);
 
         RaycastHit raycastHit2;
         // The second raycast uses default layers. The arrow snaps there and is parented to the
@@ -517,8 +517,7 @@ public class WolfAndPigs : GameController
         if (Physics.Raycast(Camera.main.ScreenPointToRay(hitPositionScreen), out raycastHit2))
         {
             rb.transform.position = raycastHit2.point;
-            Transform parent = raycastHit.collider.GetComponent<Transform>();
-            rb.transform.parent = parent.transform;
+            rb.transform.parent = raycastHit.collider.transform;
         }
 
         // A hit on an already dead target falls through to the miss branch with zero points.
