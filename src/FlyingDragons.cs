@@ -51,11 +51,10 @@ public class FlyingDragons : SpawningObjectsGameController
             end = left;
         }
 
-        // leftWorld is always the start and rightWorld always the end, whichever side was picked.
-        var leftWorld = mainCamera.ViewportToWorldPoint(start);
-        var rightWorld = mainCamera.ViewportToWorldPoint(end);
-        target.transform.position = leftWorld;
-        target.transform.LookAt(rightWorld);
+        var startWorld = mainCamera.ViewportToWorldPoint(start);
+        var endWorld = mainCamera.ViewportToWorldPoint(end);
+        target.transform.position = startWorld;
+        target.transform.LookAt(endWorld);
 
         target.GetComponentInChildren<Animator>().SetBool("IsMoving", true);
 
@@ -68,7 +67,7 @@ public class FlyingDragons : SpawningObjectsGameController
             }
         }
 
-        var tween = target.transform.DOMove(rightWorld, this.getNextVariedTargetDuration()).SetEase(Ease.Linear);
+        var tween = target.transform.DOMove(endWorld, this.getNextVariedTargetDuration()).SetEase(Ease.Linear);
         tween.timeScale *= target.GetComponent<FlyingDragon>().SpeedScaleFactor;
         // A dragon reaching the far side counts as a timeout.
         tween.OnComplete(this.timeoutTarget);

@@ -731,12 +731,12 @@ public class GaiaForest : GameController {
                     Destroy(hittableObject.gameObject);
 
                     //   EnemieAura
-                    HittableObject[] allHiddenObjects = FindObjectsOfType<HittableObject>();
-                    foreach (HittableObject hiddenObject in allHiddenObjects) {
-                        AnimatedTarget animatedTarget = hiddenObject.GetComponentInParent<AnimatedTarget>();
+                    HittableObject[] hittableObjects = FindObjectsOfType<HittableObject>();
+                    foreach (HittableObject hittable in hittableObjects) {
+                        AnimatedTarget animatedTarget = hittable.GetComponentInParent<AnimatedTarget>();
                         if (animatedTarget && !animatedTarget.IsDie && animatedTarget.animalArt != "Statist") {
-                            Debug.Log("ho / hittableObject -->" + hiddenObject.gameObject.name);
-                            Instantiate(goAuraChargeRed, hiddenObject.transform);
+                            Debug.Log("ho / hittableObject -->" + hittable.gameObject.name);
+                            Instantiate(goAuraChargeRed, hittable.transform);
                         }
                     }
                     acBonus.Play();
@@ -1003,7 +1003,7 @@ public class GaiaForest : GameController {
         float flyCamHeight = -1.0f;
         float horiRot;
         float vertRot;
-        float skal = 1f;
+        float rotateDuration = 1f;
         // Flycam - undres
         if (gameID == 3) {
             // In the pig mode the view gets a random pitch and yaw within these ranges, turned
@@ -1012,7 +1012,7 @@ public class GaiaForest : GameController {
             vertRot = UnityEngine.Random.Range(338.517f, 344.517f);
             goFlyCam.transform.position = new Vector3(327.8327f, 58.93432f + 0f, -323.2628f + flyCamHeight);
             Vector2 newValRot = new Vector2(horiRot, vertRot);
-            goFlyCam.transform.DORotate(new Vector3(newValRot.x, newValRot.y, transform.rotation.z), skal);
+            goFlyCam.transform.DORotate(new Vector3(newValRot.x, newValRot.y, transform.rotation.z), rotateDuration);
         } else { //Flycam - über
             goFlyCam.transform.position = new Vector3(405.616f, 64.918f + 0f, -384.647f);
             goFlyCam.transform.rotation = Quaternion.Euler(18.481f, 57.868f, -0.977f);
@@ -1026,11 +1026,11 @@ public class GaiaForest : GameController {
 
         // Find-ObjectByType
         HittableObject[] goHitObj = FindObjectsOfType<HittableObject>();
-        foreach (HittableObject hiddenObject in goHitObj) {
-            AnimatedTarget animatedTarget = hiddenObject.GetComponentInParent<AnimatedTarget>();
+        foreach (HittableObject hittable in goHitObj) {
+            AnimatedTarget animatedTarget = hittable.GetComponentInParent<AnimatedTarget>();
             if (animatedTarget && animatedTarget.IsDie && animatedTarget.animalArt != "Statist") {
-                Debug.Log("Destroy ho / hittableObject -->" + hiddenObject.gameObject.name);
-                Destroy(hiddenObject.gameObject);
+                Debug.Log("Destroy ho / hittableObject -->" + hittable.gameObject.name);
+                Destroy(hittable.gameObject);
             }
         }
         message.transform.Find("TextMessage").GetComponent<TextMeshProUGUI>().SetText("");

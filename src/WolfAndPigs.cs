@@ -211,8 +211,7 @@ public class WolfAndPigs : GameController
             Debug.Log("cs___ is_first");
             this.isFirst = false;
 
-            // The loop variable shadows the field. The bound this.moreShots is the field.
-            for (int moreShots = 0; moreShots < this.moreShots; moreShots++)
+            for (int i = 0; i < this.moreShots; i++)
             {
                 this.scoreboard.AddEmptySlot(true);
             }
@@ -642,14 +641,13 @@ public class WolfAndPigs : GameController
     /// </summary>
     private void MoveFlyCam()
     {
-        var y = -1f;
+        var zOffset = -1f;
 
-        var x = Random.Range(-18.949f, 16.801f);
-        var z = Random.Range(338.517f, 344.517f);
+        var pitch = Random.Range(-18.949f, 16.801f);
+        var yaw = Random.Range(338.517f, 344.517f);
 
-        this.goFlyCam.transform.position = new Vector3(327.8327f, 58.93432f, -323.2628f + y);
-        var lookup = new Vector2(x, z);
-        this.goFlyCam.transform.DORotate(new Vector3(lookup.x, lookup.y, this.transform.rotation.z), 1);
+        this.goFlyCam.transform.position = new Vector3(327.8327f, 58.93432f, -323.2628f + zOffset);
+        this.goFlyCam.transform.DORotate(new Vector3(pitch, yaw, this.transform.rotation.z), 1);
     }
     #endregion
 }
