@@ -111,35 +111,35 @@ public class LowPolySafari : GameController {
 
         // Each fly-through is handled once: deactivating it stops this block repeating, then the
         // camera turns to a random angle within that scene's range.
-        if (goPmFlyCam1 && goPmFlyCam1.activeSelf && pmFlyCam1.m_currentState == PegasusFlythroughState.Finished) {
+        if (goPmFlyCam1 && goPmFlyCam1.activeSelf && pmFlyCam1.m_currentState == PegasusConstants.FlythroughState.Finished) {
             goPmFlyCam1.SetActive(false);
             xPos = Random.Range(10.5f, 32.4f);
             yPos = Random.Range(48.8f, 91.8f);
             MakeRotate();
         }
 
-        if (goPmFlyCam2 && goPmFlyCam2.activeSelf && pmFlyCam2.m_currentState == PegasusFlythroughState.Finished) {
+        if (goPmFlyCam2 && goPmFlyCam2.activeSelf && pmFlyCam2.m_currentState == PegasusConstants.FlythroughState.Finished) {
             goPmFlyCam2.SetActive(false);
             xPos = Random.Range(2f, 37f);
             yPos = Random.Range(-71f, -99.5f);
             MakeRotate();
         }
 
-        if (goPmFlyCam3 && goPmFlyCam3.activeSelf && pmFlyCam3.m_currentState == PegasusFlythroughState.Finished) {
+        if (goPmFlyCam3 && goPmFlyCam3.activeSelf && pmFlyCam3.m_currentState == PegasusConstants.FlythroughState.Finished) {
             goPmFlyCam3.SetActive(false);
             xPos = Random.Range(5.4f, 26.5f);
             yPos = Random.Range(-48.15f, -56.5f);
             MakeRotate();
         }
 
-        if (goPmFlyCam4 && goPmFlyCam4.activeSelf && pmFlyCam4.m_currentState == PegasusFlythroughState.Finished) {
+        if (goPmFlyCam4 && goPmFlyCam4.activeSelf && pmFlyCam4.m_currentState == PegasusConstants.FlythroughState.Finished) {
             goPmFlyCam4.SetActive(false);
             xPos = Random.Range(-6.5f, 28.5f);
             yPos = Random.Range(42.5f, -17f);
             MakeRotate();
         }
 
-        if (goPmFlyCam5 && goPmFlyCam5.activeSelf && pmFlyCam5.m_currentState == PegasusFlythroughState.Finished) {
+        if (goPmFlyCam5 && goPmFlyCam5.activeSelf && pmFlyCam5.m_currentState == PegasusConstants.FlythroughState.Finished) {
             goPmFlyCam5.SetActive(false);
             xPos = Random.Range(-15.5f, 13.5f);
             yPos = Random.Range(90.5f, 103.5f);

@@ -60,7 +60,7 @@ namespace Tests
             Assert.Equal(z, manager.m_target.transform.position.z);
             target.SetPaused(false);
             Frames(90);
-            Assert.Equal(Pegasus.PegasusFlythroughState.Finished, manager.m_currentState);
+            Assert.Equal(Pegasus.PegasusConstants.FlythroughState.Finished, manager.m_currentState);
             Assert.Equal(10f, manager.m_target.transform.position.z, 3);
         }
 

@@ -12,12 +12,6 @@ namespace Pegasus
         public enum FlythroughState { Stopped, Started, Paused, Finished }
     }
 
-    /// <summary>The same states under the second name the scripts use.</summary>
-    public static class PegasusFlythroughState
-    {
-        public const PegasusConstants.FlythroughState Finished = PegasusConstants.FlythroughState.Finished;
-    }
-
     /// <summary>Names the Animator of a flythrough's target.</summary>
     public class PegasusAnimator : MonoBehaviour
     {
