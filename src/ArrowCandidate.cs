@@ -204,8 +204,7 @@ public partial class ArrowCandidate
 
     public List<OpenCVForUnity.CoreModule.Point> GetObjectBoundaryPoints()
     {
-        var points = GetAllPoints();
-        return points;
+        return GetAllPoints();
     }
 
     private void calculateProperties()

@@ -251,9 +251,7 @@ public class ImageGenerator
 
     private static Texture2D GenerateArucoImageInternal(int width, int height, bool drawReferenceShapes)
     {
-        Texture2D texture = greyMatToRgbTexture(GenerateArucoImageMat(width, height, drawReferenceShapes));
-
-        return texture;
+        return greyMatToRgbTexture(GenerateArucoImageMat(width, height, drawReferenceShapes));
     }
 
     /// <summary>
