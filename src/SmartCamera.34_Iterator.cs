@@ -11,8 +11,8 @@ public partial class SmartCamera : Singleton<SmartCamera> {
   /// The timeout is not used; the search ends when its passes are done.
   /// </summary>
   private IEnumerator AutoTuneProjectedMarkerCameraParameters(float timeoutSeconds, CalibrationCameraParameters startParameters, Action<ImageGenerator.CalibrationProjectionPattern> showCalibrationPattern, int additionalExposureNeighborMask) {
-    return new cl(0) {
-      qe = this,
+    return new ProjectedMarkerTuningRun(0) {
+      owner = this,
       startParameters = startParameters,
       showCalibrationPattern = showCalibrationPattern,
       additionalExposureNeighborMask = additionalExposureNeighborMask
@@ -20,19 +20,19 @@ public partial class SmartCamera : Singleton<SmartCamera> {
   }
 
   /// <summary>
-  /// Locals of the tuning run shared with gm: the main exposure winner and the exposures that
+  /// Locals of the tuning run shared with RequestNeighborBranch: the main exposure winner and the exposures that
   /// pre-plan-b validation ranks from.
   /// </summary>
-  private struct by {
+  private struct ExposureSelection {
     public int mainExposureWinner;
     public HashSet<int> prePlanBValidationExposures;
   }
 
   /// <summary>
-  /// Locals of the neighbour-branch block shared with gm: the requested branches in order and the
+  /// Locals of the neighbour-branch block shared with RequestNeighborBranch: the requested branches in order and the
   /// exposures already requested.
   /// </summary>
-  private struct bz {
+  private struct NeighborBranchRequests {
     public List<KeyValuePair<int, string>> requestedNeighborBranches;
     public HashSet<int> requestedNeighborExposures;
   }
@@ -41,75 +41,75 @@ public partial class SmartCamera : Singleton<SmartCamera> {
   /// Requests one exposure-neighbour branch. An exposure outside the strict range or one already
   /// requested is skipped; a requested one also joins the pre-plan-b validation set.
   /// </summary>
-  private static void gm(int exposure, string label, ref by qf, ref bz bz) {
-    if (exposure < StrictExposureCandidateMin || exposure > StrictExposureCandidateMax || !bz.requestedNeighborExposures.Add(exposure)) {
+  private static void RequestNeighborBranch(int exposure, string label, ref ExposureSelection exposureSelection, ref NeighborBranchRequests neighborRequests) {
+    if (exposure < StrictExposureCandidateMin || exposure > StrictExposureCandidateMax || !neighborRequests.requestedNeighborExposures.Add(exposure)) {
       UnityEngine.Debug.Log($"Requested automatic calibration branch {label} skipped: exposure {exposure} is outside {StrictExposureCandidateMin}..{StrictExposureCandidateMax} or already requested");
       return;
     }
-    bz.requestedNeighborBranches.Add(new KeyValuePair<int, string>(exposure, label));
-    qf.prePlanBValidationExposures.Add(exposure);
+    neighborRequests.requestedNeighborBranches.Add(new KeyValuePair<int, string>(exposure, label));
+    exposureSelection.prePlanBValidationExposures.Add(exposure);
   }
 
-  private sealed partial class cl {
-    private int qc;
-    private object qd;
-    public SmartCamera qe;
+  private sealed partial class ProjectedMarkerTuningRun {
+    private int state;
+    private object currentValue;
+    public SmartCamera owner;
     public CalibrationCameraParameters startParameters;
     public Action<ImageGenerator.CalibrationProjectionPattern> showCalibrationPattern;
     public int additionalExposureNeighborMask;
-    private by qf;
-    private int qg;
-    private bool qh, qi, qj;
-    private int qk, ql;
-    private CalibrationCameraParameters qm;
-    private double qn;
-    private string qo;
-    private Mat qp;
-    private List<ProjectedMarkerCandidateResult> qq;
-    private HashSet<string> qr;
-    private Mat qs;
-    private ArUcoFieldSearchState qt;
-    private IEnumerator qu;
-    private CalibrationCameraParameters qv, qw;
-    private bool qx;
-    private ProjectedMarkerCandidateResult qy;
-    private List<ProjectedMarkerCandidateResult> qz;
-    private int ra;
-    private List<ProjectedMarkerCandidateResult> rb;
-    private int rc, rd;
-    private bool re;
-    private IEnumerator rf, rg;
-    private List<KeyValuePair<int, string>>.Enumerator rh;
-    private int ri;
-    private string rj;
-    private CalibrationCameraParameters rk, rl;
-    private ProjectedMarkerCandidateResult rm;
-    private ProjectedMarkerValidationState rn;
-    private List<int> ro;
-    private int rp;
-    private List<ProjectedMarkerCandidateResult> rq;
+    private ExposureSelection exposureSelection;
+    private int settlingFrames;
+    private bool exposureSupported, gainSupported, brightnessSupported;
+    private int baseGain, baseBrightness;
+    private CalibrationCameraParameters selectedParameters;
+    private double selectedScore;
+    private string selectedReason;
+    private Mat frameGray;
+    private List<ProjectedMarkerCandidateResult> candidateResults;
+    private HashSet<string> rejectedCandidateKeys;
+    private Mat lockedScoringMask;
+    private ArUcoFieldSearchState fieldSearchState;
+    private IEnumerator fieldAcquisition;
+    private CalibrationCameraParameters gainPassBase, brightnessPassBase;
+    private bool mainCandidateConfirmed;
+    private ProjectedMarkerCandidateResult confirmedMainCandidate;
+    private List<ProjectedMarkerCandidateResult> mainValidationRanking;
+    private int mainValidationCount;
+    private List<ProjectedMarkerCandidateResult> finalRanking;
+    private int selectedRank, tableValidationCount;
+    private bool selectionConfirmed;
+    private IEnumerator finalSettling, activePass;
+    private List<KeyValuePair<int, string>>.Enumerator neighborBranchEnumerator;
+    private int loopValue;
+    private string loopLabel;
+    private CalibrationCameraParameters branchBaseParameters, branchPassParameters;
+    private ProjectedMarkerCandidateResult mainValidationCandidate;
+    private ProjectedMarkerValidationState validationState;
+    private List<int> planBExposures;
+    private int planBExposure;
+    private List<ProjectedMarkerCandidateResult> tableValidationRanking;
 
-    public cl(int qc) {
-      this.qc = qc;
+    public ProjectedMarkerTuningRun(int state) {
+      this.state = state;
     }
 
-    object IEnumerator<object>.Current => qd;
+    object IEnumerator<object>.Current => currentValue;
 
-    object IEnumerator.Current => qd;
+    object IEnumerator.Current => currentValue;
 
     void IEnumerator.Reset() {
       throw new NotSupportedException();
     }
 
     /// <summary>
-    /// Disposes rh when the run stopped inside the neighbour-branch loop (-3, or suspended at 6 to
+    /// Disposes neighborBranchEnumerator when the run stopped inside the neighbour-branch loop (-3, or suspended at 6 to
     /// 8), then marks the enumerator finished.
     /// </summary>
     void IDisposable.Dispose() {
-      if (qc == -3 || (qc >= 6 && qc <= 8)) {
-        rr();
+      if (state == -3 || (state >= 6 && state <= 8)) {
+        FinishNeighborBranchLoop();
       }
-      qc = -2;
+      state = -2;
     }
   }
 }
