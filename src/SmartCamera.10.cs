@@ -306,9 +306,9 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // 120 gives 0.33, which is below 0.4 and so counts as weak.
         double backgroundRatio = weakestLocalBackground / Math.Max(1.0, referenceBackgroundMean);
         bool isBackgroundWeak = !isHardRejected &&
-            (weakestLocalBackground < CalibrationBackgroundWeakAbsolute || backgroundRatio < 0.4);
+            (weakestLocalBackground < CalibrationBackgroundWeakAbsolute || backgroundRatio < CalibrationBackgroundWeakRatio);
         bool isBackgroundWeakSoft = !isHardRejected && !isBackgroundWeak &&
-            (weakestLocalBackground < 55.0 || backgroundRatio < CalibrationBackgroundSoftRatio);
+            (weakestLocalBackground < CalibrationBackgroundSoftAbsolute || backgroundRatio < CalibrationBackgroundSoftRatio);
         // Weak background never overwrites a "stripe" reason and never changes the score. A
         // soft-weak background sets only its flag and gives no reason.
         if (isBackgroundWeak && !isStripeDemoted)

@@ -304,7 +304,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             isHardRejected = true;
             hardRejectReason = "overexposed";
         }
-        else if (backgroundMean < 90.0 || frameMean < CalibrationHardFrameMeanMinimum)
+        else if (backgroundMean < CalibrationHardBackgroundMeanMinimum || frameMean < CalibrationHardFrameMeanMinimum)
         {
             isHardRejected = true;
             hardRejectReason = "background_dark";

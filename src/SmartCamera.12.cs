@@ -130,8 +130,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         Mat controlFrameGray = new Mat();
         List<PerspectiveControlMatch> lockedTargetMatches = null;
 
-        const int MaximumPerspectiveOutputIterations = 10;
-        for (int iteration = 0; iteration < MaximumPerspectiveOutputIterations; iteration++)
+        for (int iteration = 0; iteration < PerspectiveControlMaxIterations; iteration++)
         {
             // Two frames pass after switching the pattern so the change is rendered before
             // settling is judged.
@@ -145,7 +144,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 controlFrameGray,
                 "perspective output control base",
                 2,
-                9);
+                CalibrationSettlingMaxFrames);
             while (baseSettling.MoveNext())
             {
                 yield return null;
@@ -179,7 +178,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 // Three captures on separate frames are taken, each compared against the same base
                 // frame. targetFrame ends as the last capture and is later passed as the reference
                 // for the ring measurement.
-                for (int repetition = 0; repetition < 3; repetition++)
+                for (int repetition = 0; repetition < PerspectiveOutputMeasurementFrames; repetition++)
                 {
                     if (repetition > 0)
                     {
@@ -325,7 +324,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 new List<List<PerspectiveOutputMatch>>();
             // Three captures on separate frames feed the aggregation. outputFrame is left holding
             // the last one for the debug image.
-            for (int repetition = 0; repetition < 3; repetition++)
+            for (int repetition = 0; repetition < PerspectiveOutputMeasurementFrames; repetition++)
             {
                 if (repetition > 0)
                 {
@@ -407,7 +406,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             // objective has to be below 1.92.
             bool acceptedMeasurement =
                 exactMeasurements && spreadMeasurements
-                && currentOutputObjective + 0.08 < bestOutputObjective;
+                && currentOutputObjective + PerspectiveControlMinimumImprovement < bestOutputObjective;
             if (acceptedMeasurement)
             {
                 bestUsedCorrection = workingCorrection?.Clone();
@@ -508,7 +507,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                         outputMatches.Count,
                         targetMatches.Count));
                 iterationsWithoutImprovement++;
-                if (iterationsWithoutImprovement >= 3)
+                if (iterationsWithoutImprovement >= PerspectiveControlStagnationLimit)
                 {
                     break;
                 }
@@ -532,7 +531,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                         currentOutputObjective,
                         bestOutputObjective,
                         iterationsWithoutImprovement,
-                        3));
+                        PerspectiveControlStagnationLimit));
             }
 
             // Early exit needs at least three iterations, with mean at most 1.5 px and max at most
@@ -543,12 +542,12 @@ public partial class SmartCamera : Singleton<SmartCamera>
             {
                 break;
             }
-            if (iterationsWithoutImprovement >= 3)
+            if (iterationsWithoutImprovement >= PerspectiveControlStagnationLimit)
             {
                 UnityEngine.Debug.Log(
                     string.Format(
                         "Perspective output control stopped after {0} iterations without real improvement",
-                        3));
+                        PerspectiveControlStagnationLimit));
                 break;
             }
 
@@ -570,7 +569,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // is used.
         bool correctionIsUsable = bestContainsCorrection
             && initialOutputObjective < double.MaxValue
-            && bestOutputObjective + 0.08 < initialOutputObjective;
+            && bestOutputObjective + PerspectiveControlMinimumImprovement < initialOutputObjective;
         // Clearing first ensures no correction from an earlier run survives when this run keeps
         // only the initial transform.
         ClearPerspectiveOutputCorrection();

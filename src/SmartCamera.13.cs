@@ -649,14 +649,14 @@ public partial class SmartCamera : Singleton<SmartCamera> {
         string issue = GermanCalibrationIssue(metrics);
         // Five is the full set of reference crosses. The "OK" comparison relies on the exact text
         // returned by GermanCalibrationIssue.
-        if (metrics.ReferenceShapeCount >= 5 && issue == "OK") {
+        if (metrics.ReferenceShapeCount >= CalibrationExpectedReferenceCount && issue == "OK") {
             return "alle fünf Kreuze erkannt, kein schädlicher Makel";
         }
         // Case-insensitive substring match on the caller's note.
         if (!string.IsNullOrEmpty(selectionNote) && selectionNote.IndexOf("table candidate", StringComparison.OrdinalIgnoreCase) >= 0) {
             return "bester Kandidat der Gesamttabelle; Status=" + issue;
         }
-        return string.Format("Status={0}, Kreuze={1}/{2}", issue, metrics.ReferenceShapeCount, 5);
+        return string.Format("Status={0}, Kreuze={1}/{2}", issue, metrics.ReferenceShapeCount, CalibrationExpectedReferenceCount);
     }
 
     /// <summary>

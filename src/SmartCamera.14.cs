@@ -89,7 +89,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
     {
         if (metrics.IsHardRejected)
             return false;
-        if (metrics.ReferenceShapeCount < 5)
+        if (metrics.ReferenceShapeCount < CalibrationExpectedReferenceCount)
             return false;
         if (metrics.ReferenceShapeLocalRejectCount != 0)
             return false;
@@ -281,7 +281,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
     /// </summary>
     private static bool HasBlackCoreSanity(ProjectileVisibilityMetrics metrics)
     {
-        if (metrics.ReferenceShapeCount < 5)
+        if (metrics.ReferenceShapeCount < CalibrationExpectedReferenceCount)
             return false;
 
         if (metrics.ReferenceShapeDetections == null)

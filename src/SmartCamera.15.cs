@@ -657,7 +657,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 	private static bool HasFiveReferenceCount(ProjectedMarkerCandidateResult result)
 	{
 		return !result.ProjectileMetrics.IsHardRejected
-			&& result.ProjectileMetrics.ReferenceShapeCount >= 5;
+			&& result.ProjectileMetrics.ReferenceShapeCount >= CalibrationExpectedReferenceCount;
 	}
 
 	private static bool IsCleanFiveReferenceCandidate(ProjectedMarkerCandidateResult result)

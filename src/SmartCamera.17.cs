@@ -237,7 +237,7 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             // Use clean image for calibration base candidates
             showCalibrationPattern?.Invoke(ImageGenerator.CalibrationProjectionPattern.CleanBase);
             int basePatternFrame = 0;
-            while (basePatternFrame < 2) {
+            while (basePatternFrame < CalibrationBasePatternFrames) {
                 yield return null;
                 basePatternFrame++;
             }
@@ -264,7 +264,7 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             string attemptLabel = "";
             {
                 IEnumerator settling = WaitForCameraParameterSettling(frameGray,
-                    "projected " + stageLabel + attemptLabel + " " + candidate, 2, 9);
+                    "projected " + stageLabel + attemptLabel + " " + candidate, 2, CalibrationSettlingMaxFrames);
                 while (settling.MoveNext())
                     yield return null;
             }
@@ -295,11 +295,11 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             basePatternFrame = 0;
             // No yield follows the third capture, so the median is built from frames on
             // consecutive ticks right away.
-            while (basePatternFrame < 3) {
+            while (basePatternFrame < CalibrationReferenceMedianFrames) {
                 Mat patternFrame = new Mat();
                 Imgproc.cvtColor(imageProvider.getImage(0), patternFrame, Imgproc.COLOR_BGR2GRAY);
                 referenceFrames.Add(patternFrame);
-                if (basePatternFrame + 1 < 3)
+                if (basePatternFrame + 1 < CalibrationReferenceMedianFrames)
                     yield return null;
                 basePatternFrame++;
             }

@@ -67,7 +67,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             // actually the Base pattern rather than the neutral mid-gray prepare frame.
             for (var basePatternFrame = 0; basePatternFrame < 2; basePatternFrame++)
                 yield return null;
-            var cleanBaseSettling = WaitForCameraParameterSettling(frameGray, $"field aruco clean base {candidate}", 2, 9);
+            var cleanBaseSettling = WaitForCameraParameterSettling(frameGray, $"field aruco clean base {candidate}", 2, CalibrationSettlingMaxFrames);
             while (cleanBaseSettling.MoveNext()) yield return null;
             // Cloned because frameGray is overwritten by later captures.
             var cleanBaseA = frameGray.clone();
@@ -162,7 +162,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                         {
                             // Blue is the operating Canny threshold A. Cyan is the equalized image actually
                             // returned to ArUco tier 3. Magenta is the separately chosen edge-preserving tier 4.
-                            DebugText($"Blau=Canny {CannyThresholdA}/{CannyThresholdB}  Cyan=dynamisch  Magenta=lokal 10/{ArucoRecoveryCannyThresholdB}", 20, 28, 0.52),
+                            DebugText($"Blau=Canny {CannyThresholdA}/{CannyThresholdB}  Cyan=dynamisch  Magenta=lokal {ArucoRecoveryCannyThresholdA}/{ArucoRecoveryCannyThresholdB}", 20, 28, 0.52),
                             DebugText("Gruen=Suchbereich  Rot=geometrisch ergaenzter ArUco  Gelb=verwendete Aussenecke", 20, 52, 0.52)
                         });
                     }
@@ -293,7 +293,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 frameGray,
                 $"field aruco failed best {bestResult.Parameters}",
                 2,
-                9);
+                CalibrationSettlingMaxFrames);
             while (failedBestSettling.MoveNext()) yield return null;
 
             FindArUcoMarkers(frameGray, out var corners, out var ids, false);

@@ -55,7 +55,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             // candidate's own values.
             ApplyCalibrationCameraParameters(candidateResult.Parameters);
             string settlingContext = string.Format("validation rank {0} capture {1}/{2} decision {3}/{4} projected {5}", candidateRank, captureNumber, maxCaptureAttempts, decisionNumber, decisionSuccessTarget, candidateResult.Parameters);
-            IEnumerator settling = WaitForCameraParameterSettling(frameGray, settlingContext, 2, 9);
+            IEnumerator settling = WaitForCameraParameterSettling(frameGray, settlingContext, 2, CalibrationSettlingMaxFrames);
             while (settling.MoveNext())
             {
                 yield return null;
@@ -202,7 +202,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         UnityEngine.Debug.Log(string.Format("Intrinsic marker tuning starts from fixed parameters: {0}", CalibrationStartParameters));
         // Starts from fixed parameters so that tuning has the same first state on every run.
         ApplyCalibrationCameraParameters(CalibrationStartParameters);
-        IEnumerator initialSettling = WaitForCameraParameterSettling(frameGray, string.Format("initial intrinsic {0}", CalibrationStartParameters), 2, 9);
+        IEnumerator initialSettling = WaitForCameraParameterSettling(frameGray, string.Format("initial intrinsic {0}", CalibrationStartParameters), 2, CalibrationSettlingMaxFrames);
         while (initialSettling.MoveNext())
         {
             yield return null;
@@ -212,7 +212,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         {
             CalibrationCameraParameters candidate = candidates[candidateIndex];
             ApplyCalibrationCameraParameters(candidate);
-            IEnumerator settling = WaitForCameraParameterSettling(frameGray, string.Format("intrinsic {0}", candidate), 2, 9);
+            IEnumerator settling = WaitForCameraParameterSettling(frameGray, string.Format("intrinsic {0}", candidate), 2, CalibrationSettlingMaxFrames);
             while (settling.MoveNext())
             {
                 yield return null;
@@ -249,7 +249,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // reproduce a close enough pose with the wrong focus distance, so it must not be allowed to override the
         // measured intrinsic result.
         ApplyCalibrationCameraParameters(bestParameters);
-        IEnumerator bestSettling = WaitForCameraParameterSettling(frameGray, string.Format("selected intrinsic {0}", bestParameters), 2, 9);
+        IEnumerator bestSettling = WaitForCameraParameterSettling(frameGray, string.Format("selected intrinsic {0}", bestParameters), 2, CalibrationSettlingMaxFrames);
         while (bestSettling.MoveNext())
         {
             yield return null;
@@ -536,7 +536,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         Mat differenceArucoEdges = new Mat();
         Imgproc.Canny(difference, fixedChangeEdges, CannyThresholdA, CannyThresholdB, CannyApertureSize, CannyUseL2Gradient);
         Imgproc.Canny(difference, dynamicChangeEdges, dynamicCanny.Low, dynamicCanny.High, CannyApertureSize, CannyUseL2Gradient);
-        Imgproc.Canny(difference, fixedArucoEdges, 10, ArucoRecoveryCannyThresholdB, CannyApertureSize, CannyUseL2Gradient);
+        Imgproc.Canny(difference, fixedArucoEdges, ArucoRecoveryCannyThresholdA, ArucoRecoveryCannyThresholdB, CannyApertureSize, CannyUseL2Gradient);
         // The marker search region comes from the union of all three edge maps. An edge found by
         // any threshold set counts.
         Core.bitwise_or(fixedChangeEdges, dynamicChangeEdges, differenceArucoEdges);
@@ -616,7 +616,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
                     if (expectedDetections.ContainsKey(expectedId))
                     {
-                        UnityEngine.Debug.Log(string.Format("Projected ArUco recovered missing id={0} from clean-base ABS diff localization; fixedCanny={1}/{2} recoveryCanny={3}/{4} dynamicCanny={5}/{6} N={7:0.0}", expectedId, CannyThresholdA, CannyThresholdB, 10, ArucoRecoveryCannyThresholdB, dynamicCanny.Low, dynamicCanny.High, dynamicCanny.NoiseGradient));
+                        UnityEngine.Debug.Log(string.Format("Projected ArUco recovered missing id={0} from clean-base ABS diff localization; fixedCanny={1}/{2} recoveryCanny={3}/{4} dynamicCanny={5}/{6} N={7:0.0}", expectedId, CannyThresholdA, CannyThresholdB, ArucoRecoveryCannyThresholdA, ArucoRecoveryCannyThresholdB, dynamicCanny.Low, dynamicCanny.High, dynamicCanny.NoiseGradient));
                     }
                 }
             }

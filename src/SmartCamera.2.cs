@@ -72,7 +72,7 @@ public partial class SmartCamera: Singleton<SmartCamera>
         {
             return false;
         }
-        if (!TryGetImpactOutputDiagnosticSceneFrame(out Mat cameraSceneImage, out changedPercent, out meanDifference, 5))
+        if (!TryGetImpactOutputDiagnosticSceneFrame(out Mat cameraSceneImage, out changedPercent, out meanDifference, ImpactOutputDiagnosticPhaseRingCameraSkipFrames))
         {
             return false;
         }
@@ -236,7 +236,7 @@ public partial class SmartCamera: Singleton<SmartCamera>
         if (referenceRoi.channels() == 1) { referenceRoi.copyTo(referenceGray); } else { Imgproc.cvtColor(referenceRoi, referenceGray, Imgproc.COLOR_BGR2GRAY); }
         Core.absdiff(currentGray, referenceGray, diff);
         // THRESH_BINARY keeps gray differences strictly above 16 as changed pixels.
-        Imgproc.threshold(diff, mask, 16d, 255d, Imgproc.THRESH_BINARY);
+        Imgproc.threshold(diff, mask, ImpactOutputDiagnosticMarkerDifferenceThreshold, 255d, Imgproc.THRESH_BINARY);
         changedPixels = Core.countNonZero(mask);
         int roiPixels = Math.Max(1, rect.width * rect.height);
         changedPercent = changedPixels * 100d / roiPixels;
@@ -284,7 +284,7 @@ public partial class SmartCamera: Singleton<SmartCamera>
         Imgproc.cvtColor(currentRoi, currentGray, Imgproc.COLOR_BGR2GRAY);
         Imgproc.cvtColor(referenceRoi, referenceGray, Imgproc.COLOR_BGR2GRAY);
         Core.absdiff(currentGray, referenceGray, diff);
-        Imgproc.threshold(diff, changedMask, 16d, 255d, Imgproc.THRESH_BINARY);
+        Imgproc.threshold(diff, changedMask, ImpactOutputDiagnosticMarkerDifferenceThreshold, 255d, Imgproc.THRESH_BINARY);
         List<Mat> bgrChannels = new List<Mat>();
         Core.split(currentRoi, bgrChannels);
         Mat redAboveBlue = new Mat();

@@ -100,8 +100,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
                                           hasOperatingReference &&
                                           (gameImageQualityMetrics.ClippedPercent >=
                                               CalibrationHardClippedPercent ||
-                                           meanDelta >= 15.0 ||
-                                           clippedDelta >= 10.0);
+                                           meanDelta >= GainOnlyOperatingWhiteMeanIncreaseLimit ||
+                                           clippedDelta >= GainOnlyOperatingWhiteClipIncreaseLimit);
         bool gainWhiteRetrySucceeded = false;
         int effectiveWhiteDebugAttempt = backgroundWhiteDebugAttempt;
 
@@ -185,8 +185,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
             }
         }
         else if (canResetGain && gameGain == 0 && hasOperatingReference &&
-                 (meanDelta >= 15.0 ||
-                  clippedDelta >= 10.0))
+                 (meanDelta >= GainOnlyOperatingWhiteMeanIncreaseLimit ||
+                  clippedDelta >= GainOnlyOperatingWhiteClipIncreaseLimit))
         {
             // Gain is already at its minimum, so the brighter image is only logged and accepted
             // unchanged.

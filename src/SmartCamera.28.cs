@@ -278,7 +278,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // together.
         bool looksUnitType = principalAngleDifference > ProjectileEdgePairMaximumParallelAngle
             && principalAngleDifference <= ProjectileEdgePairMaximumVAngle
-            && parallelOverlap >= 0.4
+            && parallelOverlap >= ProjectileEdgePairMinimumVOverlap
             && perpendicularSeparation >= minimumPerpendicularSeparation
             && perpendicularSeparation <= maximumPerpendicularSeparation
             && impactDistance <= maximumImpactDistance;

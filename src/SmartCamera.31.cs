@@ -173,7 +173,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             }
 
             Cursor.visible = false;
-            while (timer.Elapsed.TotalSeconds < 5.0)
+            while (timer.Elapsed.TotalSeconds < WhiteImageSettlingTimeoutSeconds)
             {
                 capturedFrames++;
                 try
@@ -199,7 +199,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 DetectionPerformanceLog.Add($"post grab frame {capturedFrames - 1}");
                 // A read that finishes after the deadline is discarded, so no frame captured past
                 // 5 s ever reaches the median.
-                if (timer.Elapsed.TotalSeconds >= 5.0)
+                if (timer.Elapsed.TotalSeconds >= WhiteImageSettlingTimeoutSeconds)
                 {
                     lastReason = "white-background deadline reached during camera read";
                     break;
@@ -247,8 +247,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 // every exit path.
                 acceptedFrames.Add(frameGray.clone());
                 lastReason = "collecting verified white exposures";
-                DetectionPerformanceLog.Add($"accepted white exposure {acceptedFrames.Count}/{3}");
-                if (acceptedFrames.Count >= 3)
+                DetectionPerformanceLog.Add($"accepted white exposure {acceptedFrames.Count}/{ImpactTemporalMedianFrames}");
+                if (acceptedFrames.Count >= ImpactTemporalMedianFrames)
                 {
                     foreach (Mat accepted in acceptedFrames)
                     {
@@ -268,7 +268,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                     settledBackground.copyTo(frameGray);
                     lastWhiteImageSettlingSucceeded = true;
                     timer.Stop();
-                    GaltedorLog.Essential($"White background accepted: frames={capturedFrames} accepted={acceptedFrames.Count}/{3} elapsed={timer.Elapsed.TotalSeconds:0.00}s whiteArea={lastWhiteArea:0.0}% whiteTiles={lastWhiteTiles}/{lastWhiteFrame} mean={acceptedMetrics.Mean:0.00} contrast={acceptedMetrics.Contrast:0.00} clipped={acceptedMetrics.ClippedPercent:0.00}% scope=shooting-area; no frame-equality or shift gate");
+                    GaltedorLog.Essential($"White background accepted: frames={capturedFrames} accepted={acceptedFrames.Count}/{ImpactTemporalMedianFrames} elapsed={timer.Elapsed.TotalSeconds:0.00}s whiteArea={lastWhiteArea:0.0}% whiteTiles={lastWhiteTiles}/{lastWhiteFrame} mean={acceptedMetrics.Mean:0.00} contrast={acceptedMetrics.Contrast:0.00} clipped={acceptedMetrics.ClippedPercent:0.00}% scope=shooting-area; no frame-equality or shift gate");
                     DetectionPerformanceLog.Add("median from three verified white exposures; no extra capture");
                     return settledBackground;
                 }
@@ -276,7 +276,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
             timer.Stop();
             string timeoutSummary =
-                $"frames={capturedFrames} accepted={acceptedFrames.Count}/{3} elapsed={timer.Elapsed.TotalSeconds:0.00}s whiteArea={lastWhiteArea:0.0}% tiles={lastWhiteTiles}/{lastWhiteFrame} reason={lastReason}";
+                $"frames={capturedFrames} accepted={acceptedFrames.Count}/{ImpactTemporalMedianFrames} elapsed={timer.Elapsed.TotalSeconds:0.00}s whiteArea={lastWhiteArea:0.0}% tiles={lastWhiteTiles}/{lastWhiteFrame} reason={lastReason}";
             Debug.LogWarning(
                 "White background timeout: " + timeoutSummary +
                 "; no second attempt; previous background/masks retained");
@@ -369,7 +369,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         Mat significantDifference = new Mat();
         // Differences above 16 gray levels count as significant; at most 8% of the
         // white area may change, so a visible background change still fails.
-        Imgproc.threshold(absoluteDifference, significantDifference, 16.0, 255.0, Imgproc.THRESH_BINARY);
+        Imgproc.threshold(absoluteDifference, significantDifference, WhiteImageStructuralDifferenceThreshold, 255.0, Imgproc.THRESH_BINARY);
         Core.bitwise_and(significantDifference, whiteStructuralMask, significantDifference);
         changedPercent = Core.countNonZero(significantDifference) * 100.0 / whiteAreaPixels;
 
@@ -378,7 +378,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         if (ownsMask) whiteStructuralMask.release();
         // Both limits must hold. With 100,000 mask pixels, 9,000 pixels differing by more than 16
         // give 9% and fail even when the mean difference is small.
-        return changedPercent <= 8.0 && meanDifference <= 10.0;
+        return changedPercent <= WhiteImageStructuralChangedPercentLimit && meanDifference <= WhiteImageStructuralMeanDifferenceLimit;
     }
 
     // A physical white-state change can saturate a large part of the shooting area even

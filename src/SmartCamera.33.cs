@@ -21,7 +21,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
         showPattern?.Invoke(ImageGenerator.CalibrationProjectionPattern.Base);
 
-        IEnumerator settling = WaitForCameraParameterSettling(frameGray, "ArUco field acquisition", 2, 9);
+        IEnumerator settling = WaitForCameraParameterSettling(frameGray, "ArUco field acquisition", 2, CalibrationSettlingMaxFrames);
         while (settling.MoveNext())
             yield return null;
 

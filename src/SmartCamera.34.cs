@@ -588,7 +588,7 @@ public partial class SmartCamera : Singleton<SmartCamera> {
           // Parameters are applied and allowed to settle before any readback, so the stored
           // selection reflects the camera's settled state.
           smartCamera.ApplyCalibrationCameraParameters(selectedParameters);
-          finalSettling = smartCamera.WaitForCameraParameterSettling(frameGray, $"final selected {selectedParameters}", 2, 9);
+          finalSettling = smartCamera.WaitForCameraParameterSettling(frameGray, $"final selected {selectedParameters}", 2, CalibrationSettlingMaxFrames);
         }
 
         if (resume == 13) {

@@ -34,7 +34,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                                                    Action<List<Vector2>> showCalibrationImpactPositions = null)
     {
         // Only the two lowest bits are kept. For example, 7 becomes 3 and 4 becomes 0.
-        additionalExposureNeighborMask &= 3;
+        additionalExposureNeighborMask &= AllExposureNeighborMasks;
         if (!tuneCameraParameters && additionalExposureNeighborMask != 0)
         {
             Debug.Log("Additional J exposure-neighbor requests ignored because Quick Setup remains unchanged");
@@ -158,7 +158,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 // Restore the operator's Quick Setup selection after the ArUco
                 // field acquisition and wait for the camera to settle.
                 ApplyCalibrationCameraParameters(selectedCalibrationParameters);
-                IEnumerator quickSetupRestoreSettling = WaitForCameraParameterSettling(search_img, string.Format("quick setup restore selected {0}", selectedCalibrationParameters), 2, 9);
+                IEnumerator quickSetupRestoreSettling = WaitForCameraParameterSettling(search_img, string.Format("quick setup restore selected {0}", selectedCalibrationParameters), 2, CalibrationSettlingMaxFrames);
                 while (quickSetupRestoreSettling.MoveNext()) yield return null;
                 CalibrationCameraParameters requestedQuickSetupParameters = selectedCalibrationParameters;
                 // The parameters the camera actually applied are recorded, because they can differ
@@ -267,7 +267,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
                 // Re-read after the pattern settling so the image used below
                 // is a fully captured camera frame.
-                IEnumerator cameraParameterReturn = WaitForCameraParameterSettling(search_img, "final calibration reference pattern", 2, 9);
+                IEnumerator cameraParameterReturn = WaitForCameraParameterSettling(search_img, "final calibration reference pattern", 2, CalibrationSettlingMaxFrames);
                 while (cameraParameterReturn.MoveNext()) yield return null;
                 out_img = imageProvider.getImage(0);
                 if (!perspectiveControlSucceeded)

@@ -59,7 +59,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         {
             yield return null;
         }
-        IEnumerator settlingWait = WaitForCameraParameterSettling(frameGray, "final clean operating-white reference", 3, 9);
+        IEnumerator settlingWait = WaitForCameraParameterSettling(frameGray, "final clean operating-white reference", 3, CalibrationSettlingMaxFrames);
         while (settlingWait.MoveNext())
         {
             yield return null;
@@ -514,10 +514,10 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // Cleared first so the flag reflects only this run.
         lastCameraParameterSettlingSucceeded = false;
         int requiredStableFrames = Math.Max(
-            3,
+            CalibrationSettlingMinimumStableFrames,
             minStableFrames);
         int discardFrames = Math.Max(
-            3,
+            CalibrationSettlingMinimumDiscardFrames,
             calibrationSettlingDiscardFrames);
         // The floor makes success reachable at all. With 3 discarded and 3 required frames, at
         // least 7 frames are read. The result is still capped by
@@ -602,10 +602,10 @@ public partial class SmartCamera : Singleton<SmartCamera>
     {
         lastProjectedPatternSettlingSucceeded = false;
         int requiredStableFrames = Math.Max(
-            3,
+            CalibrationSettlingMinimumStableFrames,
             minStableFrames);
         int discardFrames = Math.Max(
-            3,
+            CalibrationSettlingMinimumDiscardFrames,
             calibrationSettlingDiscardFrames);
         int effectiveMaxFrames = Math.Min(
             CalibrationSettlingAbsoluteMaxFrames,

@@ -370,9 +370,9 @@ public partial class SmartCamera : Singleton<SmartCamera>
             Mat mediumMask = new Mat();
             Mat weakMask = new Mat();
             // The three levels pair their thresholds with temporal-noise factors of 1, 3 and 5.
-            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, weakThreshold, 1.0, weakMask);
-            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, mediumThreshold, 3.0, mediumMask);
-            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, strongThreshold, 5.0, strongMask);
+            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, weakThreshold, ImpactWeakNoiseMargin, weakMask);
+            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, mediumThreshold, ImpactMediumNoiseMargin, mediumMask);
+            BuildNoiseAdaptiveDifferenceMask(difference, temporalNoise, shootingAreaMask, strongThreshold, ImpactStrongNoiseMargin, strongMask);
             strongMask.copyTo(strongCandidateMask);
 
             Mat directCandidateRejected = new Mat();
@@ -493,8 +493,8 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 // Each limit has a pixel floor so a small scoring area still allows a usable blob.
                 // Example: bounds of 800 by 600 give compact maxima of 64 by 48 pixels.
                 double compactMaximumArea = Math.Max(64, scoredPixelCount * ImpactCompactMaximumAreaPercent);
-                double compactMaximumWidth = Math.Max(12, eligibilityBounds.width * 0.08);
-                double compactMaximumHeight = Math.Max(12, eligibilityBounds.height * 0.08);
+                double compactMaximumWidth = Math.Max(12, eligibilityBounds.width * ImpactCompactMaximumDimensionPercent);
+                double compactMaximumHeight = Math.Max(12, eligibilityBounds.height * ImpactCompactMaximumDimensionPercent);
                 double elongatedMaximumArea = Math.Max(256, scoredPixelCount * ImpactElongatedMaximumAreaPercent);
                 double elongatedMaximumSpan = Math.Max(20, Math.Max(eligibilityBounds.width, eligibilityBounds.height) * ImpactElongatedMaximumSpanPercent);
                 double elongatedMaximumThickness = Math.Max(8, Math.Min(eligibilityBounds.width, eligibilityBounds.height) * ImpactElongatedMaximumThicknessPercent);
@@ -522,10 +522,10 @@ public partial class SmartCamera : Singleton<SmartCamera>
                     // Compact blobs are accepted only in small-arrow mode. They need at least 4
                     // changed pixels and a bounding aspect ratio of at most 6.
                     bool isCompact = Singleton<GlobalSettings>.Instance.SmallArrowMode
-                        && prospectivePixelCount >= 4 && prospectivePixelCount <= compactMaximumArea
+                        && prospectivePixelCount >= ImpactCompactMinimumPixels && prospectivePixelCount <= compactMaximumArea
                         && componentBounds.width <= compactMaximumWidth
                         && componentBounds.height <= compactMaximumHeight
-                        && responseAspectRatio <= 6;
+                        && responseAspectRatio <= ImpactCompactMaximumAspectRatio;
 
                     MatOfPoint2f componentPoints = new MatOfPoint2f(component.toArray());
                     RotatedRect componentRotatedBounds = Imgproc.minAreaRect(componentPoints);
@@ -546,7 +546,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                         Math.Max(1.0, eligibilityBounds.width);
                     // A band-like component lies within 28 degrees of horizontal and reaches at
                     // least 15 percent of the eligible width.
-                    bool isHorizontalBandLike = Math.Abs(angle) <= 28 && horizontalProjection >= 15;
+                    bool isHorizontalBandLike = Math.Abs(angle) <= 28 && horizontalProjection >= ImpactElongatedHorizontalRunPercent;
                     bool isFieldSpanningBand = isHorizontalBandLike && horizontalProjection >= ImpactElongatedFieldSpanningRunPercent;
                     bool isElongated = prospectivePixelCount >= 4 && prospectivePixelCount <= elongatedMaximumArea
                         && run <= elongatedMaximumSpan && thickness <= elongatedMaximumThickness
@@ -571,7 +571,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
                 // Three or more horizontal elongated bands that do not span the field count as a
                 // family. When a family exists, every horizontal band-like elongated component is
                 // rejected; with fewer than three, those components are kept.
-                bool useHorizontalBandFamilyContext = horizontalBandFamilyCount >= 3;
+                bool useHorizontalBandFamilyContext = horizontalBandFamilyCount >= ImpactElongatedStripeFamilyMinimum;
                 foreach (ImpactDirectComponentInfo componentInfo in componentInfos)
                 {
                     // Compact components are accepted even when band-like. Field-spanning bands

@@ -356,7 +356,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
     /// <summary>
     /// Edge thresholds follow frame noise. Low is the 99.5th-percentile gradient of temporal noise
-    /// plus 2, clamped between 6 and CalibrationBackgroundWeakAbsolute. High is twice low within
+    /// plus 2, clamped between 6 and CalibrationDynamicCannyMaximumLow. High is twice low within
     /// its own clamp. Example: a noise gradient of 10 gives 12 and 24 when the bounds allow.
     /// </summary>
     private CalibrationCannySettings BuildCalibrationDynamicCannySettings(Mat temporalNoise, Mat screenMask)
@@ -372,11 +372,11 @@ public partial class SmartCamera : Singleton<SmartCamera>
         Core.convertScaleAbs(gradientY, gradientYAbs);
         // Half of each absolute gradient keeps the magnitude within 8 bits.
         Core.addWeighted(gradientXAbs, 0.5, gradientYAbs, 0.5, 0.0, gradientMagnitude);
-        double noiseGradient = GetMaskedDifferencePercentile(gradientMagnitude, screenMask, 0.995);
-        int low = (int)Math.Round(ClampDouble(noiseGradient + 2.0, 6.0, CalibrationBackgroundWeakAbsolute));
+        double noiseGradient = GetMaskedDifferencePercentile(gradientMagnitude, screenMask, CalibrationDynamicCannyNoisePercentile);
+        int low = (int)Math.Round(ClampDouble(noiseGradient + 2.0, CalibrationDynamicCannyMinimumLow, CalibrationDynamicCannyMaximumLow));
         int high = (int)Math.Round(ClampDouble(
             low * 2.0,
-            CalibrationReferenceUsableCoverage,
+            CalibrationDynamicCannyMinimumHigh,
             CalibrationDynamicCannyMaximumHigh));
         // Clamping can leave high at or below low, so this pushes it one above low, up to the cap.
         if (high <= low)

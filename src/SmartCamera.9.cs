@@ -389,17 +389,17 @@ public partial class SmartCamera : Singleton<SmartCamera>
             referenceShapeWeakestDiffScore >= 4.0;
         // True only with a strong signal and less than 85% bright clipping; it softens the
         // clipping penalties below.
-        bool isClipped = isReferenceSignalStrong && referenceShapeLocalRejectCount == 0 && brightClippedPercent < 85.0;
+        bool isClipped = isReferenceSignalStrong && referenceShapeLocalRejectCount == 0 && brightClippedPercent < CalibrationExtremeClippedPercent;
         double backgroundRatio = weakestBackgroundMean / System.Math.Max(1.0, referenceMean);
-        bool hardBackground = referenceMean < 90.0 || weakestBackgroundMean < CalibrationBackgroundWeakAbsolute ||
-            backgroundRatio < 0.40 || darkClippedPercent > CalibrationHardClippedPercent;
+        bool hardBackground = referenceMean < CalibrationHardBackgroundMeanMinimum || weakestBackgroundMean < CalibrationBackgroundWeakAbsolute ||
+            backgroundRatio < CalibrationBackgroundWeakRatio || darkClippedPercent > CalibrationHardClippedPercent;
         bool isHardRejected = false;
         string hardRejectReason = "";
         // The too_bright label is set whenever bright clipping reaches 55%, or reaches
         // CalibrationHardClippedPercent while the signal is not usable. A hard rejection happens
         // only at 98% or more with an unusable signal; otherwise the label stays as a soft reason
         // and scoring continues.
-        if (brightClippedPercent >= 98.0 || (brightClippedPercent >= 85.0 && !isClipped) || (brightClippedPercent >= 55.0 || brightClippedPercent >= CalibrationHardClippedPercent && !isReferenceSignalUsable))
+        if (brightClippedPercent >= 98.0 || (brightClippedPercent >= CalibrationExtremeClippedPercent && !isClipped) || (brightClippedPercent >= CalibrationSoftClippedPercent || brightClippedPercent >= CalibrationHardClippedPercent && !isReferenceSignalUsable))
         {
             hardRejectReason = "too_bright";
             // With a usable signal this stays a soft reason and the candidate is still scored.
@@ -443,7 +443,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 
         // This equals hardBackground unless the candidate was hard-rejected.
         bool isBackgroundWeak = !isHardRejected && hardBackground;
-        bool isBackgroundWeakSoft = !isHardRejected && !isBackgroundWeak && (weakestBackgroundMean < 55.0 || backgroundRatio < CalibrationBackgroundSoftRatio);
+        bool isBackgroundWeakSoft = !isHardRejected && !isBackgroundWeak && (weakestBackgroundMean < CalibrationBackgroundSoftAbsolute || backgroundRatio < CalibrationBackgroundSoftRatio);
         if (isBackgroundWeak && !isStripeDemoted && string.IsNullOrEmpty(hardRejectReason))
         {
             hardRejectReason = "background_weak";

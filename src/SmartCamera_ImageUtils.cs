@@ -89,7 +89,7 @@ public partial class SmartCamera
 			Mat noiseMask = new Mat();
 			// The per-pixel threshold is twice the temporal noise plus the margin. Example: noise
 			// 4 and margin 6 require a difference above 14, in addition to the scalar floor.
-			Core.multiply(temporalNoise, new Scalar(2.0d), noiseThreshold);
+			Core.multiply(temporalNoise, new Scalar(ImpactNoiseScale), noiseThreshold);
 			Core.add(noiseThreshold, new Scalar(noiseMargin), noiseThreshold);
 			Core.compare(difference, noiseThreshold, noiseMask, Core.CMP_GT);
 			Core.bitwise_and(scalarMask, noiseMask, scalarMask);
@@ -266,8 +266,8 @@ public partial class SmartCamera
 		// usable width of 400 gives a compact width of 32, while a width of 100 falls back to 12.
 		double compactMaximumArea = Math.Max(
 			64d, usablePixels * ImpactCompactMaximumAreaPercent);
-		double compactMaximumWidth = Math.Max(12d, usableRect.width * 0.08d);
-		double compactMaximumHeight = Math.Max(12d, usableRect.height * 0.08d);
+		double compactMaximumWidth = Math.Max(12d, usableRect.width * ImpactCompactMaximumDimensionPercent);
+		double compactMaximumHeight = Math.Max(12d, usableRect.height * ImpactCompactMaximumDimensionPercent);
 		double elongatedMaximumArea = Math.Max(
 			256d, usablePixels * ImpactElongatedMaximumAreaPercent);
 		double elongatedMaximumSpan = Math.Max(
@@ -303,11 +303,11 @@ public partial class SmartCamera
 			// The aspect ratio uses the axis-aligned box, and its short side is floored at 1.
 			double aspectRatio = Math.Max(boundingBox.width, boundingBox.height) / shortSide;
 			bool isCompact = Singleton<GlobalSettings>.Instance.SmallArrowMode
-				&& componentPixels >= 4
+				&& componentPixels >= ImpactCompactMinimumPixels
 				&& componentPixels <= compactMaximumArea
 				&& boundingBox.width <= compactMaximumWidth
 				&& boundingBox.height <= compactMaximumHeight
-				&& aspectRatio <= 6d;
+				&& aspectRatio <= ImpactCompactMaximumAspectRatio;
 			MatOfPoint2f points = new MatOfPoint2f(contour.toArray());
 			RotatedRect rotatedBounds = Imgproc.minAreaRect(points);
 			double longSideLength = Math.Max(
@@ -328,7 +328,7 @@ public partial class SmartCamera
 				bandAngle * Math.PI / 180d)) * longSideLength * 100d
 				/ Math.Max(1d, usableRect.width);
 			bool horizontalBandLike = Math.Abs(bandAngle) <= 28d
-				&& horizontalRunPercent >= 15d;
+				&& horizontalRunPercent >= ImpactElongatedHorizontalRunPercent;
 			// A horizontal band spanning a large share of the usable width is field-spanning;
 			// it does not count towards the bounded horizontal stripe family.
 			bool horizontalBandFamilyExtent = horizontalBandLike
@@ -356,7 +356,7 @@ public partial class SmartCamera
 		// Three or more bounded elongated horizontal bands form a stripe family; its
 		// horizontal members are then rejected instead of being accepted as elongated
 		// components. Field-spanning bands are always rejected.
-		bool orthogonalStripeFamily = horizontalBandLikeCount >= 3;
+		bool orthogonalStripeFamily = horizontalBandLikeCount >= ImpactElongatedStripeFamilyMinimum;
 		foreach (ImpactDirectComponentInfo component in components)
 		{
 			MatOfPoint contour = component.Contour;

@@ -34,7 +34,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             showPattern(ImageGenerator.CalibrationProjectionPattern.CleanBase);
             yield return null;
             yield return null;
-            IEnumerator settling = WaitForCameraParameterSettling(frameGray, result.Name + " geometry validation base", 2, 9);
+            IEnumerator settling = WaitForCameraParameterSettling(frameGray, result.Name + " geometry validation base", 2, CalibrationSettlingMaxFrames);
             while (settling.MoveNext()) yield return null;
             baseFrame = imageProvider.getImage(0).clone();
 
