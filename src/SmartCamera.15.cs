@@ -717,8 +717,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
 	{
 		// Floor division keeps midpoints of negative values rounding down. Example: -3 and -2 give
 		// -3, where integer division would give -2.
-		int mid = (int)System.Math.Floor((leftValue + rightValue) / 2.0);
-		return mid;
+		return (int)System.Math.Floor((leftValue + rightValue) / 2.0);
 	}
 
 	private static double AxisIntervalPriority(ProjectedMarkerCandidateResult left, ProjectedMarkerCandidateResult right, int gap)
