@@ -8,8 +8,8 @@ using OpenCVForUnity.ImgcodecsModule;
 using OpenCVForUnity.ImgprocModule;
 using OpenCVForUnity.ObjdetectModule;
 using OpenCVForUnity.UnityUtils;
+using OpenCVForUnity.UtilsModule;
 using UnityEngine;
-using TypeConverters = OpenCVForUnity.UtilsModule.Converters;
 
 public partial class SmartCamera : Singleton<SmartCamera>
 {
@@ -487,7 +487,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         if (corners != null && ids != null && IsExpectedProjectedMarkerSet(ids))
         {
             var idInts = new List<int>();
-            TypeConverters.Mat_to_vector_int(ids, idInts);
+            Converters.Mat_to_vector_int(ids, idInts);
             var markerPoints = getMarkerPositionsWorldSpace(idInts, corners).toList();
             DrawProjectedFieldPolygon(debugImage, markerPoints, new Scalar(0, 255, 0));
         }
