@@ -276,7 +276,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // The angle ranges of the two tests do not overlap: this one takes only angles above the
         // parallel limit, up to ProjectileEdgePairMaximumVAngle, and needs the tips close
         // together.
-        bool looksUnitType = principalAngleDifference > ProjectileEdgePairMaximumParallelAngle
+        bool looksVShaped = principalAngleDifference > ProjectileEdgePairMaximumParallelAngle
             && principalAngleDifference <= ProjectileEdgePairMaximumVAngle
             && parallelOverlap >= ProjectileEdgePairMinimumVOverlap
             && perpendicularSeparation >= minimumPerpendicularSeparation
@@ -284,7 +284,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             && impactDistance <= maximumImpactDistance;
         // The image check runs last, so thresholding and contour work happen only for pairs that
         // already passed the geometry.
-        if ((!looksParallel && !looksUnitType)
+        if ((!looksParallel && !looksVShaped)
             || !CandidatesShareDifferenceSupport(first, second, rawDifference))
         {
             return false;

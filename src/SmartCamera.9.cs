@@ -389,7 +389,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
             referenceShapeWeakestDiffScore >= 4.0;
         // True only with a strong signal and less than 85% bright clipping; it softens the
         // clipping penalties below.
-        bool isClipped = isReferenceSignalStrong && referenceShapeLocalRejectCount == 0 && brightClippedPercent < CalibrationExtremeClippedPercent;
+        bool clippingTolerated = isReferenceSignalStrong && referenceShapeLocalRejectCount == 0 && brightClippedPercent < CalibrationExtremeClippedPercent;
         double backgroundRatio = weakestBackgroundMean / System.Math.Max(1.0, referenceMean);
         bool hardBackground = referenceMean < CalibrationHardBackgroundMeanMinimum || weakestBackgroundMean < CalibrationBackgroundWeakAbsolute ||
             backgroundRatio < CalibrationBackgroundWeakRatio || darkClippedPercent > CalibrationHardClippedPercent;
@@ -399,7 +399,7 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // CalibrationHardClippedPercent while the signal is not usable. A hard rejection happens
         // only at 98% or more with an unusable signal; otherwise the label stays as a soft reason
         // and scoring continues.
-        if (brightClippedPercent >= 98.0 || (brightClippedPercent >= CalibrationExtremeClippedPercent && !isClipped) || (brightClippedPercent >= CalibrationSoftClippedPercent || brightClippedPercent >= CalibrationHardClippedPercent && !isReferenceSignalUsable))
+        if (brightClippedPercent >= 98.0 || (brightClippedPercent >= CalibrationExtremeClippedPercent && !clippingTolerated) || (brightClippedPercent >= CalibrationSoftClippedPercent || brightClippedPercent >= CalibrationHardClippedPercent && !isReferenceSignalUsable))
         {
             hardRejectReason = "too_bright";
             // With a usable signal this stays a soft reason and the candidate is still scored.
@@ -456,10 +456,10 @@ public partial class SmartCamera : Singleton<SmartCamera>
         // below. Five crosses give a base of 1000000 before bonuses and penalties.
         double referenceShapeScoreValue = referenceShapeCount * 200000.0;
         double usableSignalBonus = isReferenceSignalStrong ? 90000.0 : 0.0;
-        // Clipping costs more the weaker the signal. At 60% bright with a strong signal, isClipped
+        // Clipping costs more the weaker the signal. At 60% bright with a strong signal, clippingTolerated
         // holds and the cost is 60*30 + 5*80 = 2200. Without usable strength it is 60*520 + 5*1250
         // = 37450.
-        double clippedRoiPenalty = brightClippedPercent * (isClipped ? 30.0 : isReferenceSignalStrong ? 120.0 : 520.0) + System.Math.Max(0.0, brightClippedPercent - 55.0) * (isClipped ? 80.0 : isReferenceSignalStrong ? 220.0 : 1250.0);
+        double clippedRoiPenalty = brightClippedPercent * (clippingTolerated ? 30.0 : isReferenceSignalStrong ? 120.0 : 520.0) + System.Math.Max(0.0, brightClippedPercent - 55.0) * (clippingTolerated ? 80.0 : isReferenceSignalStrong ? 220.0 : 1250.0);
         double blackClippedPenalty = darkClippedPercent * (isReferenceSignalStrong ? 150.0 : 650.0);
         double weakRangePenalty = System.Math.Max(0.0, CalibrationBackgroundSoftRatio - backgroundRatio) * 100.0;
         double lowRangePenalty = System.Math.Max(0.0, 0.40 - backgroundRatio) * 100.0;

@@ -809,9 +809,9 @@ public partial class SmartCamera : Singleton<SmartCamera> {
             return false;
         }
         Mat frame = image.clone();
-        bool corrected = IsImpactOutputDiagnosticSceneFrame(frame, out changedPercent, out meanDifference);
+        bool isSceneFrame = IsImpactOutputDiagnosticSceneFrame(frame, out changedPercent, out meanDifference);
         frame.release();
-        return corrected;
+        return isSceneFrame;
     }
 
     public bool TrySaveImpactOutputDiagnosticRawFrame(out double changedPercent, out double meanDifference)
