@@ -35,10 +35,9 @@ public class InspectHitPoint : MonoBehaviour
                 Debug.Log(inspectPoi0.transform.position.ToString() + inspectPoi1.transform.position.ToString() + "--- stuppid 2 !!!");
             }
 
-            // Arrival is taken as the flythrough being stopped, the scrubber being hidden, or 100%
-            // of the path being travelled.
+            // Arrival is taken as the flythrough being stopped or 100% of the path being
+            // travelled.
             if (inspectPegasusManager.m_currentState == PegasusConstants.FlythroughState.Stopped
-                || inspectPegasusManager.m_showScrubber == false
                 || inspectPegasusManager.m_totalDistanceTravelledPct >= 1.0f)
             {
 

@@ -24,7 +24,6 @@ namespace Pegasus
 
         public GameObject m_target;
         public PegasusConstants.FlythroughState m_currentState = PegasusConstants.FlythroughState.Stopped;
-        public bool m_showScrubber = true;
         public float m_totalDistanceTravelledPct;
 
         private readonly List<Vector3> points = new List<Vector3>();
